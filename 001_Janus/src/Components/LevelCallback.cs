@@ -1,0 +1,7 @@
+namespace Janus.Components
+{
+    /// <summary>
+    /// For level feedback
+    /// </summary>
+    public delegate void LevelCallback(float level);
+}

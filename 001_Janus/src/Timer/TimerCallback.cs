@@ -1,0 +1,4 @@
+namespace Janus.Timer
+{
+    public delegate void TimerCallback(AsyncTimer firedBy);
+}

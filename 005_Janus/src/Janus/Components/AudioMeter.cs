@@ -1,0 +1,7 @@
+namespace Janus.Components
+{
+	/// <summary>
+	/// Receives a level value each time a meter reports one.
+	/// </summary>
+	public delegate void LevelCallback(float level);
+}

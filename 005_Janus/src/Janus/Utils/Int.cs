@@ -1,0 +1,22 @@
+namespace Janus.Utils {
+	/// <summary>
+	/// Parses via Long, then narrows to int without a range check, so 4294967296 yields 0.
+	/// </summary>
+	internal class Int {
+		/// <summary>
+		/// Invokes int parse and returns the value if the text represents a signed integer.  Returns null if the value is
+		/// not a valid integer within the int bounds.
+		/// </summary>
+		/// <param name="value"> The value to parse.  May be null.</param>
+		/// <returns>The parsed value or null if the input is invalid or exceeds the values bounds</returns>
+		public static int? ParseOrNull(string value) {
+			// Input is a signed int
+			long? prx = Long.ParseOrNull(value);
+			// Non-numeric, null or out-of-range-for-long text gives null.
+			if (!prx.HasValue)
+				return null;
+			// Returns the value as an int.  This may overflow/reduce large values.
+			return (int)prx.Value;
+		}
+	}
+}

@@ -1,0 +1,7 @@
+namespace Janus.Comms
+{
+    /// <summary>
+    /// Sink for debug text.
+    /// </summary>
+    internal delegate void PrintDebug(string str);
+}

@@ -1,0 +1,182 @@
+using System.Collections.Generic;
+using System.Linq;
+
+using Crestron.SimplSharp;
+using Crestron.SimplSharp.CrestronSockets;
+
+using Janus;
+using Janus.Debug;
+
+namespace Janus.Comms
+{
+    /// <summary>
+    /// Same behaviour as UDPBroadcast: a UDPServer wrapper that reports events through the Socket
+    /// base.
+    /// </summary>
+    internal sealed class UDP : Socket
+    {
+        //Public Methods
+        public UDP ()
+        {}
+        public void Dispose ()
+        {
+            // Disconnect runs before disposing, so _client must already exist; calling this before
+            // ConnectTo dereferences a null client.
+            Disconnect();
+            if (null != _client)
+            {
+                _client.Dispose();
+            }
+        }
+        
+        //Properties
+        public bool IsConnected
+        {
+            get
+            {
+                return (null != _client) && (SocketStatus.SOCKET_STATUS_CONNECTED == _client.ServerStatus);
+            }
+        }
+        public int Port
+        {
+            get
+            {
+                if (null != _client)
+                {
+                    return _client.PortNumber;
+                }
+                return 0;
+            }
+        }
+
+        public string RemoteAddress
+        {
+            get
+            {
+                if (null != _client)
+                {
+                    return _client.AddressToAcceptConnectionFrom;
+                }
+                return "0.0.0.0";
+            }
+        }
+        public string LocalAddress
+        {
+            get
+            {
+                if (null != _client)
+                {
+                    return  _client.IPAddressLastMessageReceivedFrom;
+                }
+                return "0.0.0.0";
+            }
+        }
+
+        
+        //Private Methods
+        private void SetLocalEndPoint ()
+        {
+        }
+
+        //Overrides
+        public override void ConnectTo ( string host, int port, int bufferSize)
+        {   
+            DBG.d("Connect to: "+host+":"+port+" with a buffer of: "+bufferSize+" bytes");
+            // A new UDPServer replaces any previous one on every connect; the old instance is not
+            // disabled or disposed here.
+            _client = new UDPServer(host, port, bufferSize); 
+            _client.EnableUDPServer();
+            // Receiving is one-shot: each completed receive must re-arm itself in the callback.
+            _client.ReceiveDataAsync(_onCrestronSocketReceive);
+
+            // CONNECTED is raised straight after enabling, since UDP has no handshake; discoverers
+            // send their first search on this event.
+            Raise_SocketStatusChange( this, J_SocketStatus.CONNECTED );
+        }
+
+        public override void ConnectTo ( string host, int port)
+        {
+            ConnectTo(host, port, DEFAULT_BUFFERSIZE);
+        }
+
+        public override void Disconnect ()
+        {   
+            DBG.d("Disconnecting: "+RemoteAddress+":"+Port);
+            // Requires a prior ConnectTo; _client is not null-checked here.
+            _client.DisableUDPServer();
+            Raise_SocketStatusChange(this, J_SocketStatus.DISCONNECTED);
+        }
+
+        public override void SendData( byte[] theData )
+        {
+            int bytesSent = 0;
+            SocketErrorCodes result;
+            result = _client.SendData(theData, theData.Length);
+            if (SocketErrorCodes.SOCKET_OK == result)
+            {
+                bytesSent = theData.Length;
+            }
+            else
+            {
+                DBG.e("UDP Error: "+result);
+            }
+            DBG.d("Synchronous sent "+bytesSent+" bytes");
+
+            // TX is always raised, with 0 bytes on failure.
+            Raise_TX(this, bytesSent);
+        }
+
+        public override void SendDataASync (byte[] theData)
+        {
+            bool success = true;
+            DBG.d("Attempting asynchronous send of "+theData.Length+" bytes");
+            SocketErrorCodes result = _client.SendDataAsync(theData, theData.Length, _onCrestronSocketSend);
+            // OPERATION_PENDING is treated as accepted; any other error reports 0 bytes sent.
+            if (SocketErrorCodes.SOCKET_OK != result && SocketErrorCodes.SOCKET_OPERATION_PENDING != result)
+            {// May need to Queue a send despite error of "Operation Pending"
+                success = false;
+                DBG.w("Asynchronous send failed "+result);
+            }
+            if (!success)
+            {
+                DBG.w("Asynchronous send failed");
+                Raise_TX(this,0);
+            }
+        }
+
+        private void _onCrestronSocketReceive(UDPServer myUDPClient,int numberOfBytesReceived)
+        {
+            // A zero-length receive stops re-arming, ending reception until the next ConnectTo.
+            if (numberOfBytesReceived > 0)
+            {
+                // Only the received byte count is copied, since the buffer can hold stale data
+                // past it.
+                byte[] theData = myUDPClient.IncomingDataBuffer.Take(numberOfBytesReceived).ToArray();
+
+                Raise_RX(this, theData);
+                myUDPClient.ReceiveDataAsync( _onCrestronSocketReceive );
+            }
+        }
+        private void _onCrestronSocketSend(UDPServer myUDPClient,int numberOfBytesSent)
+        {
+            DBG.d("Asynchronous sent "+numberOfBytesSent+" bytes");
+            Raise_TX(this,numberOfBytesSent);
+        }
+        
+        public override string ToString()
+        {
+            if(IsConnected)
+            {
+                return LocalAddress+" is connected to "+RemoteAddress+":"+Port;
+            }
+            else
+            {
+                return "Not Connected";
+            }
+        }
+        
+        // Attributes
+        private UDPServer _client;
+        private static readonly Debug.Debug DBG = new Debug.Debug( typeof(UDP).FullName );
+    }
+}
