@@ -45,16 +45,16 @@ namespace Janus.ThreadSafe
 
         public new void Add(K key, V value) { using (_locker.Acquire(Label)) { base.Add(key, value); } }
         public new void Clear() { using (_locker.Acquire(Label)) { base.Clear(); } }
-        public new Boolean ContainsKey(K key) { using (_locker.Acquire(Label)) { return base.ContainsKey(key); } }
-        public new Boolean ContainsValue(V value) { using (_locker.Acquire(Label)) { return base.ContainsValue(value); } }
+        public new bool ContainsKey(K key) { using (_locker.Acquire(Label)) { return base.ContainsKey(key); } }
+        public new bool ContainsValue(V value) { using (_locker.Acquire(Label)) { return base.ContainsValue(value); } }
 
         /// <summary>
         /// The enumerator holds the lock from creation until Dispose; foreach disposes it on exit,
         /// but a hand-driven enumerator must be disposed explicitly.
         /// </summary>
         public new TSEnumerator GetEnumerator() { return new TSEnumerator(this); }
-        public new Boolean Remove(K key) { using (_locker.Acquire(Label)) { return base.Remove(key); } }
-        public new Boolean TryGetValue(K key, out V value) { using (_locker.Acquire(Label)) { return base.TryGetValue(key, out value); } }
+        public new bool Remove(K key) { using (_locker.Acquire(Label)) { return base.Remove(key); } }
+        public new bool TryGetValue(K key, out V value) { using (_locker.Acquire(Label)) { return base.TryGetValue(key, out value); } }
         /// <summary>
         /// Returns a lock token that the caller must dispose; use it to hold the lock across
         /// several calls as one step.
@@ -62,6 +62,8 @@ namespace Janus.ThreadSafe
         public IDisposable Acquire() {
             return _locker.Acquire(Label);
         }
+
+        public void Dispose() { _locker.Dispose(); }
 
         public struct TSEnumerator : IEnumerator<KeyValuePair<K, V>>
         {
@@ -81,7 +83,7 @@ namespace Janus.ThreadSafe
             public void Dispose() {
                 _locker.Dispose();
             }
-            public Boolean MoveNext() {
+            public bool MoveNext() {
                 return _enumerator.MoveNext();
             }
             public void Reset() { throw new NotImplementedException(); }
@@ -106,12 +108,12 @@ namespace Janus.ThreadSafe
             }
 
             public Object SyncRoot { get { return _dict; } }
-            public Boolean IsSynchronized { get { return true; } } // true because we will lock it so it is locked
+            public bool IsSynchronized { get { return true; } } // true because we will lock it so it is locked
             /// <summary>
             /// Mutators below throw NotSupportedException, so changes must go through the
             /// dictionary itself.
             /// </summary>
-            public Boolean IsReadOnly { get { return true; } } // only so that we are safe, won't be strictly true
+            public bool IsReadOnly { get { return true; } } // only so that we are safe, won't be strictly true
             public Int32 Count { get { return _wrapped.Count; } }
 
             /// <summary>
@@ -121,9 +123,9 @@ namespace Janus.ThreadSafe
             public void CopyTo(K[] array, Int32 index) { _wrapped.CopyTo(array, index); }
 
             public void Add(K item) { throw new NotSupportedException(); }
-            public Boolean Remove(K item) { throw new NotSupportedException(); }
+            public bool Remove(K item) { throw new NotSupportedException(); }
             public void Clear() { throw new NotSupportedException(); }
-            public Boolean Contains(K item) { return _dict.ContainsKey(item); }
+            public bool Contains(K item) { return _dict.ContainsKey(item); }
 
             public IEnumerator<K> GetEnumerator() { return new TSEnumerator(_wrapped, _dict); }
             IEnumerator IEnumerable.GetEnumerator() { return new TSEnumerator(_wrapped, _dict); }
@@ -144,7 +146,7 @@ namespace Janus.ThreadSafe
                     _locker.Dispose();
                     _enumerator.Dispose();
                 }
-                public Boolean MoveNext() { return _enumerator.MoveNext(); }
+                public bool MoveNext() { return _enumerator.MoveNext(); }
                 public void Reset() { throw new NotImplementedException(); }
             }
         }
@@ -167,8 +169,8 @@ namespace Janus.ThreadSafe
             }
 
             public Object SyncRoot { get { return _dict; } }
-            public Boolean IsSynchronized { get { return true; } } // true because we will lock it so it is locked
-            public Boolean IsReadOnly { get { return true; } } // only so that we are safe, won't be strictly true
+            public bool IsSynchronized { get { return true; } } // true because we will lock it so it is locked
+            public bool IsReadOnly { get { return true; } } // only so that we are safe, won't be strictly true
             public Int32 Count { get { return _wrapped.Count; } }
 
             /// <summary>
@@ -178,9 +180,9 @@ namespace Janus.ThreadSafe
             public void CopyTo(V[] array, Int32 index) { _wrapped.CopyTo(array, index); }
 
             public void Add(V item) { throw new NotSupportedException(); }
-            public Boolean Remove(V item) { throw new NotSupportedException(); }
+            public bool Remove(V item) { throw new NotSupportedException(); }
             public void Clear() { throw new NotSupportedException(); }
-            public Boolean Contains(V item) { return _dict.ContainsValue(item); }
+            public bool Contains(V item) { return _dict.ContainsValue(item); }
 
             public IEnumerator<V> GetEnumerator() { return new Enumerator(_wrapped, _dict); }
             IEnumerator IEnumerable.GetEnumerator() { return new Enumerator(_wrapped, _dict); }
@@ -199,7 +201,7 @@ namespace Janus.ThreadSafe
                     _locker.Dispose();
                     _enumerator.Dispose();
                 }
-                public Boolean MoveNext() { return _enumerator.MoveNext(); }
+                public bool MoveNext() { return _enumerator.MoveNext(); }
                 public void Reset() { throw new NotImplementedException(); }
             }
         }

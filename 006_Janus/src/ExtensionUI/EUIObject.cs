@@ -1,6 +1,6 @@
 using System;
 
-using Crestron.RAD.Common.Interfaces.ExtensionDevice;
+using global::Crestron.RAD.Common.Interfaces.ExtensionDevice;
 
 namespace Janus.ExtensionUI
 {
@@ -19,9 +19,9 @@ namespace Janus.ExtensionUI
 			set
 			{
 				// Transfer any ValuePlaceholder's state (currently only Enabled) to the new value.
-				if (this._underlyingValue is EUIObject.ValuePlaceholder && value is Crestron.RAD.DeviceTypes.ExtensionDevice.ObjectValue)
+				if (this._underlyingValue is EUIObject.ValuePlaceholder && value is global::Crestron.RAD.DeviceTypes.ExtensionDevice.ObjectValue)
 				{
-					((Crestron.RAD.DeviceTypes.ExtensionDevice.ObjectValue)value).Enabled = this._underlyingValue.Enabled;
+					((global::Crestron.RAD.DeviceTypes.ExtensionDevice.ObjectValue)value).Enabled = this._underlyingValue.Enabled;
 				}
 				this._underlyingValue = value;
 			}
@@ -29,11 +29,11 @@ namespace Janus.ExtensionUI
 		/// <summary>
 		/// Null while the placeholder is still in place, because the "as" cast fails on it.
 		/// </summary>
-		public Crestron.RAD.DeviceTypes.ExtensionDevice.ObjectValue CrestronValue
+		public global::Crestron.RAD.DeviceTypes.ExtensionDevice.ObjectValue CrestronValue
 		{
 			get
 			{
-				return this._underlyingValue as Crestron.RAD.DeviceTypes.ExtensionDevice.ObjectValue;
+				return this._underlyingValue as global::Crestron.RAD.DeviceTypes.ExtensionDevice.ObjectValue;
 			}
 		}
 		public bool Enabled
@@ -52,7 +52,7 @@ namespace Janus.ExtensionUI
 				}
 				else
 				{
-					((Crestron.RAD.DeviceTypes.ExtensionDevice.ObjectValue)this._underlyingValue).Enabled = value;
+					((global::Crestron.RAD.DeviceTypes.ExtensionDevice.ObjectValue)this._underlyingValue).Enabled = value;
 				}
 			}
 		}
@@ -107,11 +107,11 @@ namespace Janus.ExtensionUI
 					return null;
 				}
 			}
-			public Crestron.RAD.Common.Enums.DevicePropertyType Type
+			public global::Crestron.RAD.Common.Enums.DevicePropertyType Type
 			{
 				get
 				{
-					return Crestron.RAD.Common.Enums.DevicePropertyType.Object;
+					return global::Crestron.RAD.Common.Enums.DevicePropertyType.Object;
 				}
 			}
 			public string SubType

@@ -11,7 +11,7 @@ namespace Janus.Comms {
 	using System.Text.RegularExpressions;
 	using System.Threading;
 
-	using Crestron.SimplSharp;
+	using global::Crestron.SimplSharp;
 
 	using Janus.Debug;
 	using Janus.ThreadSafe;
@@ -837,7 +837,7 @@ namespace Janus.Comms {
 			_requestHandler = handler;
 			_listener.Start();
 
-			Thread thread = new Thread(new ThreadStart(() => {
+			System.Threading.Thread thread = new System.Threading.Thread(new ThreadStart(() => {
 				byte[] recvBuf = new byte[1024];
 
 				try {

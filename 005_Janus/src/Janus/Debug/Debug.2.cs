@@ -1,9 +1,9 @@
 namespace Janus.Debug
 {
-    using Crestron.SimplSharp;
-    using Crestron.SimplSharp.CrestronSockets;
-    using Crestron.SimplSharp.Net.Http;
-    using Crestron.SimplSharp.WebScripting;
+    using global::Crestron.SimplSharp;
+    using global::Crestron.SimplSharp.CrestronSockets;
+    using global::Crestron.SimplSharp.Net.Http;
+    using global::Crestron.SimplSharp.WebScripting;
     using Janus.Persist;
     using Janus.ProjectInfo;
     using Janus.ThreadSafe;
@@ -325,7 +325,7 @@ namespace Janus.Debug
         {
             // The hash code of the managed thread is used as an identifier and formatted as 8 hex
             // digits with a trailing space.
-            return Thread.CurrentThread.GetHashCode().ToString("X8") + " ";  // 32-bit number
+            return System.Threading.Thread.CurrentThread.GetHashCode().ToString("X8") + " ";  // 32-bit number
         }
 
         // Level prefixes

@@ -155,7 +155,7 @@ public class DataStore : IEnumerable<string>, IDisposable {
             DBG.d("Persistent write locking file");
             using (this._lockData.FileLock.Acquire()) {
                 DBG.d("Persistent write overwriting file");
-                using (var str = new FileStream(this._persistFile, Crestron.SimplSharp.CrestronIO.FileMode.Create, Crestron.SimplSharp.CrestronIO.FileAccess.Write)) {
+                using (var str = new FileStream(this._persistFile, global::Crestron.SimplSharp.CrestronIO.FileMode.Create, global::Crestron.SimplSharp.CrestronIO.FileAccess.Write)) {
                     str.Write(byteArray, 0, byteArray.Length);
                     returnVal = true;
                 }
@@ -384,9 +384,9 @@ public class DataStore : IEnumerable<string>, IDisposable {
                 // FileMode.Create truncates the file. A failure part-way through can leave it
                 // partly written; the error is only logged.
                 using (var str = File.Open(this._persistFile, 
-                                          Crestron.SimplSharp.CrestronIO.FileMode.Create, 
-                                          Crestron.SimplSharp.CrestronIO.FileAccess.Write, 
-                                          Crestron.SimplSharp.CrestronIO.FileShare.None)) {
+                                          global::Crestron.SimplSharp.CrestronIO.FileMode.Create, 
+                                          global::Crestron.SimplSharp.CrestronIO.FileAccess.Write, 
+                                          global::Crestron.SimplSharp.CrestronIO.FileShare.None)) {
                     using (var writer = new StreamWriter(str)) {
                         writer.Write(o.ToString());
                         writer.Close();

@@ -55,4 +55,13 @@ namespace Janus.Utils {
             return result;
         }
     }
+
+    public static class StringFormatExtensions {
+        /// <summary>
+        /// string.Format with this string as the format.
+        /// </summary>
+        public static string Fmt(this string format, params object[] args) {
+            return string.Format(format, args);
+        }
+    }
 }

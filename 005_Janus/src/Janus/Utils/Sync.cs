@@ -136,6 +136,13 @@ namespace Janus.Utils {
 		}
 
 		/// <summary>
+		/// As Acquire(); the label only names the caller for diagnostics.
+		/// </summary>
+		public IDisposable Acquire(string label) {
+			return Acquire();
+		}
+
+		/// <summary>
 		/// Each Acquire must be paired with exactly one release, or other threads stay blocked.
 		/// </summary>
 		public void ReleaseLock() {

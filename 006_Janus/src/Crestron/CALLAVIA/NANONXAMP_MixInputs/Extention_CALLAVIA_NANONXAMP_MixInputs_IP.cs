@@ -1,6 +1,4 @@
 using Janus.Crestron.CALLAVIA.NANONXAMP_MixInputs;using ExtensionSolution;
-using HardwareSolution;
-using InternalAttributes;
 
 namespace Janus.Crestron.CALLAVIA.NANONXAMP_MixInputs {
     /// <summary>
