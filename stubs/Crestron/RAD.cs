@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Threading;
 using Crestron.RAD.Common.BasicDriver;
 using Crestron.RAD.Common.Enums;
 using Crestron.RAD.Common.Interfaces;
@@ -187,12 +188,14 @@ namespace Crestron.RAD.DeviceTypes.ExtensionDevice
 	}
 
 	/// <summary>
-	/// An extension device as the host sees it: the properties it created, its commits, and the host
-	/// calls (ExecuteCommand, SetPropertyValue) that reach the driver.
+	/// An extension device as the host sees it: the properties and class definitions it created,
+	/// its commits, and the host calls (ExecuteCommand, SetPropertyValue) that reach the driver.
 	/// </summary>
 	public abstract class AExtensionDevice
 	{
 		private readonly Dictionary<string, PropertyValue> _properties = new Dictionary<string, PropertyValue>();
+		private readonly Dictionary<string, PropertyDefinition> _definitions = new Dictionary<string, PropertyDefinition>();
+		private readonly List<ClassDefinition> _classes = new List<ClassDefinition>();
 		private int _objectCount;
 
 		/// <summary>Folder of the driver package; set by the host (default: the driver folder beside this assembly).</summary>
@@ -205,15 +208,34 @@ namespace Crestron.RAD.DeviceTypes.ExtensionDevice
 		public ATransportDriver ConnectionTransport { get; set; }
 		public bool Connected { get; set; }
 
-		public IDictionary<string, PropertyValue> Properties { get { return _properties; } }
+		/// <summary>Copies, taken under a lock: the driver may add to them from another thread.</summary>
+		public IDictionary<string, PropertyValue> Properties { get { lock (_properties) return new Dictionary<string, PropertyValue>(_properties); } }
+		public IDictionary<string, PropertyDefinition> PropertyDefinitions { get { lock (_properties) return new Dictionary<string, PropertyDefinition>(_definitions); } }
+		public IList<ClassDefinition> ClassDefinitions { get { lock (_properties) return _classes.ToList(); } }
 		public int CommitCount { get; private set; }
 		/// <summary>Raised on each Commit, for the host to read the properties.</summary>
 		public event EventHandler Committed;
 
-		protected ClassDefinition CreateClassDefinition(string className) { return new ClassDefinition(className); }
-		protected ObjectList CreateList(PropertyDefinition definition) { var l = new ObjectList(definition.Key); _properties[definition.Key] = l; return l; }
-		protected ObjectValue CreateObject(ClassDefinition classDefinition) { return new ObjectValue(classDefinition.ClassName + "_" + ++_objectCount, classDefinition); }
-		protected PropertyValue<T> CreateProperty<T>(PropertyDefinition definition) { var p = new PropertyValue<T>(definition.Key); _properties[definition.Key] = p; return p; }
+		protected ClassDefinition CreateClassDefinition(string className)
+		{
+			var c = new ClassDefinition(className);
+			lock (_properties) _classes.Add(c);
+			return c;
+		}
+
+		protected ObjectList CreateList(PropertyDefinition definition) { return Add(definition, new ObjectList(definition.Key)); }
+		protected ObjectValue CreateObject(ClassDefinition classDefinition) { return new ObjectValue(classDefinition.ClassName + "_" + Interlocked.Increment(ref _objectCount), classDefinition); }
+		protected PropertyValue<T> CreateProperty<T>(PropertyDefinition definition) { return Add(definition, new PropertyValue<T>(definition.Key)); }
+
+		private TValue Add<TValue>(PropertyDefinition definition, TValue value) where TValue : PropertyValue
+		{
+			lock (_properties)
+			{
+				_properties[definition.Key] = value;
+				_definitions[definition.Key] = definition;
+			}
+			return value;
+		}
 
 		/// <summary>Reads the UI definition: the file at path, or the one XML file in the folder at path.</summary>
 		protected string GetUiDefinition(string path)
@@ -222,7 +244,7 @@ namespace Crestron.RAD.DeviceTypes.ExtensionDevice
 			return System.IO.File.ReadAllText(path);
 		}
 
-		protected void Commit() { CommitCount++; var h = Committed; if (h != null) h(this, EventArgs.Empty); }
+		protected void Commit() { lock (_properties) CommitCount++; var h = Committed; if (h != null) h(this, EventArgs.Empty); }
 
 		protected abstract IOperationResult DoCommand(string command, string[] parameters);
 		protected abstract IOperationResult SetDriverPropertyValue<T>(string propertyKey, T value);
@@ -258,9 +280,15 @@ namespace Crestron.RAD.DeviceTypes.Gateway
 		public byte Id { get; set; }
 		public ATransportDriver ConnectionTransport { get; set; }
 		public AGatewayProtocol Protocol { get; set; }
+
+		/// <summary>Called by the host when the driver is removed: disposes the protocol.</summary>
+		public virtual void Dispose() { if (Protocol != null) Protocol.Dispose(); }
 	}
 
-	/// <summary>Keeps the paired devices; the host calls Initialize on each device it is handed.</summary>
+	/// <summary>
+	/// Keeps the paired devices for the host to read. As the host does, it calls Initialize on each
+	/// device it is handed (a failure there is the driver's: it is printed, not thrown back).
+	/// </summary>
 	public abstract class AGatewayProtocol : ABaseDriverProtocol
 	{
 		private readonly List<KeyValuePair<GatewayPairedDeviceInformation, object>> _devices = new List<KeyValuePair<GatewayPairedDeviceInformation, object>>();
@@ -269,8 +297,11 @@ namespace Crestron.RAD.DeviceTypes.Gateway
 
 		public bool IsConnected { get; private set; }
 		public IEnumerable<IDeviceInformation> Devices { get { lock (_devices) return _devices.Select(d => (IDeviceInformation)d.Key).ToList(); } }
-		public IList<object> PairedDevices { get { lock (_devices) return _devices.Select(d => d.Value).ToList(); } }
 
+		/// <summary>The device paired under this id, or null.</summary>
+		public object GetPairedDevice(string id) { lock (_devices) return _devices.Where(d => d.Key.Id == id).Select(d => d.Value).FirstOrDefault(); }
+
+		/// <summary>Raised after a device is paired, before the host initializes it.</summary>
 		public event EventHandler<GatewayPairedDeviceInformation> PairedDeviceAdded;
 		public event EventHandler<string> PairedDeviceRemoved;
 
@@ -286,7 +317,8 @@ namespace Crestron.RAD.DeviceTypes.Gateway
 			var h = PairedDeviceAdded;
 			if (h != null) h(this, info);
 			var cloud = device as ICloudConnected;
-			if (cloud != null) cloud.Initialize();
+			try { if (cloud != null) cloud.Initialize(); }
+			catch (Exception e) { Console.WriteLine("Initialize of paired device {0} failed: {1}", info.Id, e); }
 		}
 
 		protected void RemovePairedDevice(string id)
