@@ -279,6 +279,7 @@ namespace ExtensionSolution
                 }
             }
 
+            _danteHeader.Visible = false;
             foreach (KeyValuePair<int, EUISegmentedSlider<int>> pair in _danteInputs)
             {
                 ushort inputId = (ushort)pair.Key;
@@ -288,8 +289,7 @@ namespace ExtensionSolution
 
                 if (ui.Visible)
                 {
-                    // The Dante header is only ever switched on here, never off, so it stays
-                    // visible after all Dante inputs are hidden.
+                    // The Dante header shows while any Dante input does.
                     _danteHeader.Visible = true;
                     ui.Value = _coreDriver.GetMixInputVolumeNative(MixId, inputId);
                 }
