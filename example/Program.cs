@@ -29,8 +29,10 @@ static class Program
 				vw.StrOutArrayCallbackFn = (join, index, value) => Console.WriteLine("StrOutArray {0}[{1}] = {2}", join, index, value);
 				vw.InitializeConnections(int.Parse(args[2]), args[1], args[3], args[4], int.Parse(args[5]), int.Parse(args[6]));
 				return Run(vw);
+			case "home" when args.Length == 4:
+				return Home.Run(args[1], args[2], int.Parse(args[3]));
 			default:
-				Console.Error.WriteLine("usage: blaze <ip> <port> | vw <ip> <secure> <user> <pass> <maxPresets> <model>");
+				Console.Error.WriteLine("usage: blaze <ip> <port> | vw <ip> <secure> <user> <pass> <maxPresets> <model> | home <integra|callavia> <ip> <port>");
 				return 2;
 		}
 	}
