@@ -143,8 +143,8 @@ namespace Janus.Components
                 if (Scale == ScaleType.LOGARITHMIC)
                 {
                     DBG.v(string.Format("ConvertFromLogarithmicDecibelScale {0} minlevel{1} maxlevel{2}, minval{3}, maxval{4}", Level, MinLevel, MaxLevel, MINIMUM_ANALOG_VALUE, MAXIMUM_ANALOG_VALUE));
-                    return (int)Maths.ConvertFromLogarithmicDecibelScale(Level, MinLevel,
-                        MaxLevel, MINIMUM_ANALOG_VALUE, MAXIMUM_ANALOG_VALUE);
+                    return (int)Maths.ConvertFromLogarithmicDecibelScale(Level, MINIMUM_ANALOG_VALUE,
+                        MAXIMUM_ANALOG_VALUE, MinLevel, MaxLevel);
                 }
                 else
                 {

@@ -226,7 +226,7 @@ public class DataStore : IEnumerable<string>, IDisposable {
         /// depends on TSDictionary.
         /// </summary>
         internal DSEnumerator(TSDictionary<string, string> conn) {
-            this._reader = conn.Keys.GetEnumerator();
+            using (var keys = conn.Keys) this._reader = keys.GetEnumerator();
             this._current = null;
         }
 
