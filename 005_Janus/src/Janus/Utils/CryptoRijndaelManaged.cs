@@ -54,16 +54,15 @@ namespace Janus.Utils
                 {
                     using (CryptoStream csEncrypt = new CryptoStream(msEncrypt, encryptor, CryptoStreamMode.Write))
                     {
-                        // Disposing the writer flushes its buffered text into the crypto stream;
-                        // the final block is written only after that.
+                        // Disposing the writer flushes its buffered text into the crypto stream.
                         using (StreamWriter swEncrypt = new StreamWriter(csEncrypt))
                         {
                             //Write all data to the stream.
                             swEncrypt.Write(plainText);
                         }
-                        // Without the final block the padded last block would be missing from the
-                        // output.
-                        csEncrypt.FlushFinalBlock();
+                        // Disposing the writer closes the crypto stream, which writes the final
+                        // block; it is flushed here only if it has not been, as a second flush throws.
+                        if (!csEncrypt.HasFlushedFinalBlock) csEncrypt.FlushFinalBlock();
                         // ToArray is taken before the crypto stream is disposed and still works on
                         // a closed MemoryStream.
                         encrypted = msEncrypt.ToArray();
