@@ -1775,9 +1775,10 @@ namespace Janus.Crestron.Blaze.PowerZone
         }
 
         /// <summary>
-        /// A null route leaves the path choice to the shared CWS helper.
+        /// One route for every instance: the first Blaze registers it and later ones find it taken
+        /// (RegisterCws returns null). Its /debug endpoint serves the process-wide debug either way.
         /// </summary>
-        public string CwsRoute { get { return null; } }
+        public string CwsRoute { get { return "/blaze"; } }
         public void HandleCwsContext(object contextObj)
         {
             var context = contextObj as HttpCwsContext;
