@@ -843,15 +843,15 @@ namespace Janus.Crestron.Blaze.PowerZone
                 return false;
             }
 
-            if (channelId == INPUT_BASE_ANALOG + 4 && _analogIn4IsStereo)
+            if (channelId == INPUT_BASE_ANALOG + 3 && _analogIn4IsStereo)
             {
                 return false;
             }
-            if (channelId == INPUT_BASE_ANALOG + 6 && _analogIn4IsStereo)
+            if (channelId == INPUT_BASE_ANALOG + 5 && _analogIn6IsStereo)
             {
                 return false;
             }
-            if (channelId == INPUT_BASE_ANALOG + 8 && _analogIn4IsStereo)
+            if (channelId == INPUT_BASE_ANALOG + 7 && _analogIn8IsStereo)
             {
                 return false;
             }
