@@ -88,9 +88,9 @@ namespace Janus.Crestron.Blaze.PowerZone
 
         protected override void OnSendMessageNow(MessageItem msg)
         {
-            // Appends the line terminator the device needs; the stored message keeps the newline,
-            // and the echo match below escapes it.
-            msg.Message = msg.Message.ToString() + "\n";
+            // Appends the line terminator the device needs, once: a retry re-sends the same item.
+            // The stored message keeps the newline, and the echo match below escapes it.
+            if (!msg.Message.ToString().EndsWith("\n")) msg.Message = msg.Message.ToString() + "\n";
             SendToNetwork(msg);
         }
 
