@@ -184,6 +184,10 @@ namespace Janus.Crestron.Blaze.PowerZone
                         // command sent.
                         action(responseCode, errorCode, lastSent.Message.ToString() );
                     }
+                    // Changes the amplifier pushed while this reply was awaited are folded into
+                    // its response, so its lines also go to the async path (reply lines are
+                    // feedback of the same form, handled again to the same state).
+                    foreach (Match line in Regex.Matches(responseCode, @".*\n")) _parent.OnAsyncMessage(line.Value);
                     inputBuffer = inputBuffer.Substring(match.Index + match.Value.Length);
                 }
             }
