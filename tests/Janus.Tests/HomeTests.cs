@@ -105,7 +105,7 @@ namespace Janus.Tests
 			Assert.Equal(false, Value(2, "danteHeaderVisible"));
 		}
 
-		[Fact(Skip = "BlazeWrapper.GetInputVisible (Blaze.cs) tests _analogIn4IsStereo for channels 104/106/108: mended in branch blaze")]
+		[Fact]
 		public void StereoPairHidesItsSecondInput()
 		{
 			Start("callavia", true, 8, "IN-100.STEREO", "1", "IN-104.STEREO", "1");

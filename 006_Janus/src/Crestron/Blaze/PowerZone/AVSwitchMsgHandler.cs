@@ -88,9 +88,9 @@ namespace Janus.Crestron.Blaze.PowerZone
 
         protected override void OnSendMessageNow(MessageItem msg)
         {
-            // Appends the line terminator the device needs; the stored message keeps the newline,
-            // and the echo match below escapes it.
-            msg.Message = msg.Message.ToString() + "\n";
+            // Appends the line terminator the device needs, once: a retry re-sends the same item.
+            // The stored message keeps the newline, and the echo match below escapes it.
+            if (!msg.Message.ToString().EndsWith("\n")) msg.Message = msg.Message.ToString() + "\n";
             SendToNetwork(msg);
         }
 
@@ -184,6 +184,10 @@ namespace Janus.Crestron.Blaze.PowerZone
                         // command sent.
                         action(responseCode, errorCode, lastSent.Message.ToString() );
                     }
+                    // Changes the amplifier pushed while this reply was awaited are folded into
+                    // its response, so its lines also go to the async path (reply lines are
+                    // feedback of the same form, handled again to the same state).
+                    foreach (Match line in Regex.Matches(responseCode, @".*\n")) _parent.OnAsyncMessage(line.Value);
                     inputBuffer = inputBuffer.Substring(match.Index + match.Value.Length);
                 }
             }

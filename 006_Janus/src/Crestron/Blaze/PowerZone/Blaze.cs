@@ -843,15 +843,15 @@ namespace Janus.Crestron.Blaze.PowerZone
                 return false;
             }
 
-            if (channelId == INPUT_BASE_ANALOG + 4 && _analogIn4IsStereo)
+            if (channelId == INPUT_BASE_ANALOG + 3 && _analogIn4IsStereo)
             {
                 return false;
             }
-            if (channelId == INPUT_BASE_ANALOG + 6 && _analogIn4IsStereo)
+            if (channelId == INPUT_BASE_ANALOG + 5 && _analogIn6IsStereo)
             {
                 return false;
             }
-            if (channelId == INPUT_BASE_ANALOG + 8 && _analogIn4IsStereo)
+            if (channelId == INPUT_BASE_ANALOG + 7 && _analogIn8IsStereo)
             {
                 return false;
             }
@@ -1775,9 +1775,10 @@ namespace Janus.Crestron.Blaze.PowerZone
         }
 
         /// <summary>
-        /// A null route leaves the path choice to the shared CWS helper.
+        /// One route for every instance: the first Blaze registers it and later ones find it taken
+        /// (RegisterCws returns null). Its /debug endpoint serves the process-wide debug either way.
         /// </summary>
-        public string CwsRoute { get { return null; } }
+        public string CwsRoute { get { return "/blaze"; } }
         public void HandleCwsContext(object contextObj)
         {
             var context = contextObj as HttpCwsContext;
