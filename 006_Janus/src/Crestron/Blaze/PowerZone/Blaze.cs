@@ -823,8 +823,8 @@ namespace Janus.Crestron.Blaze.PowerZone
 
         /// <summary>
         /// Hides channels beyond the configured counts in each block. For example, with 4 analog
-        /// inputs, 104..107 are hidden. Channels outside the analog, S/PDIF and Dante blocks are
-        /// always visible.
+        /// inputs, 104..107 are hidden. The second input of a stereo analog pair is hidden too.
+        /// Channels outside the analog, S/PDIF and Dante blocks are always visible.
         /// </summary>
         public bool GetInputVisible(ushort channelId)
         { 
@@ -843,6 +843,10 @@ namespace Janus.Crestron.Blaze.PowerZone
                 return false;
             }
 
+            if (channelId == INPUT_BASE_ANALOG + 1 && _analogIn2IsStereo)
+            {
+                return false;
+            }
             if (channelId == INPUT_BASE_ANALOG + 3 && _analogIn4IsStereo)
             {
                 return false;
