@@ -308,6 +308,8 @@ namespace Janus.Comms {
 						} catch (Exception e) {
 							DBG.e ("BeginReceive ex: " + e, "TraceTCPComms");
 						}
+					} else {
+						_setStatus (J_SocketStatus.DISCONNECTED); // 0 bytes: the peer closed
 					}
 				}
 			} catch (System.Net.Sockets.SocketException) {

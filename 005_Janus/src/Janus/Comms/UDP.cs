@@ -180,12 +180,12 @@ namespace Janus.Comms
 
 			if (_sIn != null)
 			{
-				_sIn.Shutdown(SocketShutdown.Both);				
+				try { _sIn.Shutdown(SocketShutdown.Both); } catch (SocketException) { } // unconnected UDP: ENOTCONN, shut down all the same				
 			}
 
 			if (_sInOut != null)
 			{
-				_sInOut.Shutdown(SocketShutdown.Both);				
+				try { _sInOut.Shutdown(SocketShutdown.Both); } catch (SocketException) { }				
 			}
 
 			Raise_SocketStatusChange( this, J_SocketStatus.DISCONNECTED );

@@ -1,0 +1,138 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace Janus.Tests
+{
+	/// <summary>Small shared helpers for tests that talk over 127.0.0.1.</summary>
+	static class Loop
+	{
+		public const int WaitMs = 5000;
+
+		public static int FreeTcpPort()
+		{
+			var l = new TcpListener(IPAddress.Loopback, 0);
+			l.Start();
+			int port = ((IPEndPoint)l.LocalEndpoint).Port;
+			l.Stop();
+			return port;
+		}
+
+		public static int FreeUdpPort()
+		{
+			using (var u = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+				return ((IPEndPoint)u.Client.LocalEndPoint).Port;
+		}
+
+		public static byte[] Bytes(string s) { return Encoding.ASCII.GetBytes(s); }
+		public static string Text(byte[] b) { return Encoding.ASCII.GetString(b); }
+
+		/// <summary>Takes the next item or fails after the wait.</summary>
+		public static T Next<T>(this BlockingCollection<T> items, int ms = WaitMs)
+		{
+			T item;
+			Assert.True(items.TryTake(out item, ms), "nothing arrived within " + ms + " ms");
+			return item;
+		}
+
+		/// <summary>True if nothing arrives within the wait.</summary>
+		public static bool Quiet<T>(this BlockingCollection<T> items, int ms)
+		{
+			T item;
+			return !items.TryTake(out item, ms);
+		}
+
+		public static UdpClient UdpPeer()
+		{
+			var u = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+			u.Client.ReceiveTimeout = WaitMs;
+			return u;
+		}
+	}
+
+	/// <summary>
+	/// A line-based TCP device on 127.0.0.1: each received line is recorded as "connection:line"
+	/// and answered by Answer (null: no answer). A closed connection is recorded as "n:closed".
+	/// </summary>
+	sealed class LineDevice : IDisposable
+	{
+		readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
+		readonly CancellationTokenSource _cts = new CancellationTokenSource();
+		readonly List<TcpClient> _clients = new List<TcpClient>();
+		readonly Task _accepting;
+		int _connections;
+
+		public readonly BlockingCollection<string> Seen = new BlockingCollection<string>();
+		public Func<string, string> Answer = line => null;
+		public int Port { get { return ((IPEndPoint)_listener.LocalEndpoint).Port; } }
+
+		public LineDevice()
+		{
+			_listener.Start();
+			_accepting = Task.Run(AcceptLoop);
+		}
+
+		async Task AcceptLoop()
+		{
+			try
+			{
+				while (true)
+				{
+					var c = await _listener.AcceptTcpClientAsync(_cts.Token);
+					lock (_clients) _clients.Add(c);
+					_ = Task.Run(() => Serve(c, Interlocked.Increment(ref _connections)));
+				}
+			}
+			catch (Exception) { }
+		}
+
+		async Task Serve(TcpClient c, int n)
+		{
+			try
+			{
+				var stream = c.GetStream();
+				var reader = new StreamReader(stream, Encoding.ASCII);
+				string line;
+				while ((line = await reader.ReadLineAsync(_cts.Token)) != null)
+				{
+					Seen.Add(n + ":" + line);
+					var reply = Answer(line);
+					if (reply != null)
+					{
+						var b = Encoding.ASCII.GetBytes(reply);
+						await stream.WriteAsync(b, 0, b.Length, _cts.Token);
+					}
+				}
+			}
+			catch (Exception) { }
+			if (!_cts.IsCancellationRequested) Seen.Add(n + ":closed");
+		}
+
+		/// <summary>Writes to, or closes, every open connection.</summary>
+		public void Send(string text)
+		{
+			lock (_clients) foreach (var c in _clients) if (c.Connected) c.GetStream().Write(Encoding.ASCII.GetBytes(text));
+		}
+
+		public void CloseAll()
+		{
+			lock (_clients) foreach (var c in _clients) c.Close();
+		}
+
+		public void Dispose()
+		{
+			_cts.Cancel();
+			_listener.Stop();
+			CloseAll();
+			_accepting.Wait(Loop.WaitMs);
+		}
+	}
+}
