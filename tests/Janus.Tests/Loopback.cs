@@ -136,3 +136,57 @@ namespace Janus.Tests
 		}
 	}
 }
+
+namespace Janus.Tests
+{
+	/// <summary>
+	/// An HttpListener on 127.0.0.1 that records each request as
+	/// "METHOD path|Authorization|Cookie|X-Test|body" and answers through Respond.
+	/// </summary>
+	sealed class WebServer : IDisposable
+	{
+		readonly HttpListener _http = new HttpListener();
+		public readonly string Url;
+		public readonly BlockingCollection<string> Requests = new BlockingCollection<string>();
+		public Func<HttpListenerContext, string, Task<(int, string)>> Respond = (c, b) => Task.FromResult((200, "ok"));
+
+		public WebServer()
+		{
+			Url = "http://127.0.0.1:" + Loop.FreeTcpPort() + "/";
+			_http.Prefixes.Add(Url);
+			_http.Start();
+			Task.Run(async () =>
+			{
+				try
+				{
+					while (true)
+					{
+						var ctx = await _http.GetContextAsync();
+						_ = Task.Run(() => Serve(ctx));
+					}
+				}
+				catch (Exception) { }
+			});
+		}
+
+		async Task Serve(HttpListenerContext ctx)
+		{
+			try
+			{
+				var q = ctx.Request;
+				string body = new StreamReader(q.InputStream, q.ContentEncoding).ReadToEnd();
+				Requests.Add(q.HttpMethod + " " + q.Url.AbsolutePath + "|" + q.Headers["Authorization"] + "|" + q.Headers["Cookie"]
+					+ "|" + q.Headers["X-Test"] + "|" + body);
+				var (status, text) = await Respond(ctx, body);
+				ctx.Response.StatusCode = status;
+				var bytes = Encoding.UTF8.GetBytes(text);
+				ctx.Response.ContentType = "text/plain; charset=utf-8";
+				ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+				ctx.Response.Close();
+			}
+			catch (Exception) { }
+		}
+
+		public void Dispose() { _http.Close(); }
+	}
+}
