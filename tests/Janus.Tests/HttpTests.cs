@@ -34,7 +34,6 @@ namespace Janus.Tests
 			AddMessage(new MessageItem(new HTTPReq(method, url, headers) { Body = body }, timeout));
 		}
 
-		public void Close() { CloseComms(); Dispose(); }
 	}
 
 	public class HttpTests
@@ -42,16 +41,16 @@ namespace Janus.Tests
 		[Fact]
 		public void GetPutPostWithHeadersBodyBasicAuthAndSessionCookie()
 		{
+			var client = new HTTPClient();
+			client.Initialise("user", "pw");
 			using (var web = new WebServer())
+			using (var h = RecordingHttpHandler.Open(client))
 			{
 				web.Respond = (ctx, body) =>
 				{
 					if (ctx.Request.HttpMethod == "GET") ctx.Response.Headers.Add("Set-Cookie", "session_id=s1; Path=/");
 					return Task.FromResult(ctx.Request.HttpMethod == "POST" ? (201, "created") : (200, "got " + body));
 				};
-				var client = new HTTPClient();
-				client.Initialise("user", "pw");
-				var h = RecordingHttpHandler.Open(client);
 				string auth = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("user:pw"));
 
 				h.Send("GET", web.Url + "items", headers: new Dictionary<string, string> { { "X-Test", "1" } });
@@ -66,7 +65,6 @@ namespace Janus.Tests
 				Assert.Equal("ok 200 got {\"name\":\"café\"}", h.Results.Next());
 				Assert.Equal("POST /items|" + auth + "|session_id=s1||new", web.Requests.Next());
 				Assert.Equal("ok 201 created", h.Results.Next());
-				h.Close();
 			}
 		}
 
@@ -74,6 +72,7 @@ namespace Janus.Tests
 		public void ErrorStatusesRefusalAndTimeoutReachTheirHandlers()
 		{
 			using (var web = new WebServer())
+			using (var h = RecordingHttpHandler.Open(new HTTPClient()))
 			{
 				web.Respond = async (ctx, body) =>
 				{
@@ -84,7 +83,6 @@ namespace Janus.Tests
 						default: return (500, "broken");
 					}
 				};
-				var h = RecordingHttpHandler.Open(new HTTPClient());
 				h.Send("GET", web.Url + "missing");
 				h.Send("GET", web.Url + "boom");
 				h.Send("GET", "http://127.0.0.1:" + Loop.FreeTcpPort() + "/");
@@ -96,7 +94,6 @@ namespace Janus.Tests
 				Assert.Equal("error -1", h.Results.Next());
 				Assert.Equal("error 0", h.Results.Next());
 				Assert.Equal("client 404 no such thing", h.Results.Next());
-				h.Close();
 			}
 		}
 	}
@@ -177,13 +174,13 @@ namespace Janus.Tests
 				using (var cert = X509CertificateLoader.LoadPkcs12(made.Export(X509ContentType.Pfx), null))
 				using (var publicCert = X509CertificateLoader.LoadCertificate(made.RawData))
 				using (var stop = new CancellationTokenSource())
+				using (var h = RecordingHttpHandler.Open(new HTTPSClient()))
 				using (var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
 				{
 					var listener = new TcpListener(IPAddress.Loopback, 0);
 					listener.Start();
 					var serving = Serve(listener, cert, stop.Token);
 					string url = "https://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/status";
-					var h = RecordingHttpHandler.Open(new HTTPSClient());
 					root.Open(OpenFlags.ReadWrite);
 					try
 					{
@@ -196,7 +193,6 @@ namespace Janus.Tests
 					finally
 					{
 						root.Remove(publicCert);
-						h.Close();
 						stop.Cancel();
 						listener.Stop();
 						serving.Wait(Loop.WaitMs);

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -60,11 +61,13 @@ namespace Janus.Tests
 
 	/// <summary>
 	/// A line-based TCP device on 127.0.0.1: each received line is recorded as "connection:line"
-	/// and answered by Answer (null: no answer). A closed connection is recorded as "n:closed".
+	/// and answered by Answer (null: no answer; Close: drop the connection). A closed connection is
+	/// recorded as "n:closed".
 	/// </summary>
 	sealed class LineDevice : IDisposable
 	{
-		readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
+		public const string Close = "<close>";
+		readonly TcpListener _listener;
 		readonly CancellationTokenSource _cts = new CancellationTokenSource();
 		readonly List<TcpClient> _clients = new List<TcpClient>();
 		readonly Task _accepting;
@@ -74,8 +77,9 @@ namespace Janus.Tests
 		public Func<string, string> Answer = line => null;
 		public int Port { get { return ((IPEndPoint)_listener.LocalEndpoint).Port; } }
 
-		public LineDevice()
+		public LineDevice(int port = 0)
 		{
+			_listener = new TcpListener(IPAddress.Loopback, port);
 			_listener.Start();
 			_accepting = Task.Run(AcceptLoop);
 		}
@@ -105,6 +109,7 @@ namespace Janus.Tests
 				{
 					Seen.Add(n + ":" + line);
 					var reply = Answer(line);
+					if (reply == Close) break;
 					if (reply != null)
 					{
 						var b = Encoding.ASCII.GetBytes(reply);
@@ -113,18 +118,20 @@ namespace Janus.Tests
 				}
 			}
 			catch (Exception) { }
+			c.Close();
+			lock (_clients) _clients.Remove(c);
 			if (!_cts.IsCancellationRequested) Seen.Add(n + ":closed");
 		}
 
-		/// <summary>Writes to, or closes, every open connection.</summary>
+		/// <summary>Writes to every open connection.</summary>
 		public void Send(string text)
 		{
-			lock (_clients) foreach (var c in _clients) if (c.Connected) c.GetStream().Write(Encoding.ASCII.GetBytes(text));
+			lock (_clients) foreach (var c in _clients) c.GetStream().Write(Encoding.ASCII.GetBytes(text));
 		}
 
 		public void CloseAll()
 		{
-			lock (_clients) foreach (var c in _clients) c.Close();
+			lock (_clients) foreach (var c in _clients.ToArray()) c.Close();
 		}
 
 		public void Dispose()

@@ -418,6 +418,7 @@ namespace Janus.MessageHandler
 			{
 				// The queue holds a clone, so later changes to the caller's item do not reach it.
 				MessageItem m = (MessageItem)msgItm.Clone();
+				m.Priority = msgItm.Priority; // the copy constructor resets Priority to 0
 				int priority = m.Priority;
 				int pos;
 				// Scans from the tail and inserts after the last item whose priority is greater
