@@ -33,7 +33,6 @@ namespace Janus.Tests
 		{
 			AddMessage(new MessageItem(new HTTPReq(method, url, headers) { Body = body }, timeout));
 		}
-
 	}
 
 	public class HttpTests
@@ -79,7 +78,7 @@ namespace Janus.Tests
 					switch (ctx.Request.Url.AbsolutePath)
 					{
 						case "/missing": return (404, "no such thing");
-						case "/slow": await Task.Delay(3000); return (200, "late");
+						case "/slow": await Task.Delay(2000); return (200, "late");
 						default: return (500, "broken");
 					}
 				};

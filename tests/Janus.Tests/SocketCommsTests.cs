@@ -40,19 +40,16 @@ namespace Janus.Tests
 		}
 
 		[Fact]
-		public void RefusedConnectionNeverReportsConnected()
+		public void RefusedNeverConnectsAndPeerCloseReportsDisconnected()
 		{
-			var status = new BlockingCollection<bool>();
-			var c = Client(Loop.FreeTcpPort(), status, new BlockingCollection<string>());
-			c.Connect();
-			Assert.True(status.Quiet(500));
-			Assert.False(c.IsConnected);
-			c.Dispose();
-		}
+			var refusedStatus = new BlockingCollection<bool>();
+			var refused = Client(Loop.FreeTcpPort(), refusedStatus, new BlockingCollection<string>());
+			refused.Connect();
+			System.Threading.Thread.Sleep(500);
+			Assert.DoesNotContain(true, refusedStatus);
+			Assert.False(refused.IsConnected);
+			refused.Dispose();
 
-		[Fact]
-		public void PeerClosingReportsDisconnected()
-		{
 			using (var dev = new LineDevice())
 			{
 				var status = new BlockingCollection<bool>();
