@@ -70,6 +70,7 @@ namespace Janus.Tests
 		[Fact]
 		public void ErrorStatusesRefusalAndTimeoutReachTheirHandlers()
 		{
+			using (var stop = new System.Threading.CancellationTokenSource())
 			using (var web = new WebServer())
 			using (var h = RecordingHttpHandler.Open(new HTTPClient()))
 			{
@@ -78,7 +79,7 @@ namespace Janus.Tests
 					switch (ctx.Request.Url.AbsolutePath)
 					{
 						case "/missing": return (404, "no such thing");
-						case "/slow": await Task.Delay(2000); return (200, "late");
+						case "/slow": await Task.Delay(4000, stop.Token); return (200, "late");
 						default: return (500, "broken");
 					}
 				};
@@ -93,6 +94,7 @@ namespace Janus.Tests
 				Assert.Equal("error -1", h.Results.Next());
 				Assert.Equal("error 0", h.Results.Next());
 				Assert.Equal("client 404 no such thing", h.Results.Next());
+				stop.Cancel();
 			}
 		}
 	}

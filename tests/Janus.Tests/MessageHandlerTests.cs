@@ -18,7 +18,7 @@ namespace Janus.Tests
 
 		LineHandler()
 		{
-			CONNECTION_TIMEOUT = 400;
+			CONNECTION_TIMEOUT = 1500;
 			DEFERRED_CONNECT_TIME = 200;
 			PING_TIME_PERIOD = 0;
 		}
@@ -111,6 +111,8 @@ namespace Janus.Tests
 				h.OpenComms();
 				Expect(dev.Seen, "1:X", "1:X", "1:X");
 				Expect(h.Lines, "X>ok");
+				// Once the queue has run empty, X has left the retry list that a reconnect re-sends.
+				Assert.True(System.Threading.SpinWait.SpinUntil(() => h._currentMessage == null, Loop.WaitMs));
 				h.AddMessage(LineHandler.M("Y", 300, 1));
 				Expect(dev.Seen, "1:Y", "1:Y", "1:closed", "2:Y");
 				Expect(h.Lines, "Y>ok");

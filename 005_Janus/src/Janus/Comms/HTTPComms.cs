@@ -322,8 +322,9 @@ namespace Janus.Comms {
 				DBG.v("Call complete for " + request.GetHashCode() + ": " + request.Method + " " + request.Url);
 				// This sets the value to null instead of removing the key, so every request object
 				// that was sent keeps an entry. AbortRequest handles the null through TryGetValue,
-				// which still returns true.
-				_pendingRequests[request] = null;
+				// which still returns true. Read into a local as AbortRequest does: Dispose may have run.
+				var reqs = _pendingRequests;
+				if (reqs != null) reqs[request] = null;
 				if (resp != null) {
 					resp.Dispose();
 				}
@@ -857,7 +858,7 @@ namespace Janus.Comms {
 						// This loop never closes it.
 						handler.HandleResponse(s, request);
 					}
-				} catch (System.Net.Sockets.SocketException e) {
+				} catch (Exception e) when (e is System.Net.Sockets.SocketException || e is ObjectDisposedException || e is InvalidOperationException) { // also how StopListener ends AcceptSocket
 					DBG.e("SocketException when listening for connection: " + e);
 				}
 			}));

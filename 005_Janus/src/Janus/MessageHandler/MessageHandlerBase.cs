@@ -864,7 +864,9 @@ namespace Janus.MessageHandler
 			// re-read afterwards because the poll may have queued messages.
 			if (_lstMessages.Count == 0)
 			{
-				DiscardAllMessages();
+				// Not DiscardAllMessages: it would also clear a message added since the count.
+				this._lstRetry.Clear();
+				this._currentMessage = null;
 				StopQueueTimer();
 				callback("SendNextPoll", () =>
 				{
