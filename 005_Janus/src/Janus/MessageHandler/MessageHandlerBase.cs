@@ -418,6 +418,7 @@ namespace Janus.MessageHandler
 			{
 				// The queue holds a clone, so later changes to the caller's item do not reach it.
 				MessageItem m = (MessageItem)msgItm.Clone();
+				m.Priority = msgItm.Priority; // the copy constructor resets Priority to 0
 				int priority = m.Priority;
 				int pos;
 				// Scans from the tail and inserts after the last item whose priority is greater
@@ -863,7 +864,9 @@ namespace Janus.MessageHandler
 			// re-read afterwards because the poll may have queued messages.
 			if (_lstMessages.Count == 0)
 			{
-				DiscardAllMessages();
+				// Not DiscardAllMessages: it would also clear a message added since the count.
+				this._lstRetry.Clear();
+				this._currentMessage = null;
 				StopQueueTimer();
 				callback("SendNextPoll", () =>
 				{
