@@ -23,25 +23,18 @@ namespace Crestron.SimplSharp.Net.Https
 
 namespace Crestron.SimplSharp.CrestronSockets
 {
-	public enum SocketStatus { SOCKET_STATUS_NO_CONNECT, SOCKET_STATUS_WAITING, SOCKET_STATUS_CONNECTED, SOCKET_STATUS_CONNECTING }
-	public enum SocketErrorCodes { SOCKET_OK, SOCKET_OPERATION_PENDING, SOCKET_INVALID_STATE, SOCKET_NOT_ALLOWED }
+	public enum SocketErrorCodes { SOCKET_OK, SOCKET_INVALID_STATE }
 
 	/// <summary>UDP endpoint that sends to the given address and port, on UdpClient.</summary>
 	public class UDPServer : IDisposable
 	{
 		private UdpClient _client;
 		private readonly IPEndPoint _remote;
-		public int PortNumber { get; private set; }
-		public string AddressToAcceptConnectionFrom { get; private set; }
 
 		public UDPServer(string addressToAcceptFrom, int port, int bufferSize)
 		{
-			AddressToAcceptConnectionFrom = addressToAcceptFrom;
-			PortNumber = port;
 			_remote = new IPEndPoint(IPAddress.Parse(addressToAcceptFrom), port);
 		}
-
-		public SocketStatus ServerStatus { get { return _client == null ? SocketStatus.SOCKET_STATUS_NO_CONNECT : SocketStatus.SOCKET_STATUS_CONNECTED; } }
 
 		/// <summary>Opens the socket on a free local port: the peer on this machine may hold the port itself.</summary>
 		public SocketErrorCodes EnableUDPServer()

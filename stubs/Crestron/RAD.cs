@@ -117,12 +117,11 @@ namespace Crestron.RAD.DeviceTypes.ExtensionDevice
 		public double? Min { get; private set; }
 		public double? Max { get; private set; }
 		public double? Step { get; private set; }
-		public IEnumerable<IPropertyAvailableValue> AvailableValues { get; private set; }
 		public IClassDefinition ClassDefinition { get; private set; }
 
 		public PropertyDefinition(string key, string name, DevicePropertyType type) { Key = key; Name = name; Type = type; }
 		public PropertyDefinition(string key, string name, DevicePropertyType type, double min, double max, double step) : this(key, name, type) { Min = min; Max = max; Step = step; }
-		public PropertyDefinition(string key, string name, DevicePropertyType type, IEnumerable<IPropertyAvailableValue> availableValues) : this(key, name, type) { AvailableValues = availableValues; }
+		public PropertyDefinition(string key, string name, DevicePropertyType type, IEnumerable<IPropertyAvailableValue> availableValues) : this(key, name, type) { }
 		public PropertyDefinition(string key, string name, DevicePropertyType type, IClassDefinition classDefinition) : this(key, name, type) { ClassDefinition = classDefinition; }
 	}
 
@@ -303,7 +302,6 @@ namespace Crestron.RAD.DeviceTypes.Gateway
 
 		/// <summary>Raised after a device is paired, before the host initializes it.</summary>
 		public event EventHandler<GatewayPairedDeviceInformation> PairedDeviceAdded;
-		public event EventHandler<string> PairedDeviceRemoved;
 
 		protected virtual void ConnectionChanged(bool connected) { IsConnected = connected; }
 
@@ -323,10 +321,7 @@ namespace Crestron.RAD.DeviceTypes.Gateway
 
 		protected void RemovePairedDevice(string id)
 		{
-			int removed;
-			lock (_devices) removed = _devices.RemoveAll(d => d.Key.Id == id);
-			var h = PairedDeviceRemoved;
-			if (removed > 0 && h != null) h(this, id);
+			lock (_devices) _devices.RemoveAll(d => d.Key.Id == id);
 		}
 	}
 }
