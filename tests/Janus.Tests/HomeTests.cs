@@ -109,12 +109,8 @@ namespace Janus.Tests
 		public void StereoPairHidesItsSecondInput()
 		{
 			Start("callavia", true, 8, "IN-100.STEREO", "1", "IN-104.STEREO", "1");
-			// The driver reads the pairs on its idle poll (30 s) or when another wrapper joins the amplifier.
-			using (var joined = new BlazeWrapper())
-			{
-				joined.Initialize("127.0.0.1", (ushort)_amp.Port);
-				Assert.True(Until(() => Equals(Value(1, "analog2Visible"), false), 3000), "stereo pair read");
-			}
+			// The driver reads the pairs on its poll, 30 s after it was set, while the amplifier streams meters.
+			Assert.True(Until(() => Equals(Value(1, "analog2Visible"), false), 40000), "stereo pair read by the poll");
 			var visible = Enumerable.Range(1, 8).Select(i => Value(1, "analog" + i + "Visible"));
 			Assert.Equal(new object[] { true, false, true, true, true, false, true, true }, visible);
 		}

@@ -62,12 +62,12 @@ namespace Janus.Crestron.Blaze.PowerZone
 
         protected override void SendNextPoll()
         {
-            if (null != _pollTimer)
+            if (null != _pollTimer && _pollTimer.Running)
             {
-                _pollTimer.Stop();
+                return;
             }
-            // Each poll gets a fresh timer; the old one is stopped first so only one poll is
-            // pending.
+            // A pending poll is kept, not restarted, so only one poll is pending and it fires
+            // POLL_TIME after it was set; otherwise the next poll gets a fresh timer.
             _pollTimer = new AsyncTimer("Poll");
             _pollTimer.Callback = PollTimeOut;
             _pollTimer.CreateTimer(POLL_TIME);
