@@ -18,18 +18,14 @@ namespace Crestron.SimplSharp
 			Console.WriteLine(args == null || args.Length == 0 ? format : string.Format(format, args));
 		}
 
-		/// <summary>Answers "IPCONFIG" from this machine's own IPv4 interfaces.</summary>
+		/// <summary>Answers "IPCONFIG" with an "IP Address" line for each of this machine's own IPv4 addresses.</summary>
 		public static bool SendControlSystemCommand(string cmd, ref string response)
 		{
 			if (!cmd.Trim().Equals("IPCONFIG", StringComparison.OrdinalIgnoreCase)) { response = "Bad or Incomplete Command"; return false; }
 			var sb = new StringBuilder();
 			foreach (var nic in NetworkInterface.GetAllNetworkInterfaces().Where(n => n.OperationalStatus == OperationalStatus.Up).OrderBy(n => n.NetworkInterfaceType == NetworkInterfaceType.Loopback))
 				foreach (var a in nic.GetIPProperties().UnicastAddresses.Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork))
-				{
-					sb.AppendLine("Ethernet Adapter [" + nic.Name + "]:");
-					sb.AppendLine("   IP Address ..................... : " + a.Address);
-					sb.AppendLine("   Subnet Mask .................... : " + a.IPv4Mask);
-				}
+					sb.AppendLine("IP Address ..................... : " + a.Address);
 			response = sb.ToString();
 			return true;
 		}

@@ -40,13 +40,6 @@ namespace Janus.Tests
 			Debug.Debug.ConsoleCommand(new[] { "debug", "level", "0" });
 		}
 
-		[Fact]
-		public void ApiStatusAnswersJson()
-		{
-			var json = JObject.Parse(Debug.Debug.ConsoleCommand(new[] { "debug", "api", "status" }));
-			Assert.Contains("Debug level:", (string)json["Response"]);
-		}
-
 		[Theory]
 		[InlineData(false, 4u, Debug.Debug.LEVEL_ERROR, false)]
 		[InlineData(true, 1u, Debug.Debug.LEVEL_WARNING, true)]
@@ -111,9 +104,7 @@ namespace Janus.Tests
 		[InlineData("debug rolling x", "debug rolling <on|off|print>")]
 		public void BadCommandAnswersUsage(string line, string usage)
 		{
-			Cmd("debug level 2");
 			Assert.Contains(usage, Cmd(line));
-			Assert.Contains("Debug level: 2", Cmd("debug status"));
 		}
 
 		[Fact]

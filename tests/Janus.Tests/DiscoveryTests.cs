@@ -11,9 +11,9 @@ using Xunit;
 namespace Janus.Tests
 {
 	/// <summary>
-	/// The discoverers' UDP socket sends from this host's first IPv4 address, which is 127.0.0.1
-	/// here, so its multicast search stays on the loopback interface. This responder joins the
-	/// group on loopback and answers each search to its sender from Replies.
+	/// The discoverers' UDP socket sends from this host's first IPv4 address (127.0.0.1 here). This
+	/// responder joins the group on that address's interface, so it hears the search wherever it is
+	/// sent from, and answers each search to its sender from Replies.
 	/// </summary>
 	sealed class GroupResponder : IDisposable
 	{
@@ -22,16 +22,13 @@ namespace Janus.Tests
 		readonly CancellationTokenSource _cts = new CancellationTokenSource();
 		readonly Task _loop;
 
-		public static bool HostIsLoopback()
-		{
-			return IPAddress.IsLoopback(Dns.GetHostEntry(Dns.GetHostName()).AddressList.First(a => a.AddressFamily == AddressFamily.InterNetwork));
-		}
+		public static readonly IPAddress Local = Dns.GetHostEntry(Dns.GetHostName()).AddressList.First(a => a.AddressFamily == AddressFamily.InterNetwork);
 
 		public GroupResponder(int port, Func<string, string[]> replies)
 		{
 			_s.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 			_s.Bind(new IPEndPoint(Group, port));
-			_s.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, new MulticastOption(Group, IPAddress.Loopback));
+			_s.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, new MulticastOption(Group, Local));
 			_loop = Task.Run(async () =>
 			{
 				var buf = new byte[2048];
@@ -41,7 +38,7 @@ namespace Janus.Tests
 					{
 						var got = await _s.ReceiveFromAsync(buf, SocketFlags.None, new IPEndPoint(IPAddress.Any, 0), _cts.Token);
 						var from = (IPEndPoint)got.RemoteEndPoint;
-						if (!IPAddress.IsLoopback(from.Address)) continue;
+						if (!from.Address.Equals(Local)) continue;
 						foreach (var reply in replies(Loop.Text(buf[..got.ReceivedBytes]))) SendTo(reply, from);
 					}
 				}
@@ -70,7 +67,6 @@ namespace Janus.Tests
 		[Fact]
 		public void UpnpFindsADeviceThatAnswersItsSearch()
 		{
-			if (!GroupResponder.HostIsLoopback()) return; // its search would leave this machine
 			using (var web = new WebServer { Respond = (c, b) => Task.FromResult((200, Description)) })
 			using (new GroupResponder(1900, q => !q.StartsWith("M-SEARCH * HTTP/1.1\r\n") || !q.Contains("ST: urn:acme:device:amp:1\r\n")
 				? new string[0]
@@ -100,10 +96,9 @@ namespace Janus.Tests
 		[Fact]
 		public void SddpFindsWantedDevicesAndHearsThemGoOffline()
 		{
-			if (!GroupResponder.HostIsLoopback()) return; // its search would leave this machine
 			using (new GroupResponder(1902, q => !q.StartsWith("SEARCH acme:amp SDDP/1.0\r\n") ? new string[0]
 				: new[] { Sddp("SDDP/1.0 200 OK", "other:thing:1"), Sddp("SDDP/1.0 200 OK", "acme:amp:2", ""), Sddp("SDDP/1.0 200 OK", "acme:amp:2") }))
-			using (var notifier = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+			using (var notifier = new UdpClient(new IPEndPoint(GroupResponder.Local, 0)))
 			{
 				var found = new BlockingCollection<SDDPDevice>();
 				var offline = new BlockingCollection<SDDPDevice>();
@@ -118,7 +113,7 @@ namespace Janus.Tests
 				// Its listener is bound to this host's address, not the group, so an announcement
 				// reaches it sent to that address's SDDP port.
 				var notify = Loop.Bytes(Sddp("NOTIFY OFFLINE SDDP/1.0", "acme:amp:2"));
-				notifier.Send(notify, notify.Length, new IPEndPoint(IPAddress.Loopback, 1902));
+				notifier.Send(notify, notify.Length, new IPEndPoint(GroupResponder.Local, 1902));
 				Assert.Equal("amp-1", offline.Next().HostName);
 				d.StopDiscovery();
 				Assert.False(d.DiscoveryOn);

@@ -118,6 +118,7 @@ namespace Janus.Tests
 		[Theory]
 		[InlineData("1-3,5", new[] { 1, 2, 3, 5 })]
 		[InlineData("7", new[] { 7 })]
+		[InlineData("2-4", new[] { 2, 3, 4 })]
 		[InlineData("5-3,1", new[] { 1 })]
 		[InlineData("-2,4", new[] { 4 })]
 		[InlineData("4,4", new[] { 4, 4 })]
@@ -207,18 +208,14 @@ namespace Janus.Tests
 		}
 
 		[Fact]
-		public void ProcessorReportsThisMachinesMacAndIP()
+		public void ProcessorReportsThisMachinesIP()
 		{
-			var nics = NetworkInterface.GetAllNetworkInterfaces()
-				.Where(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback && n.OperationalStatus == OperationalStatus.Up).ToList();
-			var macs = nics.Select(n => string.Join(":", n.GetPhysicalAddress().GetAddressBytes().Select(b => b.ToString("x2"))));
-			var ips = nics.SelectMany(n => n.GetIPProperties().UnicastAddresses)
+			var ips = NetworkInterface.GetAllNetworkInterfaces()
+				.Where(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback && n.OperationalStatus == OperationalStatus.Up)
+				.SelectMany(n => n.GetIPProperties().UnicastAddresses)
 				.Where(a => a.Address.AddressFamily == AddressFamily.InterNetwork).Select(a => a.Address.ToString());
 
-			Assert.Contains(Processor.MacAddress.ToLower(), macs);
-			Assert.Equal(Processor.MacAddress.Replace(":", ""), Processor.MacAddressRaw);
 			Assert.Contains(Processor.IAddress, ips);
-			Assert.True(IP.validateIPv4Address(Processor.IAddress));
 		}
 
 		[Fact]

@@ -6,6 +6,7 @@ using Janus.Utils;
 
 namespace Janus.ThreadSafe
 {
+    using Boolean = System.Boolean;
     // TSDictionary is a kind of threadsafe wrapper on Dictionary
     // http://msdn.microsoft.com/en-us/library/ms379564%28v=vs.80%29.aspx
     // http://stackoverflow.com/questions/1058420/threadsafe-idisposable-c-sharp
@@ -45,16 +46,16 @@ namespace Janus.ThreadSafe
 
         public new void Add(K key, V value) { using (_locker.Acquire(Label)) { base.Add(key, value); } }
         public new void Clear() { using (_locker.Acquire(Label)) { base.Clear(); } }
-        public new bool ContainsKey(K key) { using (_locker.Acquire(Label)) { return base.ContainsKey(key); } }
-        public new bool ContainsValue(V value) { using (_locker.Acquire(Label)) { return base.ContainsValue(value); } }
+        public new Boolean ContainsKey(K key) { using (_locker.Acquire(Label)) { return base.ContainsKey(key); } }
+        public new Boolean ContainsValue(V value) { using (_locker.Acquire(Label)) { return base.ContainsValue(value); } }
 
         /// <summary>
         /// The enumerator holds the lock from creation until Dispose; foreach disposes it on exit,
         /// but a hand-driven enumerator must be disposed explicitly.
         /// </summary>
         public new TSEnumerator GetEnumerator() { return new TSEnumerator(this); }
-        public new bool Remove(K key) { using (_locker.Acquire(Label)) { return base.Remove(key); } }
-        public new bool TryGetValue(K key, out V value) { using (_locker.Acquire(Label)) { return base.TryGetValue(key, out value); } }
+        public new Boolean Remove(K key) { using (_locker.Acquire(Label)) { return base.Remove(key); } }
+        public new Boolean TryGetValue(K key, out V value) { using (_locker.Acquire(Label)) { return base.TryGetValue(key, out value); } }
         /// <summary>
         /// Returns a lock token that the caller must dispose; use it to hold the lock across
         /// several calls as one step.
@@ -83,7 +84,7 @@ namespace Janus.ThreadSafe
             public void Dispose() {
                 _locker.Dispose();
             }
-            public bool MoveNext() {
+            public Boolean MoveNext() {
                 return _enumerator.MoveNext();
             }
             public void Reset() { throw new NotImplementedException(); }
@@ -108,12 +109,12 @@ namespace Janus.ThreadSafe
             }
 
             public Object SyncRoot { get { return _dict; } }
-            public bool IsSynchronized { get { return true; } } // true because we will lock it so it is locked
+            public Boolean IsSynchronized { get { return true; } } // true because we will lock it so it is locked
             /// <summary>
             /// Mutators below throw NotSupportedException, so changes must go through the
             /// dictionary itself.
             /// </summary>
-            public bool IsReadOnly { get { return true; } } // only so that we are safe, won't be strictly true
+            public Boolean IsReadOnly { get { return true; } } // only so that we are safe, won't be strictly true
             public Int32 Count { get { return _wrapped.Count; } }
 
             /// <summary>
@@ -123,9 +124,9 @@ namespace Janus.ThreadSafe
             public void CopyTo(K[] array, Int32 index) { _wrapped.CopyTo(array, index); }
 
             public void Add(K item) { throw new NotSupportedException(); }
-            public bool Remove(K item) { throw new NotSupportedException(); }
+            public Boolean Remove(K item) { throw new NotSupportedException(); }
             public void Clear() { throw new NotSupportedException(); }
-            public bool Contains(K item) { return _dict.ContainsKey(item); }
+            public Boolean Contains(K item) { return _dict.ContainsKey(item); }
 
             public IEnumerator<K> GetEnumerator() { return new TSEnumerator(_wrapped, _dict); }
             IEnumerator IEnumerable.GetEnumerator() { return new TSEnumerator(_wrapped, _dict); }
@@ -146,7 +147,7 @@ namespace Janus.ThreadSafe
                     _locker.Dispose();
                     _enumerator.Dispose();
                 }
-                public bool MoveNext() { return _enumerator.MoveNext(); }
+                public Boolean MoveNext() { return _enumerator.MoveNext(); }
                 public void Reset() { throw new NotImplementedException(); }
             }
         }
@@ -169,8 +170,8 @@ namespace Janus.ThreadSafe
             }
 
             public Object SyncRoot { get { return _dict; } }
-            public bool IsSynchronized { get { return true; } } // true because we will lock it so it is locked
-            public bool IsReadOnly { get { return true; } } // only so that we are safe, won't be strictly true
+            public Boolean IsSynchronized { get { return true; } } // true because we will lock it so it is locked
+            public Boolean IsReadOnly { get { return true; } } // only so that we are safe, won't be strictly true
             public Int32 Count { get { return _wrapped.Count; } }
 
             /// <summary>
@@ -180,9 +181,9 @@ namespace Janus.ThreadSafe
             public void CopyTo(V[] array, Int32 index) { _wrapped.CopyTo(array, index); }
 
             public void Add(V item) { throw new NotSupportedException(); }
-            public bool Remove(V item) { throw new NotSupportedException(); }
+            public Boolean Remove(V item) { throw new NotSupportedException(); }
             public void Clear() { throw new NotSupportedException(); }
-            public bool Contains(V item) { return _dict.ContainsValue(item); }
+            public Boolean Contains(V item) { return _dict.ContainsValue(item); }
 
             public IEnumerator<V> GetEnumerator() { return new Enumerator(_wrapped, _dict); }
             IEnumerator IEnumerable.GetEnumerator() { return new Enumerator(_wrapped, _dict); }
@@ -201,7 +202,7 @@ namespace Janus.ThreadSafe
                     _locker.Dispose();
                     _enumerator.Dispose();
                 }
-                public bool MoveNext() { return _enumerator.MoveNext(); }
+                public Boolean MoveNext() { return _enumerator.MoveNext(); }
                 public void Reset() { throw new NotImplementedException(); }
             }
         }

@@ -15,8 +15,8 @@ namespace Janus.Utils {
             List<int> result = new List<int>();
             // check for null or empty text
             if (!string.IsNullOrEmpty(text)) {
-                // check for commas and split accordingly
-                if (text.Contains(",")) {
+                // check for commas or dashes and split accordingly
+                if (text.Contains(",") || text.Contains("-")) {
                     string[] values = text.Split(',');
                     if (values != null) {
                         foreach (string value in values) {
@@ -42,7 +42,7 @@ namespace Janus.Utils {
                             }
                         }
                     }
-                    // check for dashes and add accordingly
+                    // a lone number
                 } else if (!text.Contains("-")) {
                     result.Add(int.Parse(text));
                 }

@@ -136,7 +136,7 @@ namespace Janus.Utils {
 		}
 
 		/// <summary>
-		/// As Acquire(); the label only names the caller for diagnostics.
+		/// As Acquire(); the label is accepted for the callers that pass one, and not used.
 		/// </summary>
 		public IDisposable Acquire(string label) {
 			return Acquire();
