@@ -252,6 +252,17 @@ namespace Janus.Tests
 			Assert.Equal(20000, dict["total"]);
 			Assert.True(dict.ContainsKey("1:9999"));
 		}
+
+		[Fact]
+		public void TSDictionaryKeysAndValuesWalkedWithoutUsingLeaveTheLockFree()
+		{
+			var dict = new TSDictionary<string, int>();
+			dict.Add("a", 1);
+			foreach (var k in dict.Keys) Assert.Equal("a", k);
+			foreach (var v in dict.Values) Assert.Equal(1, v);
+			Assert.True(dict.Keys.Count == 1);
+			Assert.True(System.Threading.Tasks.Task.Run(() => dict["b"] = 2).Wait(2000));
+		}
 	}
 
 	public class LevelHandlerTests

@@ -33,8 +33,8 @@ namespace Janus.ThreadSafe
         public new Int32 Count { get { using (_locker.Acquire(Label)) { return base.Count; } } }
 
         /// <summary>
-        /// The returned collection takes the lock when it is built and keeps it until it is
-        /// disposed, so wrap it in a using block.
+        /// The returned collection takes the lock for each read and each enumeration, so it need
+        /// not be disposed.
         /// </summary>
         public new TSKeyCollection Keys { get { return new TSKeyCollection(this); } }
         public new TSValueCollection Values { get { return new TSValueCollection(this); } }
@@ -94,18 +94,15 @@ namespace Janus.ThreadSafe
         {
             TSDictionary<K,V> _dict;
             Dictionary<K, V>.KeyCollection _wrapped;
-            IDisposable _locker;
 
             public TSKeyCollection(TSDictionary<K,V> dictionary) {
                 _dict = dictionary;
-                // The lock is held for this collection's whole life, so Count and CopyTo read a
-                // stable key set.
-                _locker = dictionary.Acquire();
+                // No lock is held for this collection's life: Count, CopyTo and each enumerator
+                // take it for their own call.
                 _wrapped = ((Dictionary<K, V>)dictionary).Keys;
             }
 
             public void Dispose() {
-                _locker.Dispose();
             }
 
             public Object SyncRoot { get { return _dict; } }
@@ -115,13 +112,13 @@ namespace Janus.ThreadSafe
             /// dictionary itself.
             /// </summary>
             public Boolean IsReadOnly { get { return true; } } // only so that we are safe, won't be strictly true
-            public Int32 Count { get { return _wrapped.Count; } }
+            public Int32 Count { get { using (_dict.Acquire()) { return _wrapped.Count; } } }
 
             /// <summary>
             /// The cast throws InvalidCastException unless the array is really a K[].
             /// </summary>
-            public void CopyTo(Array array, Int32 index) { _wrapped.CopyTo((K[])array, index); }
-            public void CopyTo(K[] array, Int32 index) { _wrapped.CopyTo(array, index); }
+            public void CopyTo(Array array, Int32 index) { using (_dict.Acquire()) { _wrapped.CopyTo((K[])array, index); } }
+            public void CopyTo(K[] array, Int32 index) { using (_dict.Acquire()) { _wrapped.CopyTo(array, index); } }
 
             public void Add(K item) { throw new NotSupportedException(); }
             public Boolean Remove(K item) { throw new NotSupportedException(); }
@@ -136,8 +133,7 @@ namespace Janus.ThreadSafe
                 IDisposable _locker;
                 Dictionary<K, V>.KeyCollection.Enumerator _enumerator;
                 internal TSEnumerator(Dictionary<K, V>.KeyCollection collection, TSDictionary<K, V> dictionary) {
-                    // Each key enumerator takes its own lock token, separate from the one held by
-                    // the collection.
+                    // Each key enumerator takes its own lock token and holds it until disposed.
                     _locker = dictionary.Acquire();
                     _enumerator = collection.GetEnumerator();
                 }
@@ -156,29 +152,26 @@ namespace Janus.ThreadSafe
         {
             TSDictionary<K, V> _dict;
             Dictionary<K, V>.ValueCollection _wrapped;
-            IDisposable _locker;
 
             public TSValueCollection(TSDictionary<K, V> dictionary) {
                 _dict = dictionary;
-                // Same lock lifetime as the key collection: held from construction until Dispose.
-                _locker = dictionary.Acquire();
+                // Same as the key collection: the lock is taken per call, not for this collection's life.
                 _wrapped = ((Dictionary<K, V>)dictionary).Values;
             }
 
             public void Dispose() {
-                _locker.Dispose();
             }
 
             public Object SyncRoot { get { return _dict; } }
             public Boolean IsSynchronized { get { return true; } } // true because we will lock it so it is locked
             public Boolean IsReadOnly { get { return true; } } // only so that we are safe, won't be strictly true
-            public Int32 Count { get { return _wrapped.Count; } }
+            public Int32 Count { get { using (_dict.Acquire()) { return _wrapped.Count; } } }
 
             /// <summary>
             /// The cast throws InvalidCastException unless the array is really a V[].
             /// </summary>
-            public void CopyTo(Array array, Int32 index) { _wrapped.CopyTo((V[])array, index); }
-            public void CopyTo(V[] array, Int32 index) { _wrapped.CopyTo(array, index); }
+            public void CopyTo(Array array, Int32 index) { using (_dict.Acquire()) { _wrapped.CopyTo((V[])array, index); } }
+            public void CopyTo(V[] array, Int32 index) { using (_dict.Acquire()) { _wrapped.CopyTo(array, index); } }
 
             public void Add(V item) { throw new NotSupportedException(); }
             public Boolean Remove(V item) { throw new NotSupportedException(); }
