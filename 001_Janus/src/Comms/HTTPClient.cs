@@ -178,25 +178,24 @@ namespace Janus.Comms
                 }
                 finally
                 {
-                    // Runs on success and failure alike; the entry is nulled rather than removed,
-                    // so the key stays with a null value.
-                    _activeClients[request] = null;
+                    // Runs on success and failure alike; the entry is removed, so no finished
+                    // request stays in the dictionary.
+                    _activeClients.Remove(request);
                 }
             }
 
             /// <summary>
-            /// Has effect only while the request is inside Dispatch; afterwards the entry is null
-            /// and calling Abort on it would throw, so callers should abort only in-flight
-            /// requests.
+            /// Has effect only while the request is inside Dispatch; afterwards the entry is gone
+            /// and Abort does nothing.
             /// </summary>
             public void Abort(HTTPReq request)
             {
                 HttpClient client;
                 if (_activeClients.TryGetValue(request, out client))
                 {
-                    // Cleared before aborting so a second Abort for the same request does not
+                    // Removed before aborting so a second Abort for the same request does not
                     // abort the client again.
-                    _activeClients[request] = null;
+                    _activeClients.Remove(request);
                     client.Abort();
                 }
             }

@@ -103,7 +103,7 @@ namespace Janus.Comms
             if (_pendingRequests.TryGetValue(request, out comms))
             {
                 comms.Abort();
-                _pendingRequests[request] = null;
+                _pendingRequests.Remove(request);
             }
         }
 
@@ -392,7 +392,7 @@ namespace Janus.Comms
             finally
             {
                 DBG.v("Call complete for " + request.GetHashCode() + ": " + request.Method + " " + request.Url);
-                _pendingRequests[request] = null;
+                _pendingRequests.Remove(request);
 
                 if (commsResponse != null) commsResponse.Dispose();
             }

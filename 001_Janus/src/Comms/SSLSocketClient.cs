@@ -90,8 +90,8 @@ namespace Janus.Comms
 
         public void Connect()
         {
-            // The first Connect builds the client from the values given to Initialise. Later calls
-            // reuse that client without disconnecting it first.
+            // With no client (first call, or after a disconnect) Connect builds one from the values
+            // given to Initialise. Otherwise it reuses that client without disconnecting it first.
             if (_client == null)
             {
                 ConnectTo(_host, _port, _bufferSize);
@@ -115,6 +115,14 @@ namespace Janus.Comms
         {
 		    DBG.d("SSL Connect to: " + host + ":" + port + " with a buffer of: " + bufferSize + " bytes");
 
+            // A client made for another host, port or buffer size is released, so a new one is made.
+            if (_client != null && (host != _client.AddressClientConnectedTo || port != (int) _client.PortNumber || bufferSize != _client.IncomingDataBuffer.Length))
+            {
+                _client.SocketStatusChange -= _onCrestronSocketChange;
+                _client.Dispose();
+                _client = null;
+            }
+
             if (_client == null)
             {
                 // First call then start the client.
@@ -128,8 +136,8 @@ namespace Janus.Comms
             }
             else
             {
-                // When the client already exists, the host, port and buffer size passed in are not
-                // applied to it. The existing client simply reconnects.
+                // The existing client was made for this host, port and buffer size, so it simply
+                // reconnects.
                 _client.DisconnectFromServer();      //  First put the socket in a known state
 
                 // Let the underlying client worry about whether it has changed parameters.
@@ -171,8 +179,8 @@ namespace Janus.Comms
 
 		    DBG.d("Attempting synchronous send of " + theData.Length + " bytes");
 		
-            // This throws a NullReferenceException if no connection has ever been made, because
-            // _client is only created by ConnectTo.
+            // This throws a NullReferenceException if no connection has been made since the last
+            // disconnect, because _client is only created by ConnectTo.
             SocketErrorCodes result = _client.SendData(theData, theData.Length);
             switch (result)
             {
@@ -204,7 +212,7 @@ namespace Janus.Comms
             // When the send starts successfully, the TX event is raised later from
             // _onCrestronSocketSend. Only a failure to start is reported here, with a count of 0.
             SocketErrorCodes result = _client.SendDataAsync(theData, theData.Length, _onCrestronSocketSend);
-            if (result != SocketErrorCodes.SOCKET_OK)
+            if (result != SocketErrorCodes.SOCKET_OK && result != SocketErrorCodes.SOCKET_OPERATION_PENDING)
             {
                 sending = false;
             }											
@@ -244,11 +252,11 @@ namespace Janus.Comms
                     break;
 
                 // Any status other than CONNECTED or WAITING is treated as a disconnect and
-                // disposes the client, while the _client reference is kept and reused by the next
-                // Connect.
+                // disposes the client; the reference is cleared so the next Connect makes a new one.
                 default:
                     status = J_SocketStatus.DISCONNECTED;
                     _client.Dispose();
+                    _client = null;
                     break;
 		    }
 

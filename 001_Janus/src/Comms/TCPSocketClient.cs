@@ -75,6 +75,14 @@ namespace Janus.Comms
         {
             DBG.d("TCP Connect to: " + host + ":" + port + " with a buffer of: " + bufferSize + " bytes");
 
+            // A client made for another host, port or buffer size is released, so a new one is made.
+            if (_client != null && (host != _client.AddressClientConnectedTo || port != _client.PortNumber || bufferSize != _client.IncomingDataBuffer.Length))
+            {
+                _client.SocketStatusChange -= new TCPClientEvent(this._onCrestronSocketChange);
+                _client.Dispose();
+                _client = null;
+            }
+
             if (_client == null)
             {
                 _client = new TCPClient(host, port, bufferSize);
@@ -139,7 +147,7 @@ namespace Janus.Comms
 
             // Only a failed queueing is reported here; a good send is reported by
             // _onCrestronSocketSend.
-            if (SocketErrorCodes.SOCKET_OK != ret)
+            if (SocketErrorCodes.SOCKET_OK != ret && SocketErrorCodes.SOCKET_OPERATION_PENDING != ret)
                 goodData = false;
 
             if (!goodData)

@@ -22,8 +22,7 @@ namespace Janus.Comms
             
         }
         /// <summary>
-        /// Disconnect uses _client without a null check, so Dispose throws if ConnectTo was never
-        /// called.
+        /// Safe before ConnectTo: Disconnect and Dispose skip a server that was never made.
         /// </summary>
         public void Dispose()
         {
@@ -107,7 +106,8 @@ namespace Janus.Comms
         public override void Disconnect()
         {
             DBG.d("Disconnecting: " + RemoteAddress + ":" + Port);
-            _client.DisableUDPServer();
+            if (_client != null)
+                _client.DisableUDPServer();
             Raise_SocketStatusChange(this, J_SocketStatus.DISCONNECTED);
         }
 
@@ -133,9 +133,9 @@ namespace Janus.Comms
             DBG.d("Attempting asynchronous send of " + theData.Length + " bytes");
             SocketErrorCodes response = _client.SendDataAsync(theData, theData.Length, _onCrestronSocketSend);
 
-            // SOCKET_INVALID_STATE is treated as a success here, so no zero-byte TX is raised for
-            // it.
-            if (response != SocketErrorCodes.SOCKET_OK && SocketErrorCodes.SOCKET_INVALID_STATE != response)
+            // SOCKET_OPERATION_PENDING means the send was queued; its TX comes from
+            // _onCrestronSocketSend, so no zero-byte TX is raised for it.
+            if (response != SocketErrorCodes.SOCKET_OK && SocketErrorCodes.SOCKET_OPERATION_PENDING != response)
             {
                 success = false;
                 DBG.w("Asynchronous send failed " + response);
