@@ -913,7 +913,7 @@ namespace Janus.Debug
 		private static void _updatePersistentStatus () {
 
 			try {
-				if (_persistStore != null) {
+				if (_persistStore != null && _status.PersistOn) {
 					_persistStore.SetString ("status", JsonConvert.SerializeObject (_status));
 					_persistStore.SetString ("clients", JsonConvert.SerializeObject (DebugBroadcaster.Get ().ClientData));
 				}

@@ -24,8 +24,8 @@ namespace Janus.Discovery
 
         public override void StartDiscovery()
         {
-            // An empty service type puts an empty ST header in the search.
-            StartDiscovery("");
+            // With no service type the search asks for every device.
+            StartDiscovery("ssdp:all");
         }
 
         public virtual void StartDiscovery(string serviceType)
@@ -135,9 +135,11 @@ namespace Janus.Discovery
                     if (locStr.Length > 7)
                     {
                         string ip = locStr.Substring(7);
-                        if (-1 != ip.IndexOf(":"))
+                        // The host ends at the port's colon, or at the path when the default port is used.
+                        int hostEnd = ip.IndexOfAny(new[] { ':', '/' });
+                        if (-1 != hostEnd)
                         {
-                            ip = ip.Substring(0, ip.IndexOf(":"));
+                            ip = ip.Substring(0, hostEnd);
                             string response = null;
                             try
                             {
