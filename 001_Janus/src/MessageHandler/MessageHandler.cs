@@ -126,9 +126,8 @@ namespace Janus.MessageHandler
             more = false;
             async = false;
 
-            // The base version consumes nothing and returns an empty buffer, so the receive loop
-            // runs once more and then ends, because the next call is made with that empty buffer.
-            return "";
+            // The base version parses nothing and returns null, so the receive loop ends at once.
+            return null;
         }
 
         /// <summary>
@@ -335,9 +334,8 @@ namespace Janus.MessageHandler
 			
 			callback("OnHandleSpecialCaseInput", () =>
             {
-                // The result is discarded, so revisedBuffer is still null afterwards and the
-                // special-case branch below never runs.
-                OnHandleSpecialCaseInput(_inputBuffer, lastSent); // explicitly discarding output
+                // A non-null result replaces the input buffer below.
+                revisedBuffer = OnHandleSpecialCaseInput(_inputBuffer, lastSent);
 			}, false);
 
 			if (revisedBuffer != null)

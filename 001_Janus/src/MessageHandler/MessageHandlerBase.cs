@@ -263,9 +263,9 @@ namespace Janus.MessageHandler
                 msgItm.TagBlock = BlockTagsType.SINGLE;
             }
 
-			// A tagged block start first drops queued blocks with the same tag, so only the newest
-			// block for a tag waits to be sent.
-			if (msgItm.Tag != null && (msgItm.TagBlock == BlockTagsType.BLOCKSTART || msgItm.TagBlock == BlockTagsType.NONE)) {
+			// A tagged block start or single message first drops queued blocks with the same tag, so
+			// only the newest block for a tag waits to be sent.
+			if (msgItm.Tag != null && (msgItm.TagBlock == BlockTagsType.BLOCKSTART || msgItm.TagBlock == BlockTagsType.SINGLE)) {
                 DBG.d("Adding: "  + msgItm.Message + " and removing all previous with tag: " + msgItm.Tag);
 				RemoveTaggedBlocks(msgItm.Tag);
 			}
@@ -375,10 +375,10 @@ namespace Janus.MessageHandler
             DBG.v("Sending [" + msg.Tag + "]: " + _safeMsg(msg.Message));
 
             // The retry list collects copies of every message of the block being sent. It starts
-            // afresh only when the previous message was a BLOCKEND or NONE; otherwise this message
+            // afresh only when the previous message was a BLOCKEND or SINGLE; otherwise this message
             // joins the earlier ones.
             if (_currentMessage != null) {
-                if (_currentMessage.TagBlock == BlockTagsType.BLOCKEND || _currentMessage.TagBlock == BlockTagsType.NONE) {
+                if (_currentMessage.TagBlock == BlockTagsType.BLOCKEND || _currentMessage.TagBlock == BlockTagsType.SINGLE) {
                     _lstRetry.Clear();
                 }
             }
@@ -475,6 +475,7 @@ namespace Janus.MessageHandler
 				// queue, so the block can be sent again after reconnecting. With discardRetryQueue
 				// they are dropped.
 				if (_connectState >= OPERATIONAL && _currentMessage != null) {   
+					int retryIndex = 0;
 					while(_lstRetry.Count > 0)
 					{  
 						MessageItem meta = _lstRetry.First();
@@ -486,7 +487,7 @@ namespace Janus.MessageHandler
                             try {
                                 _messagesLock.Lock();
                                 meta.markAsQueued();
-                                _lstMessages.Add(meta);    
+                                _lstMessages.Insert(retryIndex++, meta);    
                             } finally {
                                 _messagesLock.Unlock();
                             }
