@@ -129,21 +129,20 @@ namespace Janus.Persist
                     fileStoragePath = JANUS_PERSIST_PATH + fileStoragePath;
                     // Reads from the old location only when the new file is missing; scheduling a
                     // write makes the data land at the new location.
-                    if (!File.Exists(fileStoragePath + JANUS_PERSIST_FILE) && File.Exists(JANUS_OLD_PERSIST_PATH + fileStoragePath + JANUS_PERSIST_FILE))
+                    if (!File.Exists(fileStoragePath + JANUS_PERSIST_FILE) && File.Exists(JANUS_OLD_PERSIST_PATH + databasePath + JANUS_PERSIST_FILE))
                     {
-                        migratePath = JANUS_OLD_PERSIST_PATH + fileStoragePath + JANUS_PERSIST_FILE;
+                        migratePath = JANUS_OLD_PERSIST_PATH + databasePath + JANUS_PERSIST_FILE;
                         _scheduleWrite();
                     }
                 }
             }
             else if (CrestronEnvironment.DevicePlatform == eDevicePlatform.Server)
             {
-                // On a server the argument is ignored and one fixed file under the application
-                // root is used; note JANUS_PERSIST_FILE is appended again below, giving
-                // ".../janus_persist.jsonjanus_persist.json".
+                // On a server the path is placed under user/JanusPersist in the application root;
+                // JANUS_PERSIST_FILE is appended below.
                 fileStoragePath = Path.Combine(Directory.GetApplicationRootDirectory(), "user");
                 fileStoragePath = Path.Combine(fileStoragePath, "JanusPersist");
-                fileStoragePath = Path.Combine(fileStoragePath, JANUS_PERSIST_FILE);
+                fileStoragePath = Path.Combine(fileStoragePath, databasePath);
             }
 
             _persistFile = fileStoragePath + JANUS_PERSIST_FILE;
@@ -508,6 +507,19 @@ namespace Janus.Persist
                         // A null array throws here and is logged, returning false.
                         fs.Write(byteArray, 0, byteArray.Length);
                         toRet = true;
+                    }
+                    // The in-memory copy is reloaded from the new file, so the next write keeps it.
+                    using (StreamReader sr = File.OpenText(_persistFile))
+                    {
+                        JObject obj = JObject.Parse(sr.ReadToEnd());
+                        using (_conn.Acquire())
+                        {
+                            _conn.Clear();
+                            foreach (KeyValuePair<string, JToken> kv in obj)
+                            {
+                                _conn.Add(kv.Key, kv.Value.Value<string>());
+                            }
+                        }
                     }
                 }
                 DBG.d("Persistent write complete");
