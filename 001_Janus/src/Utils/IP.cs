@@ -6,9 +6,9 @@ namespace Janus.Utils
     public class IP
     {
         private static readonly Regex IPV4_ADDRESS_PATTERN = new Regex("^(\\d{1,3})\\.(\\d{1,3})\\.(\\d{1,3})\\.(\\d{1,3})$");
-        public static Boolean validateIPv4Address(String address)
+        public static bool validateIPv4Address(String address)
 		{
-			Boolean valid = (address != null);
+			bool valid = (address != null);
 			if (valid) {
 				Match m = IPV4_ADDRESS_PATTERN.Match(address);
 				if (!m.Success) {
@@ -26,14 +26,14 @@ namespace Janus.Utils
         private static readonly String HEXPAIR = "[0-9a-fA-F]{2}";
         private static readonly Regex HEXPAIR_PATTERN = new Regex(HEXPAIR);
         private static readonly Regex NOT_HEXCHAR = new Regex("[^0-9a-fA-F]");
-        public static Boolean validateMacAddress(String macAddress)
+        public static bool validateMacAddress(String macAddress)
 		{
 			// The default separator pattern allows "-", ":" or none between each pair, and allows
 			// mixing them.
 			return validateMacAddress(macAddress, "[-:]?");
 		}
 
-		public static Boolean validateMacAddress(String macAddress, String sep)
+		public static bool validateMacAddress(String macAddress, String sep)
 		{
 			String hp = HEXPAIR + sep;
 			// sep is a regex fragment, not literal text.
@@ -56,12 +56,12 @@ namespace Janus.Utils
 			return macAddress;
 		}
 
-		public static Boolean validateNetMask(String netMask)
+		public static bool validateNetMask(String netMask)
 		{
-			Boolean valid = (netMask != null);
+			bool valid = (netMask != null);
 			if (valid) {
 				Match m = IPV4_ADDRESS_PATTERN.Match(netMask);
-				Boolean seenNonMax = false;
+				bool seenNonMax = false;
 				if (!m.Success) {
 					valid = false;
 				} else {

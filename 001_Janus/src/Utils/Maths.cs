@@ -5,7 +5,7 @@ namespace Janus.Utils
 { 
     public class Maths
     {
-        private static readonly Dictionary<Type, Boolean> NUMERIC_TYPES;
+        private static readonly Dictionary<Type, bool> NUMERIC_TYPES;
 
         /// <summary>
         /// Linear map. Example: Scale(50, 0, 100, 0, 65535) gives 50 * 655.35 + 0 = 32767.5. Equal
@@ -66,11 +66,11 @@ namespace Janus.Utils
             return ((Double)5 / 9) * ((Double)f - 32);
         }
 
-        public static Boolean IsNumericType(Type t) {
+        public static bool IsNumericType(Type t) {
             return Maths.NUMERIC_TYPES.ContainsKey(t);
         }
-        private static readonly Dictionary<Type, Boolean> SIGNED_NUMERIC_TYPES;
-        public static Boolean IsSignedNumericType(Type t) {
+        private static readonly Dictionary<Type, bool> SIGNED_NUMERIC_TYPES;
+        public static bool IsSignedNumericType(Type t) {
             return Maths.SIGNED_NUMERIC_TYPES.ContainsKey(t);
         }
 
@@ -79,7 +79,7 @@ namespace Janus.Utils
         /// values.
         /// </summary>
         static Maths() {
-            NUMERIC_TYPES = new Dictionary<Type, Boolean>() {
+            NUMERIC_TYPES = new Dictionary<Type, bool>() {
                 { typeof(SByte), true },
                 { typeof(Byte), true },
                 { typeof(Int16), true },
@@ -94,7 +94,7 @@ namespace Janus.Utils
             };
 
             // Decimal, Single and Double count as signed along with the signed integer types.
-            SIGNED_NUMERIC_TYPES = new Dictionary<Type, Boolean>() {
+            SIGNED_NUMERIC_TYPES = new Dictionary<Type, bool>() {
                 { typeof(SByte), true },
                 { typeof(Int16), true },
                 { typeof(Int32), true },
