@@ -54,6 +54,8 @@ namespace Janus.ExtensionUI
 		public void SetAvailableOptions(System.Collections.Generic.IEnumerable<IPropertyAvailableValue> available)
 		{
 			var avail = _propDefParams as System.Collections.Generic.List<IPropertyAvailableValue>;
+			// Copied first, since the caller may pass back the very list cleared below.
+			available = new System.Collections.Generic.List<IPropertyAvailableValue>(available);
 			if (avail != null)
 			{
 				avail.Clear();

@@ -287,6 +287,28 @@ namespace Janus.Tests
 		}
 
 		[Fact]
+		public void TwoWrappersLeavingAtOnceCloseTheSharedConnection()
+		{
+			var amp = new BlazeAmplifier();
+			amp.Start(0);
+			try
+			{
+				var pair = new[] { new BlazeWrapper(), new BlazeWrapper() };
+				foreach (var w in pair) w.Initialize("127.0.0.1", (ushort)amp.Port);
+				Assert.True(amp.WaitForReceived("SUBSCRIBE DYN 0.2", 5000));
+				var leaving = pair.Select(w => new Thread(w.Dispose)).ToArray();
+				using (BlazeWrapper._instances.Acquire())          // both leave while the shared table is held
+				{
+					foreach (var t in leaving) t.Start();
+					Thread.Sleep(300);
+				}
+				foreach (var t in leaving) t.Join();
+				Assert.True(BlazeRig.Until(() => amp.ClientCount == 0));
+			}
+			finally { amp.Stop(); }
+		}
+
+		[Fact]
 		public void DisconnectsAndReconnects()
 		{
 			using var rig = new BlazeRig();
@@ -345,6 +367,27 @@ namespace Janus.Tests
 				while (!Encoding.ASCII.GetString(udp.Receive(ref from)).Contains("Debug level")) { }   // throws on time-out
 			}
 			finally { Get(root + "/blaze/debug?remove=127.0.0.1&port=8900"); }
+		}
+
+		sealed class Route : Janus.CWS.IJanusCws
+		{
+			public string CwsRoute { get; set; }
+			public void HandleCwsContext(object context) { ((HttpCwsContext)context).Response.Write(CwsRoute, true); }
+		}
+
+		[Fact]
+		public void CwsHubSendsARequestToTheLongestRouteItStartsWith()
+		{
+			var routes = new[] { new Route { CwsRoute = "/hubtest" }, new Route { CwsRoute = "/hubtest/longer" } };
+			foreach (var r in routes) Assert.NotNull(Janus.CWS.BrivoVio.Get.RegisterCws(r));
+			try
+			{
+				using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+				var root = "http://127.0.0.1:" + HttpCwsServer.Port + "/janus2/slot1";
+				Assert.Equal("/hubtest/longer", http.GetStringAsync(root + "/hubtest/longer/x").Result);
+				Assert.Equal("/hubtest", http.GetStringAsync(root + "/hubtest/x").Result);
+			}
+			finally { foreach (var r in routes) Janus.CWS.BrivoVio.Get.RemoveCws(r); }
 		}
 
 		/// <summary>The endpoint parses its port as a 16-bit signed number.</summary>

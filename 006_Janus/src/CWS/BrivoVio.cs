@@ -231,8 +231,8 @@ namespace Janus.CWS
 			{
 				_registeredRoutesLocker.Enter();
 
-				// Try to get the handler who's registered for this path
-				currentPath = _registeredRoutes.FirstOrDefault(path => context.Request.Path.StartsWith(path.Key));
+				// Try to get the handler who's registered for this path; the longest matching route wins
+				currentPath = _registeredRoutes.Where(path => context.Request.Path.StartsWith(path.Key)).OrderByDescending(path => path.Key.Length).FirstOrDefault();
 			}
 			finally
 			{

@@ -128,7 +128,7 @@ namespace Janus.Crestron.Blaze.PowerZone
                 }
                 else
                 {
-                    // No newline yet: the buffer is returned as null.
+                    // No newline yet: null is returned and the base keeps the text for the next read.
                     inputBuffer = null;
                 }
             }
@@ -163,7 +163,8 @@ namespace Janus.Crestron.Blaze.PowerZone
 
                 if (!match.Success)
                 {
-                    // Nothing matched: the buffer is returned as null and its text is dropped.
+                    // Nothing matched yet: null is returned and the base keeps the text, so the next
+                    // read is appended to it.
                     inputBuffer = null;
                 }
                 else

@@ -972,7 +972,9 @@ namespace Janus.Crestron.Blaze.PowerZone
 
             // This wrapper is the last user when its key is missing from the count or its count is
             // at most 1. For example, with two wrappers on a key, the first Dispose sees 2 and
-            // keeps the instance, and the second sees 1 and disposes it.
+            // keeps the instance, and the second sees 1 and disposes it. The count stays locked
+            // until it is decremented below, so no other Dispose or Initialize reads it between.
+            using var countLock = _wrapperCount.Acquire();
             var disposeInstance = _instanceId != null && (!_wrapperCount.ContainsKey(_instanceId) || _wrapperCount[_instanceId] <= 1);
 
             if (_instance != null)
