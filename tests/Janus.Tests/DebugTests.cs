@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Specialized;
 using System.IO;
+using System.Reflection;
+using System.Threading.Tasks;
+using Crestron.SimplSharp.WebScripting;
 using Janus.Debug;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -83,6 +87,68 @@ namespace Janus.Tests
 			var output = CaptureConsole(() => new Debug.Debug("Trace").e("traced line"));
 			Assert.DoesNotContain("traced line", output);
 			Assert.Contains("E traced line", Cmd("debug rolling print"));
+		}
+
+		[Fact]
+		public void RollingTraceTakesMoreBlocksWhileOn()
+		{
+			Cmd("debug subsystems *,rolling_trace_blocks=1");
+			Cmd("debug rolling on");
+			Cmd("debug subsystems *,rolling_trace_blocks=2");
+			var dbg = new Debug.Debug("Blocks");
+			for (int i = 0; i <= 1000; i++) dbg.e("block line " + i);
+			Assert.Contains("block line 1000", Cmd("debug rolling print"));
+		}
+
+		[Fact]
+		public void LoggingGoesOnWhileAnotherThreadChangesTraceAndPatterns()
+		{
+			Cmd("debug rolling on");
+			var logger = Task.Run(() => { for (int i = 0; i < 20000; i++) new Debug.Debug("Busy" + i % 50).e("busy line"); });
+			while (!logger.IsCompleted)
+				foreach (var line in new[] { "debug rolling off", "debug rolling on", "debug subsystems *,Busy1:4", "debug subsystems *" })
+					Cmd(line);
+			Assert.True(logger.Wait(20000));
+		}
+
+		[Fact]
+		public void PrintingSwitchedOnFromCodeAtStartUsesTheDefaultPattern()
+		{
+			// As at start: no pattern has been processed yet.
+			var patterns = typeof(Debug.Debug).GetField("_subsystemPatterns", BindingFlags.NonPublic | BindingFlags.Static);
+			patterns.SetValue(null, Activator.CreateInstance(patterns.FieldType));
+			Debug.Debug.setPrint(true);
+			Assert.Contains("fresh line", CaptureConsole(() => new Debug.Debug("Fresh").e("fresh line")));
+		}
+
+		[Fact]
+		public void SubsystemNamesAreTakenLiterally()
+		{
+			Cmd("debug print on");
+			Assert.Contains("Debug subsystem pattern: Room(,:3", Cmd("debug subsystems Room(,:3") + Cmd("debug status"));
+			Cmd("debug subsystems Outer+Inner");
+			Assert.Contains("nested line", CaptureConsole(() => new Debug.Debug("Outer+Inner").e("nested line")));
+		}
+
+		[Fact]
+		public void PersistOffStoresNoLaterChange()
+		{
+			Debug.Debug.SetPersistPath("http://127.0.0.1/debugtests");
+			Cmd("debug persist off");
+			Cmd("debug level 2");
+			// Nothing was stored since persist went off, so there is nothing to delete.
+			Assert.Contains("Failed to delete persistent debug status", Cmd("debug persist off"));
+		}
+
+		[Theory]
+		[InlineData("40000", 200)]
+		[InlineData("abc", 404)]
+		public void BroadcastPortRequestAnswers(string port, int status)
+		{
+			var context = new HttpCwsContext("GET", "/debug", new NameValueCollection { { "port", port } });
+			DebugBroadcaster.Get().ProcessRequest(context);
+			DebugBroadcaster.Get().ProcessRequest(new HttpCwsContext("GET", "/debug", new NameValueCollection { { "port", "8900" } }));
+			Assert.Equal(status, context.Response.StatusCode);
 		}
 
 		[Fact]

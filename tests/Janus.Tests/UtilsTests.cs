@@ -79,7 +79,7 @@ namespace Janus.Tests
 		[Theory]
 		[InlineData("42", 42L, 42, (ushort)42)]
 		[InlineData("-7", -7L, -7, (ushort)65529)]
-		[InlineData("4294967296", 4294967296L, 0, (ushort)0)]
+		[InlineData("4294967296", 4294967296L, null, (ushort)0)]
 		[InlineData("99999999999999999999", null, null, null)]
 		[InlineData("+5", null, null, null)]
 		[InlineData(null, null, null, null)]
@@ -238,6 +238,18 @@ namespace Janus.Tests
 			handler.CompleteMessageReceived += got.Add;
 			foreach (var chunk in chunks) handler.RxData(Encoding.ASCII.GetBytes(chunk));
 			Assert.Equal(messages, got);
+		}
+
+		[Fact]
+		public void RxDataHandlerClearDropsPartText()
+		{
+			var got = new List<string>();
+			var handler = new RxDataHandler();
+			handler.CompleteMessageReceived += got.Add;
+			handler.RxData(Encoding.ASCII.GetBytes("AB"));
+			handler.ClearDataBuffer();
+			handler.RxData(Encoding.ASCII.GetBytes("CD\r\n"));
+			Assert.Equal(new[] { "CD\r\n" }, got);
 		}
 
 		[Fact]

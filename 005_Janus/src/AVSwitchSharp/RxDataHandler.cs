@@ -34,6 +34,7 @@ namespace AVSwitchSharp
         public void ClearDataBuffer()
         {
             _rxBuffer = new byte[0];
+            table = null;
         }
 
         /// <summary>

@@ -184,11 +184,12 @@ namespace Janus.Debug
         private const uint ROLLING_TRACE_BLOCK_SIZE = 1000;
         private const uint DEFAULT_ROLLING_TRACE_BLOCKS = 50;
         /// <summary>
-        /// The array has _rollingTraceBlocks slots, each holding up to ROLLING_TRACE_BLOCK_SIZE
-        /// lines. It is null while the trace is off.
+        /// The array has the _rollingTraceBlocks slots set when the trace was switched on, each
+        /// holding up to ROLLING_TRACE_BLOCK_SIZE lines. It is null while the trace is off.
         /// </summary>
         private static List<string>[] _rollingTrace = null;
         private static uint _rtIndex = UInt32.MaxValue;    // None
+        private static Locker _lockRollingTrace = new Locker("DebugRollingTrace");
 
         // Persist status over code boundaries
         private static string _persistPath;
@@ -402,6 +403,7 @@ namespace Janus.Debug
                 ConsoleOut(id + msgText);
 
             // Write to the rolling debug trace, if enabled
+            using (_lockRollingTrace.Acquire())
             if (_rollingTrace != null)
             {
                 // The current block is filled until it holds ROLLING_TRACE_BLOCK_SIZE lines. The
@@ -412,7 +414,7 @@ namespace Janus.Debug
                 {
                     _rtIndex++;
 
-                    if (_rtIndex >= _rollingTraceBlocks)
+                    if (_rtIndex >= _rollingTrace.Length)
                         _rtIndex = 0;
 
                     _rollingTrace[_rtIndex] = new List<string>();
@@ -487,10 +489,11 @@ namespace Janus.Debug
         {
             // UInt32.MaxValue means the trace is off. _rtIndex is the block currently being
             // filled, and the blocks after it are older because of the wrap-around.
+            using (_lockRollingTrace.Acquire())
             if (_rtIndex != UInt32.MaxValue)
             {
                 // Dump the older rolling trace blocks, then the newer ones
-                for (uint i = _rtIndex; i < _rollingTraceBlocks; i++)
+                for (uint i = _rtIndex; i < _rollingTrace.Length; i++)
                     _dumpRollingTraceBlock(
                         i,
                         filter,
@@ -844,12 +847,21 @@ namespace Janus.Debug
             if (!_anyDebugWanted)
                 return false;
 
+            // Patterns are parsed lazily, so the default pattern applies when printing or the
+            // trace was switched on from code before any command.
+            if (_subsystemPatterns.Count == 0)
+                _processSubSystemPatterns(_status.SubSystemPattern);
+
             // A subsystem seen for the first time is classified against the current patterns and
             // cached, so the regexes run only once per name.
-            if (!_status.SubSystems.ContainsKey(subsystem))
-                _initSubsystem(subsystem);
+            int v;
+            using (_subSystemsLock.Acquire())
+            {
+                if (!_status.SubSystems.ContainsKey(subsystem))
+                    _initSubsystem(subsystem);
 
-            int v = _status.SubSystems[subsystem];
+                v = _status.SubSystems[subsystem];
+            }
             // -1 is resolved against the global level at the time of each call, so setLevel
             // affects default subsystems without re-parsing the patterns.
             if (v == -1)
@@ -1132,9 +1144,8 @@ namespace Janus.Debug
                         // follows the global debug level.
                         int value = number ?? -1;
 
-                        // This assumes a non-empty name. An entry such as ":3" has an empty group
-                        // 1, and indexing its first character throws.
-                        if (subsystem[0] == '-')
+                        // An entry such as ":3" has an empty name, which matches only the unnamed subsystem.
+                        if (subsystem.StartsWith("-"))
                         {
                             subsystem = subsystem.Substring(1);
                             // -2 marks the subsystem as off, as distinct from -1, which means use
@@ -1142,10 +1153,9 @@ namespace Janus.Debug
                             value = -2;
                         }
 
-                        // Literal dots are escaped and '*' becomes a regex wildcard. For example
-                        // "a.*" becomes "a\..*". No other regex characters are escaped, so they
-                        // keep their regex meaning.
-                        subsystem = subsystem.Replace(".", "\\.").Replace("*", ".*");
+                        // The name is taken literally and '*' becomes a regex wildcard. For example
+                        // "a.*" becomes "a\..*" and "Outer+Inner" matches only itself.
+                        subsystem = Regex.Escape(subsystem).Replace("\\*", ".*");
 
                         // Each name gives two patterns. One matches the name exactly and one
                         // matches any dotted child of it, so "net" covers "net" and "net.tcp" but
@@ -1294,6 +1304,7 @@ namespace Janus.Debug
 
             // Switching the trace on always allocates a fresh buffer, even if it was already on,
             // so any earlier trace content is lost.
+            using (_lockRollingTrace.Acquire())
             if (doRollingTrace)
             {
                 _rollingTrace =
@@ -1343,8 +1354,8 @@ namespace Janus.Debug
             try
             {
                 // Both the status and the broadcast client list are saved together on every
-                // change, whether or not PersistOn is set, as long as a store exists.
-                if (_persistStore != null)
+                // change while PersistOn is set and a store exists.
+                if (_persistStore != null && _status.PersistOn)
                 {
                     _persistStore.SetString("status", JsonConvert.SerializeObject(_status));
                     _persistStore.SetString(
@@ -1539,6 +1550,7 @@ namespace Janus.Debug
                             GenerateOutput("Show subsystem: " + (_status.ShowCategoryOn ? "on" : "off"), jsonResult);
 
                             GenerateOutput("Registered subsystems:", jsonResult);
+                            using (_subSystemsLock.Acquire())
                             foreach (var subsystem in _status.SubSystems.Keys)
                             {
                                 var sublvl = (_status.SubSystems[subsystem]);

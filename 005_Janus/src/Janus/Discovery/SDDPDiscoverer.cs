@@ -87,6 +87,7 @@ namespace Janus.Discovery
 					DBG.i ("Starting SDDP discovery");
 
 					_deviceTypes = deviceTypes;
+					_typeIndex = 0;
 
 					// listen for incoming data from anyone
 					_udp = new Janus.Comms.UDP ();

@@ -19,8 +19,8 @@ namespace Janus.Discovery
 
 		private bool _discoveryOn = false;
 		/// <summary>
-		/// One socket serves the whole life of the object. Each StartDiscovery call adds the
-		/// handlers again, so repeated starts deliver every datagram more than once.
+		/// One socket serves the whole life of the object. Each StartDiscovery call replaces its
+		/// handlers, so repeated starts deliver every datagram once.
 		/// </summary>
 		private UDP udp = new UDP();
 		private string _serviceType;
@@ -53,7 +53,9 @@ namespace Janus.Discovery
 			_serviceType = serviceType;
 
 			// listen for incoming data from anyone
+			this.udp.DataRX -= new Janus.Comms.Socket.J_SocketRXEventHandler(this.DataReceive);
 			this.udp.DataRX += new Janus.Comms.Socket.J_SocketRXEventHandler(this.DataReceive);
+			this.udp.SocketStatusChange -= new Janus.Comms.Socket.J_SocketStatusChangeEventHandler(this.OnConnectionChange);
 			this.udp.SocketStatusChange += new Janus.Comms.Socket.J_SocketStatusChangeEventHandler(this.OnConnectionChange);
 			udp.ConnectTo("239.255.255.250", 1900);
 		}

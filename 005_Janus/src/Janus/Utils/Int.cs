@@ -1,6 +1,6 @@
 namespace Janus.Utils {
 	/// <summary>
-	/// Parses via Long, then narrows to int without a range check, so 4294967296 yields 0.
+	/// Parses via Long, then narrows to int; values outside the int range, such as 4294967296, yield null.
 	/// </summary>
 	internal class Int {
 		/// <summary>
@@ -12,10 +12,10 @@ namespace Janus.Utils {
 		public static int? ParseOrNull(string value) {
 			// Input is a signed int
 			long? prx = Long.ParseOrNull(value);
-			// Non-numeric, null or out-of-range-for-long text gives null.
-			if (!prx.HasValue)
+			// Non-numeric, null or out-of-range-for-int text gives null.
+			if (!prx.HasValue || prx.Value < int.MinValue || prx.Value > int.MaxValue)
 				return null;
-			// Returns the value as an int.  This may overflow/reduce large values.
+			// Returns the value as an int.
 			return (int)prx.Value;
 		}
 	}

@@ -78,14 +78,16 @@ namespace Janus.Xml
             {
                 if (current == null)
                 {
-                    // Once a step is missing, current stays null and later parts start again from
-                    // the root, so the lookup can match a wrong node.
+                    // current is null only for the first part; a missing step returns at once.
                     current = _element.Element(ns + name);
                 }
                 else
                 {
                     current = current.Element(ns + name);
                 }
+
+                if (current == null)
+                { return (new Element()); }
             }
 
             if (current == null)
@@ -98,11 +100,15 @@ namespace Janus.Xml
         {
             // The name is used as given with no default namespace, unlike GetElement, so
             // namespaced documents may return an empty list.
+            if (IsNull())
+            { return new List<Element>(); }
             return _element.Elements(name).Select(xElement => new Element(xElement)).ToList();
         }
 
         public List<Element> GetElementList()
         {
+            if (IsNull())
+            { return new List<Element>(); }
             return _element.Elements().Select(xElement => new Element(xElement)).ToList();
         }
 
@@ -144,12 +150,12 @@ namespace Janus.Xml
             return null;
         }
 
-        public UInt16? GetValueAsUInt16()
+        public ushort? GetValueAsUInt16()
         {
             var value = GetValue();
             if (value != null)
             {
-                UInt16? parsedValue = Janus.Utils.UInt16.ParseOrNull(value);
+                ushort? parsedValue = Janus.Utils.UInt16.ParseOrNull(value);
                 if (parsedValue == null)
                 {
                     DBG.d("Unable to parse \"" + value + "\" as uint16");
@@ -246,9 +252,8 @@ namespace Janus.Xml
         {
             if ((!IsNull()))
             {
-                // XElement.Add throws if an attribute with the same name is already there.
-                XAttribute attr = new XAttribute(key, value);
-                _element.Add(attr);
+                // An attribute with the same name is replaced.
+                _element.SetAttributeValue(key, value);
             }
         }
 
