@@ -87,6 +87,23 @@ namespace Janus.Tests
 			}
 		}
 
+		[Fact]
+		public void UpnpSearchesAllByDefault()
+		{
+			using (var web = new WebServer { Respond = (c, b) => Task.FromResult((200, Description)) })
+			using (new GroupResponder(1900, q => !q.Contains("ST: ssdp:all\r\n") ? new string[0]
+				: new[] { "HTTP/1.1 200 OK\r\nST: urn:acme:device:amp:1\r\nLocation: " + web.Url + "desc.xml\r\n\r\n" }))
+			{
+				var found = new BlockingCollection<UpnpDevice>();
+				var d = new UpnpDiscoverer();
+				d.DeviceDiscovered += (s, dev) => found.Add(dev);
+				d.StartDiscovery();
+				Assert.Equal("Amp", found.Next().FriendlyName);
+				d.StopDiscovery();
+				d.Dispose();
+			}
+		}
+
 		static string Sddp(string start, string type, string driver = "Driver: \"amp.c4z\"\r\n")
 		{
 			return start + "\r\nFrom: \"127.0.0.1:1902\"\r\nHost: \"amp-1\"\r\nMax-Age: 1800\r\nType: \"" + type
@@ -115,6 +132,11 @@ namespace Janus.Tests
 				var notify = Loop.Bytes(Sddp("NOTIFY OFFLINE SDDP/1.0", "acme:amp:2"));
 				notifier.Send(notify, notify.Length, new IPEndPoint(GroupResponder.Local, 1902));
 				Assert.Equal("amp-1", offline.Next().HostName);
+
+				// Restarted with a longer list, then a shorter one: the search starts again at its first type.
+				d.StartDiscovery("other:thing", "acme:none");
+				d.StartDiscovery("acme:amp");
+				Assert.Equal("acme:amp:2", found.Next().ProductType);
 				d.StopDiscovery();
 				Assert.False(d.DiscoveryOn);
 				d.Dispose();

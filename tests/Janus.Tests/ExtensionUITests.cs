@@ -21,6 +21,8 @@ namespace Janus.Tests
         <button id=""go"" label=""Go"" action=""command:press"" />
         <toggle id=""power"" label=""Power"" value=""{power}"" />
         <listbutton id=""list"" label=""Items"" source=""{items}"" />
+        <toggleslider_uint id=""slide"" label=""Level"" slidervalue=""-3"" />
+        <segmentedslider id=""seg"" label=""Trim"" value=""1.5"" />
       </controls>
     </layout>
   </layouts>
@@ -87,6 +89,13 @@ namespace Janus.Tests
 
 			Assert.Null(ui.DispatchCommand("nope", new string[0]));
 			Assert.Null(ui.OnPropertySet("nope", 1));
+
+			// Literals that fit no integer (negative unsigned, a fraction) give 0; a literal label keeps what is assigned.
+			var slide = (EUIToggleSlider<uint>)ui["slide"];
+			Assert.Equal(0u, (uint)slide.SliderValue);
+			Assert.Equal(0, (int)((EUISegmentedSlider<int>)ui["seg"]).Value);
+			slide.Label = "Volume";
+			Assert.Equal("Volume", (string)slide.Label);
 		}
 	}
 }

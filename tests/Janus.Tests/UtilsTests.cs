@@ -182,6 +182,7 @@ namespace Janus.Tests
 			Assert.Null(port.GetAttributeAsInt("bad"));
 			Assert.Null(port.GetAttribute("absent"));
 			Assert.Null(device.GetElement("friendlyName").GetValueAsLong());
+			Assert.Equal("Amp", Assert.Single(device.GetElementList("friendlyName")).GetValueAsString());
 
 			var missing = root.GetElement("device.nothing.deeper");
 			Assert.True(missing.IsNull());
@@ -189,6 +190,8 @@ namespace Janus.Tests
 			Assert.Null(missing.GetValueAsInt());
 			Assert.Null(missing.GetAttribute("n"));
 			Assert.True(missing.GetElement("x").IsNull());
+			Assert.Empty(missing.GetElementList("x"));
+			Assert.Empty(missing.GetElementList());
 		}
 
 		[Fact]

@@ -20,8 +20,8 @@ namespace Janus.Comms
         {}
         public void Dispose ()
         {
-            // Disconnect runs before disposing, so _client must already exist; calling this before
-            // ConnectTo dereferences a null client.
+            // Disconnect runs before disposing; before any ConnectTo there is no client, and
+            // Disconnect only raises DISCONNECTED.
             Disconnect();
             if (null != _client)
             {
@@ -102,8 +102,11 @@ namespace Janus.Comms
         public override void Disconnect ()
         {   
             DBG.d("Disconnecting: "+RemoteAddress+":"+Port);
-            // Requires a prior ConnectTo; _client is not null-checked here.
-            _client.DisableUDPServer();
+            // Before any ConnectTo there is no client to disable.
+            if (null != _client)
+            {
+                _client.DisableUDPServer();
+            }
             Raise_SocketStatusChange(this, J_SocketStatus.DISCONNECTED);
         }
 

@@ -216,6 +216,8 @@ namespace Janus.Comms
 				
 				DBG.e(String.Format("ReceiveCallback Exception : {0}", ex.ToString()));
 				
+				// A handler's failure must not end receiving; re-arm as on success.
+				cws.ReceiveAsync();
 				return -1;
 			}
 			cws.ReceiveAsync();

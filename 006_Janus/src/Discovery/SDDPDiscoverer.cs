@@ -71,6 +71,7 @@ namespace Janus.Discovery
                     // The type list is replaced only when a new socket is created, so searches
                     // never see a list that was changed mid-run.
                     _deviceTypes = deviceTypes;
+                    _typeIndex = 0;
                     _udp = new UDP();
                     _udp.DataRX += _dataReceive;
                     _udp.SocketStatusChange += _onConnectionChange;

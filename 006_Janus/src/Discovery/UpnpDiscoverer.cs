@@ -25,8 +25,8 @@ namespace Janus.Discovery
         bool _discoveryOn = false;
         string _serviceType;
         /// <summary>
-        /// One socket serves the whole lifetime; each StartDiscovery adds the handlers again, so
-        /// calling it twice doubles every event.
+        /// One socket serves the whole lifetime; each StartDiscovery removes its handlers before
+        /// adding them, so they are attached once however often it is called.
         /// </summary>
         UDP udp = new UDP();
         HTTPClient httpFetch = new HTTPClient();
@@ -38,8 +38,8 @@ namespace Janus.Discovery
 
         override public void StartDiscovery()
         {
-            // An empty service type is sent as an empty ST header.
-            StartDiscovery("");
+            // "ssdp:all" is the search target that every device answers.
+            StartDiscovery("ssdp:all");
         }
 
         virtual public void StartDiscovery(string serviceType)
@@ -48,6 +48,8 @@ namespace Janus.Discovery
             // 1900
             DBG.i("Starting discovery");
             _serviceType = serviceType;
+            udp.DataRX -= DataReceive;
+            udp.SocketStatusChange -= OnConnectionChange;
             udp.DataRX += DataReceive;
             udp.SocketStatusChange += OnConnectionChange;
             udp.ConnectTo("239.255.255.250", 1900);
@@ -138,10 +140,11 @@ namespace Janus.Discovery
                     }
                     if (locationString.Length > 7)
                     {
+                        // The host ends at the port's ':' or, with no port given, at the path's '/'.
                         string url = locationString.Substring(7);
-                        if (-1 != url.IndexOf(":"))
+                        if (-1 != url.IndexOfAny(new char[] { ':', '/' }))
                         {
-                            url = url.Substring(0, url.IndexOf(":"));
+                            url = url.Substring(0, url.IndexOfAny(new char[] { ':', '/' }));
                             string result = null;
                             try
                             {
@@ -160,9 +163,9 @@ namespace Janus.Discovery
                                 UpnpDevice device = null;
                                 try
                                 {
-                                    // Any missing element throws and the device is dropped, since
-                                    // device stays null only when the throw happens before
-                                    // construction.
+                                    // A missing element reads as an empty element with a null
+                                    // value, so only that field stays null; only a description
+                                    // that does not parse throws, before the device is built.
                                     Janus.Xml.Element root = Janus.Xml.Element.Parse(result);
                                     Janus.Xml.Element parsed = root.GetElement("device");
                                     device = new UpnpDevice();
@@ -182,8 +185,7 @@ namespace Janus.Discovery
                                 {
                                     Debug.Debug.LogException(ex);
                                 }
-                                // A device built before a later field failed is still raised with
-                                // the fields set so far.
+                                // device is null only when the description did not parse.
                                 if (null != device)
                                 {
                                     RaiseDiscovery(device);

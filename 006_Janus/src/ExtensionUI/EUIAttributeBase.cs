@@ -38,7 +38,7 @@ namespace Janus.ExtensionUI
 
         /// <summary>
         /// This only fills _value. When assigned through a property setter, setValue then copies
-        /// that value into the bound property.
+        /// that value into the attribute and its bound property.
         /// </summary>
         public static implicit operator EUIAttributeBase<T>(T other)
         {
@@ -68,11 +68,12 @@ namespace Janus.ExtensionUI
         }
 
         /// <summary>
-        /// Copies the raw _value of the source, not its bound property value, and does nothing
-        /// while unbound.
+        /// Copies the raw _value of the source, not its bound property value: into _value, and
+        /// into the bound property when there is one.
         /// </summary>
         internal void setValue(EUIAttributeBase<T> value)
         {
+            _value = value._value;
             if (_prop != null)
             {
                 _prop.Value = value._value;

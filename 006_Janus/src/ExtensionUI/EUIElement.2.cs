@@ -68,12 +68,12 @@ namespace Janus.ExtensionUI {
 			TYPE_MAP[typeof(string)] = DevicePropertyType.String;
 			TYPE_MAP[typeof(ObjectList)] =  DevicePropertyType.ObjectList;
 			
-			PARSER_MAP[typeof(Int16)] = s => { return Int16.Parse(s); };
-			PARSER_MAP[typeof(Int32)] = s => { return Int32.Parse(s); };
-			PARSER_MAP[typeof(Int64)] = s => { return Int64.Parse(s); };
-			PARSER_MAP[typeof(UInt16)] = s => { return UInt16.Parse(s); };
-			PARSER_MAP[typeof(UInt32)] = s => { return UInt32.Parse(s); };
-			PARSER_MAP[typeof(UInt64)] = s => { return UInt64.Parse(s); };
+			PARSER_MAP[typeof(Int16)] = s => { Int16 n; Int16.TryParse(s, out n); return n; };
+			PARSER_MAP[typeof(Int32)] = s => { Int32 n; Int32.TryParse(s, out n); return n; };
+			PARSER_MAP[typeof(Int64)] = s => { Int64 n; Int64.TryParse(s, out n); return n; };
+			PARSER_MAP[typeof(UInt16)] = s => { UInt16 n; UInt16.TryParse(s, out n); return n; };
+			PARSER_MAP[typeof(UInt32)] = s => { UInt32 n; UInt32.TryParse(s, out n); return n; };
+			PARSER_MAP[typeof(UInt64)] = s => { UInt64 n; UInt64.TryParse(s, out n); return n; };
 			PARSER_MAP[typeof(float)] = s => { return float.Parse(s); };
 			PARSER_MAP[typeof(double)] = s => { return double.Parse(s); };
 			
@@ -123,8 +123,8 @@ namespace Janus.ExtensionUI {
 			_recordAttribute(attr, binder, prop);
 			
 			// A literal is only parsed when no property was bound. Text that does not fit
-			// NUMBER_PATTERN gives default(T), for example 0. The parse can still throw if the
-			// number is out of range for T, such as "70000" for Int16.
+			// NUMBER_PATTERN, or that T cannot hold (such as "1.5" for Int32 or "70000" for
+			// Int16), gives default(T), for example 0.
 			return (prop == null && attrValue != null && NUMBER_PATTERN.IsMatch(attrValue)) 
 				? (T)(PARSER_MAP[typeof(T)](attrValue)) 
 				: default(T);

@@ -98,11 +98,19 @@ namespace Janus.Xml
 		
 		public List<Element> GetElementList(string name)
 		{
-			return _element.Elements(name).Select(xElement => new Element(xElement)).ToList();
+			if (IsNull())
+			{
+				return new List<Element>();
+			}
+			return _element.Elements(_element.GetDefaultNamespace() + name).Select(xElement => new Element(xElement)).ToList();
 		}
 
 		public List<Element> GetElementList()
 		{
+			if (IsNull())
+			{
+				return new List<Element>();
+			}
 			return _element.Elements().Select(xElement => new Element(xElement)).ToList();
 		}
 
