@@ -23,12 +23,15 @@ namespace Janus.Tests
 			PING_TIME_PERIOD = 0;
 		}
 
-		public static LineHandler Over(int port)
+		/// <summary>With spacing, text goes a character at a time, each released by an echo or, with
+		/// no echo, by the echo timer of spacingMs.</summary>
+		public static LineHandler Over(int port, bool spacing = false, int spacingMs = 0)
 		{
 			var tcp = new TCPSocketClient();
 			tcp.Initialise("127.0.0.1", port, 1024);
 			var h = new LineHandler();
-			h.Initialize(tcp);
+			h.ECHO_CHAR_CONNECTION_TIMEOUT = spacingMs;
+			h.Initialize(tcp, false, spacing);
 			return h;
 		}
 
@@ -55,6 +58,18 @@ namespace Janus.Tests
 			if (poll != null) AddMessage(poll.Msg);
 		}
 
+	}
+
+	/// <summary>A handler that keeps the base class's input parser.</summary>
+	class PlainHandler : MessageHandler.MessageHandler
+	{
+		public PlainHandler(int port)
+		{
+			PING_TIME_PERIOD = 0;
+			var tcp = new TCPSocketClient();
+			tcp.Initialise("127.0.0.1", port, 1024);
+			Initialize(tcp);
+		}
 	}
 
 	public class MessageHandlerTests
@@ -125,14 +140,16 @@ namespace Janus.Tests
 			int port = Loop.FreeTcpPort(), z = 0;
 			using (var h = LineHandler.Over(port))
 			{
+				h.AddMessage(LineHandler.M("Y", 10000));
 				h.AddMessage(LineHandler.M("Z", 10000));
 				h.OpenComms();
 				System.Threading.Thread.Sleep(700);
-				// The device drops the first connection on receiving Z; Z goes again on the next.
-				using (var dev = new LineDevice(port) { Answer = l => ++z == 1 ? LineDevice.Close : "ok\n" })
+				// The device drops the first connection on receiving Z; Z goes again on the next, and
+				// Y, answered already, does not.
+				using (var dev = new LineDevice(port) { Answer = l => l == "Z" && ++z == 1 ? LineDevice.Close : "ok\n" })
 				{
-					Expect(dev.Seen, "1:Z", "1:closed", "2:Z");
-					Expect(h.Lines, "Z>ok");
+					Expect(dev.Seen, "1:Y", "1:Z", "1:closed", "2:Z");
+					Expect(h.Lines, "Y>ok", "Z>ok");
 				}
 			}
 		}
@@ -147,11 +164,14 @@ namespace Janus.Tests
 				var urgent = LineHandler.M("urgent");
 				urgent.Priority = 5;
 				h.AddMessage(urgent);
+				// A tagged message replaces a queued one with its tag.
+				h.AddMessage(new MessageItem("v1\n", "vol", 3000));
+				h.AddMessage(new MessageItem("v2\n", "vol", 3000));
 				// A new block replaces a queued block with the same tag.
 				h.AddMessageSequence(new[] { LineHandler.M("a"), LineHandler.M("b"), LineHandler.M("c") }, "seq");
 				h.AddMessageSequence(new[] { LineHandler.M("d"), LineHandler.M("e") }, "seq");
 				h.OpenComms();
-				Expect(dev.Seen, "1:urgent", "1:low", "1:d", "1:e");
+				Expect(dev.Seen, "1:urgent", "1:low", "1:v2", "1:d", "1:e");
 
 				// A block already started is finished before the next one with its tag.
 				h.AddMessageSequence(new[] { LineHandler.M("f"), LineHandler.M("g"), LineHandler.M("h") }, "seq");
@@ -177,6 +197,33 @@ namespace Janus.Tests
 				Assert.True(dev.Seen.Quiet(300));
 			}
 		}
+
+		[Fact]
+		public void UnansweredMessagesTimeOutWithCharacterSpacingOrTheBaseParser()
+		{
+			using (var dev = new LineDevice())
+			using (var h = LineHandler.Over(dev.Port, spacing: true, spacingMs: 20))
+			{
+				// Bytes go whole, and their timeout moves the queue on.
+				h.AddMessage(new MessageItem(Loop.Bytes("A\n"), 300, MessageHandlerBase.EXPECT_NO_RESPONSE));
+				h.AddMessage(new MessageItem(Loop.Bytes("B\n"), 300, MessageHandlerBase.EXPECT_NO_RESPONSE));
+				// Without echo each character follows the last after spacingMs; with the timer
+				// inhibited the text is never timed out.
+				h.AddMessage(new MessageItem("CD\n", 300, 0) { InhibitTimer = true });
+				h.OpenComms();
+				Expect(dev.Seen, "1:A", "1:B", "1:CD");
+				Assert.True(dev.Seen.Quiet(700));
+			}
+			using (var dev = new LineDevice { Answer = l => "ok\n" })
+			using (var h = new PlainHandler(dev.Port))
+			{
+				// The base parser takes no reply, so E's timeout sends F.
+				h.AddMessage(new MessageItem("E\n", 300, MessageHandlerBase.EXPECT_NO_RESPONSE));
+				h.AddMessage(new MessageItem("F\n", 300, MessageHandlerBase.EXPECT_NO_RESPONSE));
+				h.OpenComms();
+				Expect(dev.Seen, "1:E", "1:F");
+			}
+		}
 	}
 
 	public class PollerTests
@@ -200,6 +247,18 @@ namespace Janus.Tests
 			Assert.True(p.ChangeMessageRepeatMode("D", JPoller.POLL_REPEAT));
 			p.Remove("H2");
 			Assert.Equal("H1 H1 H1 H1 H1 H1 H1 H1 H1 H1 D", Next(11));
+		}
+
+		[Fact]
+		public void ACycleCompletesAfterEverySingleItemRetired()
+		{
+			var p = new JPoller();
+			p.Add(new MessageItem("S"), "S", JPoller.PRIORITY_HIGH, JPoller.POLL_SINGLE);
+			Assert.Equal("S", p.GetNextPollMessage().Tag);
+			Assert.True(p.PollCycleComplete());
+			p.Add(new MessageItem("H"), "H", JPoller.PRIORITY_HIGH, JPoller.POLL_REPEAT);
+			Assert.Equal("H", p.GetNextPollMessage().Tag);
+			Assert.True(p.PollCycleComplete());
 		}
 	}
 }

@@ -81,7 +81,7 @@ public class MessageHandler : MessageHandlerBase {
                                            out bool async) {
         more = false;
         async = false;
-        return "";
+        return null;
     }
     protected virtual string OnHandleInputOnClose(string inputBuffer,
                                                   MessageItem lastSent,
@@ -99,10 +99,10 @@ public class MessageHandler : MessageHandlerBase {
             return;
         }
 
-        // In character-spacing mode the queue timer is started in the spaced branch below instead,
-        // so it is not started twice.
+        // In character-spacing mode the queue timer for text is started in the spaced branch below
+        // instead, so it is not started twice.
         if (!msg.InhibitTimer) {
-            if (!this._characterSpacing) {
+            if (!this._characterSpacing || msg.Message is byte[] || msg.Message is IByteEncodedMessage || msg.Message is HTTPMsg) {
                 this.StartQueueTimer(msg.Timeout, msg.Retries);
             }
         }
@@ -126,11 +126,14 @@ public class MessageHandler : MessageHandlerBase {
         } else {
             var data = msg.Message.ToString();
 
-            this.StartQueueTimer(msg.Timeout, msg.Retries);
+            if (!msg.InhibitTimer) {
+                this.StartQueueTimer(msg.Timeout, msg.Retries);
+            }
             this.StartEchoTimer();
 
-            // Only the first character is sent now. Each echoed reply then releases the next one
-            // through SendNextSpacedChar. An empty message string throws here.
+            // Only the first character is sent now. Each echoed reply, or without serial echo each
+            // echo timeout, then releases the next one through SendNextSpacedChar. An empty message
+            // string throws here.
             this._spacedChar = data[0];
             var charBytes = ENCODING.GetBytes(this._spacedChar.ToString().ToCharArray());
             this.ao.dbin("COMMS > ", charBytes, "COMMS");
@@ -301,9 +304,14 @@ public class MessageHandler : MessageHandlerBase {
 
     /// <summary>
     /// On echo timeout the same character is sent again and the timer is re-armed. This repeats
-    /// until an echo arrives or the timer is stopped.
+    /// until an echo arrives or the timer is stopped. Without serial echo the timer only spaces
+    /// the characters, so the next one is sent instead.
     /// </summary>
     private void EchoTimeOut(AsyncTimer firedBy) {
+        if (!this._hasSerialEcho) {
+            this.SendNextSpacedChar();
+            return;
+        }
         this.StartEchoTimer();
         var bytes = ENCODING.GetBytes(this._spacedChar.ToString().ToCharArray());
         this._comms.SendData(bytes);

@@ -314,8 +314,8 @@ namespace Janus.MessageHandler
 			{
 				// Matching items are marked by nulling Message rather than removed, so this
 				// foreach stays valid; SendNextMessage skips nulled items when it dequeues.
-				// Deletion starts only at a matching BLOCKSTART or SINGLE and carries through
-				// INBLOCK items until a BLOCKEND. Example: [A:START, A:IN, A:END, B:SINGLE] with
+				// Deletion starts only at a matching BLOCKSTART or SINGLE, and from a BLOCKSTART
+				// carries through INBLOCK items until a BLOCKEND. Example: [A:START, A:IN, A:END, B:SINGLE] with
 				// tag A nulls the first three. A block whose start has already been dequeued has
 				// no BLOCKSTART here, so its remaining items are kept and the block finishes. Any
 				// non-matching item resets the run.
@@ -332,7 +332,7 @@ namespace Janus.MessageHandler
 							mi.Message = null; //Mark for deletion. Skipped when dequeued.
 						}
 						//Check if BLOCKEND
-						deleteBlock = deleteBlock && (mi.TagBlock != BlockTagsType.BLOCKEND && mi.TagBlock != BlockTagsType.NONE);
+						deleteBlock = deleteBlock && (mi.TagBlock != BlockTagsType.BLOCKEND && mi.TagBlock != BlockTagsType.NONE && mi.TagBlock != BlockTagsType.SINGLE);
 					}
 					else
 					{
@@ -402,12 +402,12 @@ namespace Janus.MessageHandler
 			{
 				msgItm.TagBlock = BlockTagsType.SINGLE;
 			}
-			// Only items that begin a block clear earlier blocks with the same tag. If INBLOCK or
-			// BLOCKEND items did this, they would delete their own sequence's start, queued just
-			// before.
+			// Only items that begin a block, or stand alone, clear earlier blocks with the same tag.
+			// If INBLOCK or BLOCKEND items did this, they would delete their own sequence's start,
+			// queued just before.
 			if (msgItm.Tag != null)
 			{
-				if (msgItm.TagBlock == BlockTagsType.BLOCKSTART || msgItm.TagBlock == BlockTagsType.NONE)
+				if (msgItm.TagBlock == BlockTagsType.BLOCKSTART || msgItm.TagBlock == BlockTagsType.SINGLE)
 				{
 					this.ao.d("Adding: " + msgItm.Message + " and removing all previous with tag: " + msgItm.Tag);
 					RemoveTaggedBlocks(msgItm.Tag);
@@ -569,10 +569,10 @@ namespace Janus.MessageHandler
 			this.ao.v("Sending [" + msg.Tag + "]: " + _safeMsg(msg.Message));
 			if (_currentMessage != null)
 			{
-				// The retry list is reset only when the previous message was BLOCKEND or NONE.
-				// Otherwise each sent message is appended, so Disconnect can requeue everything
-				// sent since that point.
-				if (_currentMessage.TagBlock == BlockTagsType.BLOCKEND || _currentMessage.TagBlock == BlockTagsType.NONE)
+				// The retry list is reset only when the previous message was BLOCKEND, SINGLE or
+				// NONE. Otherwise each sent message is appended, so Disconnect can requeue
+				// everything sent since that point.
+				if (_currentMessage.TagBlock == BlockTagsType.BLOCKEND || _currentMessage.TagBlock == BlockTagsType.SINGLE || _currentMessage.TagBlock == BlockTagsType.NONE)
 				{
 					_lstRetry.Clear();
 				}

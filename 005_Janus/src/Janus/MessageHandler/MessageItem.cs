@@ -63,12 +63,13 @@ namespace Janus.MessageHandler
 		}
 
 		/// <summary>
-		/// The copy resets Priority to 0 and does not carry over InhibitTimer or the queue
-		/// timestamp. Message and ResponseHandler references are shared, not duplicated.
+		/// The copy resets Priority to 0 and does not carry over the queue timestamp. Message and
+		/// ResponseHandler references are shared, not duplicated.
 		/// </summary>
 		public MessageItem(MessageItem messageItem)
 			: this(messageItem.Message, messageItem.Tag, messageItem.TagBlock, messageItem.Timeout, messageItem.ResponseHandler, messageItem.Retries, 0)
 		{
+			InhibitTimer = messageItem.InhibitTimer;
 		}
 
 		/// <summary>

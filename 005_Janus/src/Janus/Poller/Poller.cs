@@ -386,76 +386,81 @@ namespace Janus.Poller
 		/// <returns>A list of PollMessageItem containing messages usually high priority messages for host.</returns>
 		public List<PollMessageItem> GetNextPollMessages()
 		{
+			// Taken for the whole fetch, since Add, Remove and Clear change the queues and cursors.
+			try {
+				_pollerLock.Lock ();
+				// -----------------------------
+				// Determine which priority queue to look at: ie. 10:1 its 1:1 if there are no high priority
+				// requests.
+				List<PollMessageItem> hq = intPollQueue[PRIORITY_HIGH];
+				PollData hp = _pollData[PRIORITY_HIGH];
 
-			// -----------------------------
-			// Determine which priority queue to look at: ie. 10:1 its 1:1 if there are no high priority
-			// requests.
-			List<PollMessageItem> hq = intPollQueue[PRIORITY_HIGH];
-			PollData hp = _pollData[PRIORITY_HIGH];
+				// High is chosen when the low queue is empty, or when high has sendable items and
+				// fewer than the weighting have gone out since the last low poll. With weighting 10
+				// that gives ten highs, then one low.
+				int qPriority = ((intPollQueue [PRIORITY_LOW].Count == 0)
+					|| (((hq.Count - hp.Retired) > 0) && (_highCount < (_weighting))))
+				? PRIORITY_HIGH : PRIORITY_LOW;
 
-			// High is chosen when the low queue is empty, or when high has sendable items and
-			// fewer than the weighting have gone out since the last low poll. With weighting 10
-			// that gives ten highs, then one low.
-			int qPriority = ((intPollQueue [PRIORITY_LOW].Count == 0)
-				|| (((hq.Count - hp.Retired) > 0) && (_highCount < (_weighting))))
-			? PRIORITY_HIGH : PRIORITY_LOW;
+				// Get the next n High/Low priority items to send - based on the '_weighting' variable, which
+				// changes when we have reached a 10 high priority polls. Only one low priority poll will 
+				// be sent unless all items in the high priority queue will be polled (_pollAllHigh == true)
+				// for instance when displaying display names or layouts.
+				List<PollMessageItem> message = new List<PollMessageItem>();
+				bool cycleComplete = false;
 
-			// Get the next n High/Low priority items to send - based on the '_weighting' variable, which
-			// changes when we have reached a 10 high priority polls. Only one low priority poll will 
-			// be sent unless all items in the high priority queue will be polled (_pollAllHigh == true)
-			// for instance when displaying display names or layouts.
-			List<PollMessageItem> message = new List<PollMessageItem>();
-			bool cycleComplete = false;
+				List<PollMessageItem> q = intPollQueue[qPriority];
+				PollData pd = _pollData[qPriority];
 
-			List<PollMessageItem> q = intPollQueue[qPriority];
-			PollData pd = _pollData[qPriority];
+				if (qPriority == PRIORITY_HIGH && _pollAllHigh == true) {
+					// Variable needs to be set to True When the higher priority poll
+					// should request all high priority poll items. For instance if the
+					// device was just discovered, and we want all the details that are in the
+					// high priority queue.
 
-			if (qPriority == PRIORITY_HIGH && _pollAllHigh == true) {
-				// Variable needs to be set to True When the higher priority poll
-				// should request all high priority poll items. For instance if the
-				// device was just discovered, and we want all the details that are in the
-				// high priority queue.
+					pd.Index = -1;
+					pd.DoneAll = false;
 
-				pd.Index = -1;
-				pd.DoneAll = false;
+					do {
+						bool cCompleteTemp;
+						PollMessageItem nextItem = _nextItem (q, pd, out cCompleteTemp);
+						if (nextItem != null) {
+							message.Add (nextItem);
+						}
 
-				do {
+						cycleComplete |= cCompleteTemp;
+					} while(pd.DoneAll == false && cycleComplete == false);
+					
+					_highCount = _highCount + 1;
+
+				} else {
+					// Get the next item from the list.
 					bool cCompleteTemp;
 					PollMessageItem nextItem = _nextItem (q, pd, out cCompleteTemp);
 					if (nextItem != null) {
 						message.Add (nextItem);
 					}
 
-					cycleComplete |= cCompleteTemp;
-				} while(pd.DoneAll == false && cycleComplete == false);
-					
-				_highCount = _highCount + 1;
+					cycleComplete = cCompleteTemp;
 
-			} else {
-				// Get the next item from the list.
-				bool cCompleteTemp;
-				PollMessageItem nextItem = _nextItem (q, pd, out cCompleteTemp);
-				if (nextItem != null) {
-					message.Add (nextItem);
+					if(qPriority == PRIORITY_LOW) {
+						_highCount = 0;
+					} else {
+						_highCount = _highCount + 1;
+					}
 				}
 
-				cycleComplete = cCompleteTemp;
-
-				if(qPriority == PRIORITY_LOW) {
-					_highCount = 0;
-				} else {
-					_highCount = _highCount + 1;
+				if (cycleComplete) {
+					_pollCycleComplete=true;
+					// The ratio goes from its start-up value to the standard one after the first full
+					// cycle and stays there.
+					_weighting = _standardWeighting;
 				}
-			}
 
-			if (cycleComplete) {
-				_pollCycleComplete=true;
-				// The ratio goes from its start-up value to the standard one after the first full
-				// cycle and stays there.
-				_weighting = _standardWeighting;
+				return message;
+			} finally {
+				_pollerLock.Unlock ();
 			}
-
-			return message;
 		}
 
 		private PollMessageItem _nextItem (List<PollMessageItem> queue, PollData data, out bool cycleComplete)
@@ -476,8 +481,9 @@ namespace Janus.Poller
 					item = queue [data.Index];
 
 					// check if we have done all of the items in the queue
-					// some may be disabled!
-					if (data.Index == data.LastIndex) {
+					// some may be disabled! With no end marker (-1, as after every item retired)
+					// the round ends at the last item.
+					if (data.Index == (data.LastIndex < 0 ? queue.Count () - 1 : data.LastIndex)) {
 						data.DoneAll = true;
 						cycleComplete = _checkCycleComplete ();
 					}
