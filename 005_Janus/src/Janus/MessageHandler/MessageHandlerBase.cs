@@ -315,10 +315,10 @@ namespace Janus.MessageHandler
 				// Matching items are marked by nulling Message rather than removed, so this
 				// foreach stays valid; SendNextMessage skips nulled items when it dequeues.
 				// Deletion starts only at a matching BLOCKSTART or SINGLE, and from a BLOCKSTART
-				// carries through INBLOCK items until a BLOCKEND. Example: [A:START, A:IN, A:END, B:SINGLE] with
-				// tag A nulls the first three. A block whose start has already been dequeued has
-				// no BLOCKSTART here, so its remaining items are kept and the block finishes. Any
-				// non-matching item resets the run.
+				// carries through INBLOCK items until a BLOCKEND. Example: [A:START, A:IN, A:END,
+				// B:SINGLE] with tag A nulls the first three. A block whose start has already been
+				// dequeued has no BLOCKSTART here, so its remaining items are kept and the block
+				// finishes. Any non-matching item resets the run.
 				foreach (MessageItem mi in this._lstMessages)
 				{
 					//Each iteration has to assess the last blockTag and decide

@@ -9,7 +9,7 @@ namespace Janus.MessageHandler
 	public class MessageItem : ICloneable
 	{
 		/// <summary>
-		/// Not set by any constructor, so it is false unless assigned.
+		/// Set by no constructor but the copy one, so it is false unless assigned or copied.
 		/// </summary>
 		public bool InhibitTimer;
 
