@@ -9,7 +9,7 @@ namespace Janus.MessageHandler
 	public class MessageItem : ICloneable
 	{
 		/// <summary>
-		/// Not set by any constructor, so it is false unless assigned.
+		/// Set by no constructor but the copy one, so it is false unless assigned or copied.
 		/// </summary>
 		public bool InhibitTimer;
 
@@ -63,12 +63,13 @@ namespace Janus.MessageHandler
 		}
 
 		/// <summary>
-		/// The copy resets Priority to 0 and does not carry over InhibitTimer or the queue
-		/// timestamp. Message and ResponseHandler references are shared, not duplicated.
+		/// The copy resets Priority to 0 and does not carry over the queue timestamp. Message and
+		/// ResponseHandler references are shared, not duplicated.
 		/// </summary>
 		public MessageItem(MessageItem messageItem)
 			: this(messageItem.Message, messageItem.Tag, messageItem.TagBlock, messageItem.Timeout, messageItem.ResponseHandler, messageItem.Retries, 0)
 		{
+			InhibitTimer = messageItem.InhibitTimer;
 		}
 
 		/// <summary>
