@@ -3,7 +3,10 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using System.Linq;
+using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Janus.Comms;
 using Janus.MessageHandler;
@@ -97,6 +100,39 @@ namespace Janus.Tests
 				stop.Cancel();
 			}
 		}
+
+		[Fact]
+		public void DigestChallengeIsAnsweredForAPostAndEveryCookieIsRead()
+		{
+			var client = new HTTPClient();
+			client.Initialise("user", "pw");
+			using (var web = new WebServer())
+			using (var h = RecordingHttpHandler.Open(client))
+			{
+				web.Respond = (ctx, body) =>
+				{
+					string auth = ctx.Request.Headers["Authorization"] ?? "";
+					if ((ctx.Request.Headers["Cookie"] ?? "").Contains("session_id=s2")) return Task.FromResult((200, "still in"));
+					if (!auth.StartsWith("Digest "))
+					{
+						ctx.Response.Headers.Add("WWW-Authenticate", "Digest realm=\"r\", nonce=\"bm9uY2U=\", qop=\"auth,auth-int\"");
+						return Task.FromResult((401, "who?"));
+					}
+					var f = Regex.Matches(auth, "(\\w+)=\"?([^\",]*)").ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Value);
+					string Md5(string t) => Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes(t)));
+					string want = Md5(Md5("user:r:pw") + ":bm9uY2U=:" + f["nc"] + ":" + f["cnonce"] + ":auth:" + Md5(ctx.Request.HttpMethod + ":" + ctx.Request.Url.AbsolutePath));
+					if (f["response"] != want) return Task.FromResult((401, "wrong digest"));
+					ctx.Response.Headers.Add("Set-Cookie", "lang=en; Path=/");
+					ctx.Response.Headers.Add("Set-Cookie", "session_id=s2; Path=/");
+					return Task.FromResult((200, "in"));
+				};
+				h.Send("POST", web.Url + "login", "me");
+				Assert.Equal("ok 200 in", h.Results.Next());
+				// The session cookie of the second Set-Cookie goes back.
+				h.Send("GET", web.Url + "next");
+				Assert.Equal("ok 200 still in", h.Results.Next());
+			}
+		}
 	}
 
 	public class HttpServerTests
@@ -105,8 +141,9 @@ namespace Janus.Tests
 		{
 			public void HandleResponse(System.Net.Sockets.Socket socket, string request)
 			{
-				string first = request.Split("\r\n")[0];
-				socket.Send(Loop.Bytes("HTTP/1.1 200 OK\r\nContent-Length: " + first.Length + "\r\nConnection: close\r\n\r\n" + first));
+				// The first line and the body
+				var first = Encoding.UTF8.GetBytes(request.Split("\r\n")[0] + request.Substring(request.IndexOf("\r\n\r\n") + 4));
+				socket.Send(Loop.Bytes("HTTP/1.1 200 OK\r\nContent-Length: " + first.Length + "\r\nConnection: close\r\n\r\n").Concat(first).ToArray());
 				socket.Close();
 			}
 		}
@@ -124,6 +161,31 @@ namespace Janus.Tests
 				var refused = Assert.ThrowsAny<AggregateException>(() => http.GetStringAsync("http://127.0.0.1:" + port + "/").Result);
 				Assert.IsType<SocketException>(refused.InnerException.InnerException);
 			}
+		}
+
+		[Fact]
+		public void ReadsARequestOfExactly1024BytesAndOneSplitAcrossPackets()
+		{
+			int port = Loop.FreeTcpPort();
+			var server = new HTTPServer();
+			server.Initialise(port, new Reply());
+			string Ask(params byte[][] parts)
+			{
+				using (var c = new TcpClient("127.0.0.1", port))
+				{
+					var st = c.GetStream();
+					st.ReadTimeout = Loop.WaitMs;
+					foreach (var p in parts) { st.Write(p); System.Threading.Thread.Sleep(200); }
+					string answer = new System.IO.StreamReader(st, Encoding.UTF8).ReadToEnd();
+					return answer.Substring(answer.IndexOf("\r\n\r\n") + 4);
+				}
+			}
+			string head = "GET /full HTTP/1.1\r\nX-Pad: ";
+			Assert.Equal("GET /full HTTP/1.1", Ask(Loop.Bytes(head + new string('x', 1024 - head.Length - 4) + "\r\n\r\n")));
+			// The body's last character is split between two packets.
+			var post = Encoding.UTF8.GetBytes("POST /split HTTP/1.1\r\nContent-Length: 5\r\n\r\ncafé");
+			Assert.Equal("POST /split HTTP/1.1café", Ask(post[..^1], post[^1..]));
+			server.StopListener();
 		}
 	}
 }
@@ -162,8 +224,8 @@ namespace Janus.Tests
 			});
 		}
 
-		[Fact]
-		public void HttpsAcceptsOnlyATrustedCertificate()
+		/// <summary>A certificate made for 127.0.0.1, with its key and without it (to trust).</summary>
+		static (X509Certificate2, X509Certificate2) Certificate()
 		{
 			using (var key = RSA.Create(2048))
 			{
@@ -172,8 +234,17 @@ namespace Janus.Tests
 				san.AddIpAddress(IPAddress.Loopback);
 				req.CertificateExtensions.Add(san.Build());
 				using (var made = req.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1)))
-				using (var cert = X509CertificateLoader.LoadPkcs12(made.Export(X509ContentType.Pfx), null))
-				using (var publicCert = X509CertificateLoader.LoadCertificate(made.RawData))
+					return (X509CertificateLoader.LoadPkcs12(made.Export(X509ContentType.Pfx), null), X509CertificateLoader.LoadCertificate(made.RawData));
+			}
+		}
+
+		[Fact]
+		public void HttpsAcceptsOnlyATrustedCertificate()
+		{
+			var (cert, publicCert) = Certificate();
+			using (cert)
+			using (publicCert)
+			{
 				using (var stop = new CancellationTokenSource())
 				using (var h = RecordingHttpHandler.Open(new HTTPSClient()))
 				using (var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
@@ -198,6 +269,62 @@ namespace Janus.Tests
 						listener.Stop();
 						serving.Wait(Loop.WaitMs);
 					}
+				}
+			}
+		}
+
+		[Fact]
+		public void SslSocketClientTalksTlsOnlyToATrustedCertificate()
+		{
+			var (cert, publicCert) = Certificate();
+			var status = new BlockingCollection<bool>();
+			var rx = new BlockingCollection<string>();
+			var sent = new BlockingCollection<int>();
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			SSLSocketClient Connect()
+			{
+				var c = new SSLSocketClient();
+				c.onConnectionStatusChanged += s => status.Add(s);
+				c.onReceivedFromNetwork += d => rx.Add(Loop.Text(d));
+				c.DataTX += (s, n) => sent.Add(n);
+				c.ConnectTo("127.0.0.1", port);
+				return c;
+			}
+			using (cert)
+			using (publicCert)
+			using (var stop = new CancellationTokenSource())
+			using (var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+			{
+				var serving = Serve(listener, cert, stop.Token);
+				root.Open(OpenFlags.ReadWrite);
+				try
+				{
+					Connect();
+					Assert.False(status.Next());
+					root.Add(publicCert);
+					var c = Connect();
+					Assert.True(status.Next());
+					c.SendData(Loop.Bytes("GET / HTTP/1.1\r\n\r\n"));
+					Assert.Equal(18, sent.Next());
+					string got = "";
+					while (!got.EndsWith("secure")) got += rx.Next();
+					Assert.StartsWith("HTTP/1.1 200 OK", got);
+					Assert.False(status.Next()); // the server closed after its answer
+					// An async send cut short by Disconnect counts no bytes.
+					c = Connect();
+					Assert.True(status.Next());
+					c.SendDataASync(new byte[32 << 20]);
+					c.Disconnect();
+					Assert.Equal(0, sent.Next());
+				}
+				finally
+				{
+					root.Remove(publicCert);
+					stop.Cancel();
+					listener.Stop();
+					serving.Wait(Loop.WaitMs);
 				}
 			}
 		}

@@ -61,6 +61,9 @@ namespace Janus.Tests
 				port.Disconnect();
 				Assert.False(status.Next());
 				port.Dispose();
+				// Disposed, the port is closed: nothing more is read from it.
+				device.Write("late\n");
+				Assert.True(rx.Quiet(500));
 			}
 		}
 	}

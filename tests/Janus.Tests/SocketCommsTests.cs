@@ -63,6 +63,24 @@ namespace Janus.Tests
 				c.Dispose();
 			}
 		}
+
+		[Fact]
+		public void AnAsyncSendCutShortByDisconnectCountsNoBytes()
+		{
+			var listener = new TcpListener(IPAddress.Loopback, 0); // never reads, so a big send stays pending
+			listener.Start();
+			var status = new BlockingCollection<bool>();
+			var sent = new BlockingCollection<int>();
+			var c = Client(((IPEndPoint)listener.LocalEndpoint).Port, status, new BlockingCollection<string>());
+			c.DataTX += (s, n) => sent.Add(n);
+			c.Connect();
+			Assert.True(status.Next());
+			c.SendDataASync(new byte[32 << 20]);
+			c.Disconnect();
+			Assert.Equal(0, sent.Next());
+			c.Dispose();
+			listener.Stop();
+		}
 	}
 
 	public class UdpTests
@@ -110,6 +128,10 @@ namespace Janus.Tests
 			b.DataRX += (s, d) => rx.Add(Loop.Text(d));
 			b.ConnectTo("127.0.0.1", port);
 			Assert.Equal(Status.CONNECTED, status.Next());
+			Assert.True(b.IsConnected);
+			// Connecting again gives up the port it holds first.
+			b.ConnectTo("127.0.0.1", port);
+			Assert.Equal(Status.CONNECTED, status.Next());
 			using (var peer = Loop.UdpPeer())
 				peer.Send(Loop.Bytes("announce"), 8, new IPEndPoint(IPAddress.Loopback, port));
 			Assert.Equal("announce", rx.Next());
@@ -118,7 +140,9 @@ namespace Janus.Tests
 			Assert.Equal("query", rx.Next());
 			b.Disconnect();
 			Assert.Equal(Status.DISCONNECTED, status.Next());
+			Assert.False(b.IsConnected);
 			b.Dispose();
+			new UDPBroadcast().Dispose(); // never connected
 		}
 	}
 }

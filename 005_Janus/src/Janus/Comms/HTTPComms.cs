@@ -106,7 +106,7 @@ namespace Janus.Comms {
 
 			MD5 md5 = MD5.Create();
 			var hash1Bytes = md5.ComputeHash(Encoding.UTF8.GetBytes(Username + ":" + realm + ":" + Password));
-			var hash2Bytes = md5.ComputeHash(Encoding.UTF8.GetBytes("GET" + ":" + uriPath));
+			var hash2Bytes = md5.ComputeHash(Encoding.UTF8.GetBytes(req.Method + ":" + uriPath));
 
 			var cnonce = GenerateRandomNonce();
 			// The count stays at 1 because a new cnonce is generated for every digest header set.
@@ -241,11 +241,11 @@ namespace Janus.Comms {
 								xwwwauth = resp.Headers["WWW-Authenticate"];
 							}
 							xwwwauth = xwwwauth.Replace("Digest ", "");
-							// Each comma-separated part must hold exactly one '=' outside its
-							// value. A part with no '=' makes pair[1] throw, and a repeated key
-							// makes ToDictionary throw. Either exception reaches the outer catch
-							// and is reported with code -1.
-							var xwwwauthDictionary = xwwwauth.Split(',').Select(value => value.Split('=')).ToDictionary(pair => pair[0], pair => pair[1].Replace("\"", ""));
+							// Each key=value or key="value" part, whatever the spaces after its
+							// comma; a quoted value keeps its commas and '=' signs. A repeated key
+							// makes ToDictionary throw, which reaches the outer catch and is
+							// reported with code -1.
+							var xwwwauthDictionary = Regex.Matches(xwwwauth, @"(\w+)=(""[^""]*""|[^,]*)").Cast<Match>().ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Value.Replace("\"", ""));
 
 							// The retry starts from the request given to the first CreateRequest,
 							// which is the copy with the session cookie added. The cookie is
@@ -258,8 +258,9 @@ namespace Janus.Comms {
 							req.Headers.Remove("Cookie");
 
 							// The challenge must include realm, nonce and qop. If any is missing,
-							// the lookup throws and no retry is sent.
-							req.Headers = GenerateDigestHeaders(req, xwwwauthDictionary["realm"], xwwwauthDictionary["nonce"], xwwwauthDictionary["qop"]);
+							// the lookup throws and no retry is sent. Of a qop list such as
+							// "auth,auth-int" the first is taken.
+							req.Headers = GenerateDigestHeaders(req, xwwwauthDictionary["realm"], xwwwauthDictionary["nonce"], xwwwauthDictionary["qop"].Split(',')[0].Trim());
 
 							DBG.d("Resending request with authentication");
 
@@ -287,11 +288,11 @@ namespace Janus.Comms {
 
 				if (resp.Headers.ContainsKey("Set-Cookie")) {
 					var cookie = resp.Headers["Set-Cookie"];
-					var headerPairs = cookie.Split(';');
-					// Keys are not trimmed, so a pair written as "; session_id=" produces the key
-					// " session_id" and is not picked up. Only the text between the first and
-					// second '=' is kept as the value, with its spaces removed.
-					var headers = headerPairs.Select(value => value.Split('=')).ToDictionary(pair => pair[0], pair => (pair.Length > 1 ? pair[1].Replace(" ", "") : ""));
+					// Several cookies come joined by ", ", so keys are trimmed. Only the text between
+					// the first and second '=' is kept as the value, with its spaces removed; a key
+					// repeated across cookies, such as Path, keeps its first value.
+					var headerPairs = cookie.Split(';', ',');
+					var headers = headerPairs.Select(value => value.Split('=')).GroupBy(pair => pair[0].Trim()).ToDictionary(g => g.Key, g => (g.First().Length > 1 ? g.First()[1].Replace(" ", "") : ""));
 					if (headers.ContainsKey("session_id")) {
 						SessionId = headers["session_id"];
 						DBG.v("Session cookie set to " + SessionId);
@@ -848,11 +849,16 @@ namespace Janus.Comms {
 						System.Net.Sockets.Socket s = _listener.AcceptSocket();
 						DBG.i("Connection accepted from " + s.RemoteEndPoint);
 
+						// Read until the headers have ended and the body that Content-Length gives
+						// has followed, or the client stops sending. The decoder keeps a character
+						// split between two reads whole.
+						Decoder utf8 = Encoding.UTF8.GetDecoder();
+						char[] chars = new char[recvBuf.Length];
 						int bytes;
 						do {
 							bytes = s.Receive(recvBuf);
-							request = request + Encoding.UTF8.GetString(recvBuf, 0, bytes);
-						} while (bytes == 1024);
+							request = request + new string(chars, 0, utf8.GetChars(recvBuf, 0, bytes, chars, 0));
+						} while (bytes > 0 && !RequestComplete(request));
 
 						// The handler gets the accepted socket and must answer on it and close it.
 						// This loop never closes it.
@@ -864,6 +870,16 @@ namespace Janus.Comms {
 			}));
 
 			thread.Start();
+		}
+
+		private static bool RequestComplete(string request) {
+			int end = request.IndexOf("\r\n\r\n");
+			if (end < 0) {
+				return false;
+			}
+			Match length = Regex.Match(request.Substring(0, end), @"^Content-Length:\s*(\d+)", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+			int want;
+			return !length.Success || !int.TryParse(length.Groups[1].Value, out want) || Encoding.UTF8.GetByteCount(request.Substring(end + 4)) >= want;
 		}
 
 		public void StopListener() {

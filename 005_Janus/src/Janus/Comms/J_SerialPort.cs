@@ -62,6 +62,9 @@ namespace Janus.Comms {
 				J_SerialPortRXEventHandler_Lock.Dispose ();
 				J_SerialPortRXEventHandler_Lock = null;
 			}
+			if (_port != null) {
+				_port.Dispose ();
+			}
 		}
 
 		private void OnSerialDataReceived(object o, SerialDataReceivedEventArgs args) {
@@ -92,7 +95,10 @@ namespace Janus.Comms {
 		{
 			DBG.d ("Serial send: " + msg.Length.ToString ());
 
-			_port.Write(msg, 0, msg.Length);
+			// No port was found at construction: there is nowhere to send
+			if (_port != null) {
+				_port.Write(msg, 0, msg.Length);
+			}
 		}
 
 		public bool IsConnected {

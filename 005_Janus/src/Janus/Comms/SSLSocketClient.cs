@@ -1,5 +1,7 @@
 using System;
+using System.IO;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Linq;
 using Janus.Debug;
@@ -15,6 +17,8 @@ namespace Janus.Comms {
 		 ******************************************************************/
 		// vars like the socket, the receive buffer & the connection settings
 		private System.Net.Sockets.Socket _sClient;
+		private SslStream _ssl; // TLS over _sClient, made once it connects
+		private string _sslHost; // the name the server's certificate must carry
 		private byte[] dataBuffer;
 		private string _host;
 		private int _port;
@@ -151,6 +155,7 @@ namespace Janus.Comms {
 
 			DBG.d ("SSL Connect to: " + host + ":" + port.ToString () + " with a buffer of: " + bufferSize.ToString () + " bytes");
 			dataBuffer = new byte[bufferSize];
+			_sslHost = host;
 
 			IPAddress hostDNS;
 			try {
@@ -205,7 +210,8 @@ namespace Janus.Comms {
 			// Send the data to the socket
 			DBG.vbin ("Attempting synchronous send of ", theData, "TraceSSLComms");
 			try {
-				numBytes = _sClient.Send (theData);
+				_ssl.Write (theData);
+				numBytes = theData.Length;
 			} catch {
 				// Error sending, this is handled below
 			}
@@ -228,7 +234,7 @@ namespace Janus.Comms {
 			// Send the data to the socket
 			DBG.vbin ("Attempting asynchronous send of ", theData, "TraceSSLComms");
 			try {
-				_sClient.BeginSend (theData, 0, theData.Length, 0, new AsyncCallback (_onWindowsSocketSend), _sClient);
+				_ssl.BeginWrite (theData, 0, theData.Length, new AsyncCallback (_onWindowsSocketSend), theData);
 			} catch {
 				// Error sending, this is handled below
 				success = false;
@@ -256,14 +262,18 @@ namespace Janus.Comms {
 			// is an error or a failure. 
 			try {
 				s.EndConnect (ar);
+				// The server must show a valid certificate for the host name, as for https
+				_ssl = new SslStream (new NetworkStream (s, true));
+				_ssl.AuthenticateAsClient (_sslHost);
 				Raise_SocketStatusChange (this, J_SocketStatus.CONNECTED);
 				if (onConnectionStatusChanged != null) {
 					onConnectionStatusChanged (true);
 				}
 
-				s.BeginReceive (dataBuffer, 0, dataBuffer.Length, 0, new AsyncCallback (_onWindowsSocketReceive), s);
+				_ssl.BeginRead (dataBuffer, 0, dataBuffer.Length, new AsyncCallback (_onWindowsSocketReceive), s);
 			} catch (Exception e) {
 				DBG.e ("_onWindowsSocketConnect failed: " + e);
+				s.Close ();
 				Raise_SocketStatusChange (this, J_SocketStatus.DISCONNECTED);
 				if (onConnectionStatusChanged != null) {
 					onConnectionStatusChanged (false);
@@ -289,7 +299,7 @@ namespace Janus.Comms {
 			try {
 				// Make sure we are connected
 				if (s.Connected) {
-					int i = s.EndReceive (ar);
+					int i = _ssl.EndRead (ar);
 
 					if (i > 0) {
 						byte[] receivedData = dataBuffer.Take<byte> (i).ToArray (); // Need to new it up so that it doesn't get overwritten
@@ -308,13 +318,19 @@ namespace Janus.Comms {
 						// Swallow non-connected exceptions
 						// But handle the disconnected one
 						try {
-							s.BeginReceive (dataBuffer, 0, dataBuffer.Length, 0, new AsyncCallback (_onWindowsSocketReceive), s);
+							_ssl.BeginRead (dataBuffer, 0, dataBuffer.Length, new AsyncCallback (_onWindowsSocketReceive), s);
 						} catch (Exception e) {
 							DBG.e ("BeginReceive ex: " + e, "TraceSSLComms");
 							}
+					} else {
+						// 0 bytes: the peer closed
+						Raise_SocketStatusChange (this, J_SocketStatus.DISCONNECTED);
+						if (onConnectionStatusChanged != null) {
+							onConnectionStatusChanged (false);
+						}
 					}
 				}
-			} catch (System.Net.Sockets.SocketException) {
+			} catch (Exception e) when (e is System.Net.Sockets.SocketException || e is IOException) { // the stream wraps socket errors in IOException
 				Raise_SocketStatusChange (this, J_SocketStatus.DISCONNECTED);
 				if (onConnectionStatusChanged != null) {
 					onConnectionStatusChanged (false);
@@ -333,10 +349,15 @@ namespace Janus.Comms {
 		 *
 		 ******************************************************************/
 		private void _onWindowsSocketSend (IAsyncResult ar) {
-			System.Net.Sockets.Socket s = (System.Net.Sockets.Socket) ar.AsyncState;
+			int bytesSent = 0;
 
-			// Finish sending the data
-			int bytesSent = s.EndSend (ar);
+			// Finish sending the data: all of it, or none if the connection failed meanwhile
+			try {
+				_ssl.EndWrite (ar);
+				bytesSent = ((byte[]) ar.AsyncState).Length;
+			} catch {
+				// Error sending, reported as 0 bytes below
+			}
 
 			// Notify about the data that was sent
 			DBG.d ("Asynchronous sent " + bytesSent + " bytes", "TraceSSLComms");

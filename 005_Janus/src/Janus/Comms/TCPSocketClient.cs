@@ -329,9 +329,14 @@ namespace Janus.Comms {
 		 ******************************************************************/
 		private void _onWindowsSocketSend (IAsyncResult ar) {
 			System.Net.Sockets.Socket s = (System.Net.Sockets.Socket) ar.AsyncState;
+			int bytesSent = 0;
 
-			// Finish sending the data
-			int bytesSent = s.EndSend (ar);
+			// Finish sending the data: none counts as sent if the connection failed meanwhile
+			try {
+				bytesSent = s.EndSend (ar);
+			} catch {
+				// Error sending, reported as 0 bytes below
+			}
 
 			// Notify about the data that was sent
 			DBG.v ("Asynchronous sent " + bytesSent + " bytes", "TraceTCPComms");

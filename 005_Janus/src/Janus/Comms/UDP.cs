@@ -95,8 +95,9 @@ namespace Janus.Comms
 		{
 			DBG.d( "Connect to: " + host + ":" + port.ToString() + " with a buffer of: " + bufferSize.ToString() + " bytes" );
 			
-			// Both receive loops read into this one buffer, sized per connection.
+			// Each receive loop reads into its own buffer, sized per connection.
 			dataBuffer = new byte[bufferSize];
+			_inBuffer = new byte[bufferSize];
 			_port = port;
 			// Need to work out our IP sort out the endpoint
 			SetLocalEndPoint(); // Work out our IP		
@@ -138,10 +139,12 @@ namespace Janus.Comms
 				_sIn = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 				// Lets other sockets on this host bind the same port.
 				_sIn.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+				_sIn.Bind(_localEP); // Bind to our endpoint, before joining a group
 
 				if (255 == address[0] && 255 == address[1] && 255 == address[2] && 255 == address[3]) // Absolute broadcast
 				{
 					_sIn.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1); // So we can send and receive broadcast packets
+					_sInOut.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1); // Sends go out on this one
 				}
 				else if (address[0] >= 224 && address[0] <= 239) // Multicast
 				{
@@ -149,14 +152,13 @@ namespace Janus.Comms
 					MulticastOption optAddMulticast = new MulticastOption(_remoteEP.Address, _localEP.Address);
 					_sIn.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, optAddMulticast); // Receive multicasts
 				}
-				_sIn.Bind(_localEP); // Bind to our endpoint
 			}
 
 			// Start receiving asynchronously
 			try
 			{
 				if ( _sIn != null )
-					_sIn.BeginReceive( dataBuffer, 0, dataBuffer.Length, SocketFlags.None, new AsyncCallback( _onWindowsSocketReceive ), _sIn );
+					_sIn.BeginReceive( _inBuffer, 0, _inBuffer.Length, SocketFlags.None, new AsyncCallback( _onWindowsSocketReceive ), _sIn );
 				_sInOut.BeginReceive( dataBuffer, 0, dataBuffer.Length, SocketFlags.None, new AsyncCallback( _onWindowsSocketReceive ), _sInOut );
 
 				Raise_SocketStatusChange( this, J_SocketStatus.CONNECTED );
@@ -254,6 +256,7 @@ namespace Janus.Comms
 			if ( ar != null )
 			{
 				System.Net.Sockets.Socket socket = (System.Net.Sockets.Socket)ar.AsyncState;
+				byte[] buffer = socket == _sIn ? _inBuffer : dataBuffer;
 				int bytesRead = 0;
 
 				try
@@ -265,13 +268,26 @@ namespace Janus.Comms
 				{
 					return;
 				}
+				catch ( SocketException ex )
+				{
+					// E.g. an ICMP reset from an unreachable peer port: the socket still works, so receive on
+					DBG.w( "Receive failed: " + ex, "TraceUDPComms" );
+					try
+					{
+						socket.BeginReceive( buffer, 0, buffer.Length, SocketFlags.None, new AsyncCallback( _onWindowsSocketReceive ), socket );
+					}
+					catch ( Exception )
+					{
+					}
+					return;
+				}
 
 				// Handle any smaller reads
 				if ( bytesRead > 0 )
 				{
 					// Copies only the bytes read, since the buffer keeps its full size. A
 					// zero-byte read does not re-arm the receive.
-					byte[] packet = dataBuffer.Take( bytesRead ).ToArray();
+					byte[] packet = buffer.Take( bytesRead ).ToArray();
 
 					DBG.vbin( "Received ", packet, "TraceUDPComms" );
 
@@ -283,7 +299,7 @@ namespace Janus.Comms
 					try
 					{
 						// Re-arms on the same socket that delivered, passed through AsyncState.
-						socket.BeginReceive( dataBuffer, 0, dataBuffer.Length, SocketFlags.None, new AsyncCallback( _onWindowsSocketReceive ), socket );
+						socket.BeginReceive( buffer, 0, buffer.Length, SocketFlags.None, new AsyncCallback( _onWindowsSocketReceive ), socket );
 					}
 					catch ( Exception ex )
 					{
@@ -316,7 +332,7 @@ namespace Janus.Comms
 		#region Variables
 		private System.Net.Sockets.Socket _sIn = null, _sInOut = null;
 
-		private byte[] dataBuffer;
+		private byte[] dataBuffer, _inBuffer;
 		private int _port;
 		private IPEndPoint _remoteEP, _localEP, _localEPRandom;
 		private IPAddress _connectTo;

@@ -31,7 +31,8 @@ namespace Janus.Comms
 
 		public bool IsConnected
 		{
-			get { return _client != null && _client.Client.Connected; }
+			// Bound and not closed: a UDP socket has no connection of its own
+			get { return _client != null && _client.Client != null; }
 		}
 
 		public int Port
@@ -76,12 +77,14 @@ namespace Janus.Comms
 			}
 
 			// Binds a local port equal to the remote port and throws if another socket already
-			// holds it without sharing.
+			// holds it without sharing. A client from an earlier connect is closed first.
+			if ( _client != null )
+				_client.Close();
 			_client = new UdpClient( port );
 			_port = port;
 
 			// Start receiving asynchronously
-			_client.BeginReceive( new AsyncCallback( _onWindowsSocketReceive ), null );
+			_client.BeginReceive( new AsyncCallback( _onWindowsSocketReceive ), _client );
 
 			Raise_SocketStatusChange( this, J_SocketStatus.CONNECTED );
 		}
@@ -96,7 +99,8 @@ namespace Janus.Comms
 			DBG.d( "Disconnecting: " + RemoteAddress + ":" + Port.ToString() );
 			// Closing makes the pending receive end with ObjectDisposedException, which stops the
 			// receive loop.
-			_client.Close();
+			if ( _client != null )
+				_client.Close();
 			Raise_SocketStatusChange( this, J_SocketStatus.DISCONNECTED );
 		}
 
@@ -137,26 +141,41 @@ namespace Janus.Comms
 
 		void _onWindowsSocketReceive( IAsyncResult ar )
 		{
-			// Pull data from receive buffer
+			// Pull data from receive buffer of the client that started this receive
+			UdpClient client = (UdpClient)ar.AsyncState;
 			IPEndPoint ipEndPoint = new IPEndPoint( IPAddress.Any, _port );
-			byte[] packet;
+			byte[] packet = null;
 			try
 			{
 				// ipEndPoint is filled with the sender's address and port.
-				packet = _client.EndReceive( ar, ref ipEndPoint );
+				packet = client.EndReceive( ar, ref ipEndPoint );
 			}
 			catch ( ObjectDisposedException )
 			{
 				return;
 			}
+			catch ( SocketException ex )
+			{
+				// E.g. a connection reset from an unreachable port: the socket still works, so receive on
+				DBG.w( "Receive failed: " + ex, "TraceUDPServerComms" );
+			}
 
-			DBG.vbin( "Received from " + ipEndPoint?.ToString(), packet, "TraceUDPServerComms" );
+			if ( packet != null )
+			{
+				DBG.vbin( "Received from " + ipEndPoint?.ToString(), packet, "TraceUDPServerComms" );
 
-			// Send received message back to client user function
-			Raise_RX( this, packet );
+				// Send received message back to client user function
+				Raise_RX( this, packet );
+			}
 
 			// Restart receiver
-			_client.BeginReceive( new AsyncCallback( _onWindowsSocketReceive ), null );
+			try
+			{
+				client.BeginReceive( new AsyncCallback( _onWindowsSocketReceive ), client );
+			}
+			catch ( ObjectDisposedException )
+			{
+			}
 		}
 
 		void _onWindowsSocketSend( IAsyncResult ar )
