@@ -49,6 +49,7 @@ namespace Crestron.SimplSharp.CrestronXmlLinq
 		public XAttribute Attribute(XName name) { var a = Inner.Attribute(name.Inner); return a == null ? null : new XAttribute(a); }
 
 		public void Add(object content) { Inner.Add(Unwrap(content)); }
+		public void SetAttributeValue(XName name, object value) { Inner.SetAttributeValue(name.Inner, value); }
 
 		internal static object Unwrap(object content)
 		{

@@ -168,7 +168,8 @@ namespace Janus.Tests
 			rig.W.MuteOff(1);       // already unmuted: not sent
 			rig.W.MuteOn(2);        // replies come in order: once this one is in, nothing else is pending
 			Assert.True(rig.E.Wait("MuteChanged Output=2 Value=1"));
-			Assert.Equal(1, rig.Got("SET ZONE-A.MUTE 1"));
+			// The toggle's tagged SET replaces the first one while that is still queued.
+			Assert.InRange(rig.Got("SET ZONE-A.MUTE 1"), 0, 1);
 			Assert.Equal(1, rig.Got("SET ZONE-A.MUTE 0"));
 			Assert.Equal("0", rig.Amp.Get("ZONE-A.MUTE"));
 		}

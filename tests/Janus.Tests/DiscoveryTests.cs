@@ -100,6 +100,10 @@ namespace Janus.Tests
 				d.StartDiscovery();
 				Assert.Equal("Amp", found.Next().FriendlyName);
 				d.StopDiscovery();
+				d.StartDiscovery();     // a restart raises the device once, not once per start
+				found.Next();
+				Assert.True(found.Quiet(1000));
+				d.StopDiscovery();
 				d.Dispose();
 			}
 		}

@@ -78,8 +78,8 @@ namespace Janus.Tests
 
 		[Theory]
 		[InlineData("42", 42L, 42, (ushort)42)]
-		[InlineData("-7", -7L, -7, (ushort)65529)]
-		[InlineData("4294967296", 4294967296L, null, (ushort)0)]
+		[InlineData("-7", -7L, -7, null)]
+		[InlineData("4294967296", 4294967296L, null, null)]
 		[InlineData("99999999999999999999", null, null, null)]
 		[InlineData("+5", null, null, null)]
 		[InlineData(null, null, null, null)]
@@ -199,12 +199,13 @@ namespace Janus.Tests
 		{
 			var built = new Element("config", new List<Element> { new Element("level", "65536"), new Element("mute", true), new Element("name", "a") });
 			built.SetAttribute("id", "7");
+			built.SetAttribute("id", "8");
 			built.Add(new Element("name", "b"));
 
 			var back = Element.Parse(built.ToString());
 			Assert.Equal("config", back.Name);
-			Assert.Equal(7, back.GetAttributeAsInt("id"));
-			Assert.Equal((ushort)0, back.GetElement("level").GetValueAsUInt16());
+			Assert.Equal(8, back.GetAttributeAsInt("id"));
+			Assert.Null(back.GetElement("level").GetValueAsUInt16());
 			Assert.Equal(true, back.GetElement("mute").GetValueAsBoolean());
 			Assert.Equal(new[] { "a", "b" }, back.GetElementList("name").Select(e => e.GetValueAsString()));
 			Assert.Equal(4, back.GetElementList().Count);

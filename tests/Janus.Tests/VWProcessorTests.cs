@@ -186,7 +186,8 @@ namespace Janus.Tests
 			f.Vw.setCanvasVolumeStep(2, "DOWN");
 			f.Vw.setCanvasVolume(2, 150);
 			Assert.NotNull(Request("PUT", "/api/v1/routing/canvases/Canvas2", "{\"AudioVolume\":100}"));
-			Assert.Equal(2, f.Sim.GetRequests().Count(r => r.Body == "{\"AudioVolume\":20}"));
+			// The step down's 20 is replaced by the 100 when both are still queued (one tag).
+			Assert.InRange(f.Sim.GetRequests().Count(r => r.Body == "{\"AudioVolume\":20}"), 1, 2);
 			Expect(mark, "AnalogOutArray 1[2] = 100");
 			lock (f.Sim.SyncRoot) Assert.Equal(100, f.Sim.Canvases[1].AudioVolume);
 		}

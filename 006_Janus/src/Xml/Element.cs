@@ -249,8 +249,8 @@ namespace Janus.Xml
 		{
 			if (!IsNull())
 			{
-				var at = new XAttribute(key, value);
-				_element.Add(at);
+				// An attribute with the same name is replaced.
+				_element.SetAttributeValue(key, value);
 			}
 		}
 

@@ -2,8 +2,8 @@ using System;
 
 namespace Janus.Utils {
 	/// <summary>
-	/// Parses via Long, then narrows to ushort without a range check, so 65536 yields 0 and -1
-	/// yields 65535.
+	/// Parses via Long, then narrows to ushort; values outside the ushort range, such as 65536 and
+	/// -1, yield null.
 	/// </summary>
 	internal class UInt16 {
 		/// <summary>
@@ -15,9 +15,9 @@ namespace Janus.Utils {
 		public static ushort? ParseOrNull(string value) {
 			// Input is parsed as a long
 			long? prx = Long.ParseOrNull(value);
-			if (!prx.HasValue)
+			if (!prx.HasValue || prx.Value < ushort.MinValue || prx.Value > ushort.MaxValue)
 				return null;
-			// Returns the value as a short.  This may overflow/reduce large values.
+			// Returns the value as a short.
 			return (ushort)prx.Value;
 		}
 	}
