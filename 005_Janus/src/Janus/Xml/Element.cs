@@ -98,11 +98,10 @@ namespace Janus.Xml
 
         public List<Element> GetElementList(string name)
         {
-            // The name is used as given with no default namespace, unlike GetElement, so
-            // namespaced documents may return an empty list.
+            // The name is taken in the default namespace, as in GetElement.
             if (IsNull())
             { return new List<Element>(); }
-            return _element.Elements(name).Select(xElement => new Element(xElement)).ToList();
+            return _element.Elements(_element.GetDefaultNamespace() + name).Select(xElement => new Element(xElement)).ToList();
         }
 
         public List<Element> GetElementList()
