@@ -96,6 +96,7 @@ namespace Janus.Debug
 		private static uint							_rollingTraceBlocks = DEFAULT_ROLLING_TRACE_BLOCKS;
 		private static List<string>[]		_rollingTrace = null;
 		private static uint							_rtIndex = uint.MaxValue;
+		private static Locker						_lockRollingTrace = new Locker();
 
 		// Console
 		private static StringBuilder				_consoleOutput = null;
@@ -250,11 +251,12 @@ namespace Janus.Debug
 			// The trace is a ring of blocks holding up to 1000 lines each. When a block fills, the
 			// index moves on and the next slot is replaced with a fresh list, so the oldest block
 			// is lost. With 50 blocks, about 50,000 lines are kept.
+			using (_lockRollingTrace.Acquire ())
 			if (null != _rollingTrace) {
 				_rollingTrace [_rtIndex].Add (id + msgText);
 				if (_rollingTrace [_rtIndex].Count >= ROLLING_TRACE_BLOCK_SIZE) {
 					_rtIndex++;
-					if (_rtIndex >= _rollingTraceBlocks) {
+					if (_rtIndex >= _rollingTrace.Length) {
 						_rtIndex = 0;
 					}
 					_rollingTrace [_rtIndex] = new List<string> ();
@@ -311,8 +313,9 @@ namespace Janus.Debug
 			// Dumping starts at the current block and wraps round. The slot at _rtIndex is the
 			// newest block, not the oldest, so the newest lines come out first, followed by the
 			// rest from slot 0. Unfilled slots are null and are skipped.
+			using (_lockRollingTrace.Acquire ())
 			if (_rtIndex != uint.MaxValue) {
-				for (uint i = _rtIndex; i < _rollingTraceBlocks; i++) {
+				for (uint i = _rtIndex; i < _rollingTrace.Length; i++) {
 					_dumpRollingTraceBlock (i, filter, stringOnly);
 				}
 				for (uint i = 0; i < _rtIndex; i++) {
@@ -491,16 +494,24 @@ namespace Janus.Debug
 			// every message is dropped before any subsystem lookup happens.
 			bool wanted = _anyDebugWanted;
 			if (wanted) {
+				// Patterns are parsed lazily, so the default pattern applies when printing or the
+				// trace was switched on from code before any command.
+				if (_subsystemPatterns.Count == 0) {
+					_processSubSystemPatterns (_status.SubSystemPattern);
+				}
 				// Each subsystem name is resolved against the patterns only once and then cached
 				// in SubSystems. A changed pattern string re-resolves the cached names in
 				// _processSubSystemPatterns.
-				if (!_status.SubSystems.ContainsKey (subsystem)) {
-					_initSubsystem (subsystem);
+				int subsystemLevel;
+				using (_subSystemsLock.Acquire ()) {
+					if (!_status.SubSystems.ContainsKey (subsystem)) {
+						_initSubsystem (subsystem);
+					}
+					// Subsystem levels use -2 for off, -1 for the global default and 0 to 4 for an
+					// explicit level; the "status" command prints them the same way. Any negative
+					// value left after resolving -1 means nothing is logged for that subsystem.
+					subsystemLevel = _status.SubSystems[subsystem];
 				}
-				// Subsystem levels use -2 for off, -1 for the global default and 0 to 4 for an
-				// explicit level; the "status" command prints them the same way. Any negative
-				// value left after resolving -1 means nothing is logged for that subsystem.
-				int subsystemLevel = _status.SubSystems[subsystem];
 				if (subsystemLevel == -1) {
 					subsystemLevel = (int)_status.Level;
 				}
@@ -756,14 +767,14 @@ namespace Janus.Debug
 						// forces -2 (off). Later patterns override earlier ones, so "*,-net" turns
 						// on everything except net and its children.
 						int lev = level ?? -1;
-						if (subsys [0] == '-') {
+						if (subsys.StartsWith ("-")) {
 							subsys = subsys.Substring (1);
 							lev = -2;
 						}
-						// Dots are escaped and "*" becomes ".*". Two regexes are added, one
-						// matching the name exactly and one matching any child "name.xxx". For
+						// The name is taken literally and "*" becomes ".*". Two regexes are added,
+						// one matching the name exactly and one matching any child "name.xxx". For
 						// example, "a.*" matches "a.b" and "a.b.c".
-						subsys = subsys.Replace (".", "\\.").Replace ("*", ".*");
+						subsys = Regex.Escape (subsys).Replace ("\\*", ".*");
 						_subsystemPatterns.Add (new SubsysMatch ("^" + subsys + "$", lev));
 						_subsystemPatterns.Add (new SubsysMatch ("^" + subsys + "\\.", lev));
 					}
@@ -882,6 +893,7 @@ namespace Janus.Debug
 				_updatePersistentStatus ();
 			}
 
+			using (_lockRollingTrace.Acquire ())
 			if (doRollingTrace) {
 				// Turning the trace on, even when it is already on, discards the collected trace
 				// and starts at block 0.
@@ -1065,6 +1077,7 @@ namespace Janus.Debug
 							GenerateOutput ("Persist over reboot: " + (_status.PersistOn ? "on" : "off"), api);
 							GenerateOutput ("Show subsystem: " + (_status.ShowCategoryOn ? "on" : "off"), api);
 							GenerateOutput ("Registered subsystems:",api);
+							using (_subSystemsLock.Acquire ())
 							foreach (KeyValuePair<string, int> pair in _status.SubSystems) {
 								GenerateOutput (	"  " + pair.Key + 
 																": " + (pair.Value == -2 ? "off" : (pair.Value == -1 ? "default" : pair.Value.ToString ())),

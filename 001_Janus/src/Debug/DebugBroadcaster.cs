@@ -145,8 +145,13 @@ namespace Janus.Debug
                                 }
                                 else if (param_id.ToLower() == "port")
                                 {
-                                    _setBroadcastPort(Int16.Parse(param_val));
-                                    response.Add(new JProperty("port", Int16.Parse(param_val)));
+                                    ushort port;
+                                    if (!ushort.TryParse(param_val, out port))
+                                    {
+                                        continue;
+                                    }
+                                    _setBroadcastPort(port);
+                                    response.Add(new JProperty("port", port));
                                     context.Response.StatusCode = 200;
                                 }
                             }

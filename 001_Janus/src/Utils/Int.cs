@@ -5,13 +5,12 @@ namespace Janus.Utils
     class Int
     {
         /// <summary>
-        /// Parses as long first, so values outside the int range wrap on the cast instead of
-        /// returning null.
+        /// Parses as long first; values outside the int range return null.
         /// </summary>
         public static int? ParseOrNull(string value)
         {
             long? i = Long.ParseOrNull(value);
-            return i == null ? null : (int?)i;
+            return i == null || i < int.MinValue || i > int.MaxValue ? null : (int?)i;
         }
     }
 }

@@ -71,8 +71,13 @@ namespace Janus.Debug
 							}
 							else if(key.ToLower()=="port")
 							{
-								_setBroadcastPort(Int16.Parse(value));
-								responce.Add(new JProperty("port", Int16.Parse(value)));
+								ushort port;
+								if(!ushort.TryParse(value, out port))
+								{
+									continue;
+								}
+								_setBroadcastPort(port);
+								responce.Add(new JProperty("port", port));
 								context.Response.StatusCode = 200;
 							}
 						}
