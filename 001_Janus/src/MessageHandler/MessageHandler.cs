@@ -163,9 +163,9 @@ namespace Janus.MessageHandler
             }
 
             //  If the timeout is set and the character spacing is not enabled
-            //  (character spacing enabled means we do a longer timer) then
+            //  or does not apply (spaced text starts its timer below) then
             //  start the queue timer
-            if (!msg.InhibitTimer && !_characterSpacing)
+            if (!msg.InhibitTimer && (!_characterSpacing || msg.Message is byte[] || msg.Message is IByteEncodedMessage || msg.Message is HTTPMsg))
             {
                 StartQueueTimer(msg.Timeout, msg.Retries);
             }
@@ -214,7 +214,10 @@ namespace Janus.MessageHandler
 
             //  Get message to send and begin the timer
             string sendString = msg.Message.ToString();
-            StartQueueTimer(msg.Timeout, msg.Retries);
+            if (!msg.InhibitTimer)
+            {
+                StartQueueTimer(msg.Timeout, msg.Retries);
+            }
 
             StartEchoTimer();
 
@@ -226,7 +229,8 @@ namespace Janus.MessageHandler
             _comms.SendData(bytes);
 
             // The remaining characters are stored here, and SendNextSpacedChar sends them one by
-            // one as each echo arrives. For example, "AB\n" sends "A" now and stores "B\n".
+            // one as each echo arrives, or without serial echo as each echo timeout fires. For
+            // example, "AB\n" sends "A" now and stores "B\n".
             _spacedData = sendString.Substring(1);
             _spacedTimeout = msg.Timeout;
             _spacedRetry = msg.Retries;
@@ -434,6 +438,13 @@ namespace Janus.MessageHandler
 
         private void EchoTimeOut(AsyncTimer firedBy)
         {
+            //  Without serial echo the timer only spaces the characters, so send the next one
+            if (!_hasSerialEcho)
+            {
+                SendNextSpacedChar();
+                return;
+            }
+
             //  Restart our timer
             StartEchoTimer();
 

@@ -52,7 +52,7 @@ namespace Janus.MessageHandler
         /// </summary>
         /// <param name="messageItem">MessageItem to copy from</param>
         public MessageItem(MessageItem messageItem)
-            : this(messageItem.Message, messageItem.Tag, messageItem.TagBlock, messageItem.Timeout, messageItem.ResponseHandler, messageItem.Retries, 0) { }
+            : this(messageItem.Message, messageItem.Tag, messageItem.TagBlock, messageItem.Timeout, messageItem.ResponseHandler, messageItem.Retries, 0) { InhibitTimer = messageItem.InhibitTimer; }
 
         /// <summary>
         /// Timeout and Retries of -1 mean unset; per the Retries note, -1 retries falls back to the
