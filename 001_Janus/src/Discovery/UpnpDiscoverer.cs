@@ -34,9 +34,11 @@ namespace Janus.Discovery
 
             _serviceType = serviceType;
 
-            // Handlers are added on every call, so starting twice without stopping gives duplicate
-            // callbacks.
+            // Handlers are removed before they are added, so they are attached once however often
+            // this is called.
+            udp.DataRX -= new Socket.J_SocketRXEventHandler(DataReceive);
             udp.DataRX += new Socket.J_SocketRXEventHandler(DataReceive);
+            udp.SocketStatusChange -= new Socket.J_SocketStatusChangeEventHandler(OnConnectionChange);
             udp.SocketStatusChange += new Socket.J_SocketStatusChangeEventHandler(OnConnectionChange);
             // The SSDP multicast group and port; the first search is sent only once the socket
             // reports CONNECTED.
