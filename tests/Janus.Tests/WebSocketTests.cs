@@ -62,6 +62,14 @@ namespace Janus.Tests
 				Send(server, "ld", true).Wait(Loop.WaitMs);
 				Assert.Equal("world", _rx.Next());
 
+				// A handler that throws leaves the next message whole.
+				bool thrown = false;
+				ws.onReceivedFromNetwork += d => { if (!thrown) { thrown = true; throw new InvalidOperationException(); } };
+				Send(server, "boom", true).Wait(Loop.WaitMs);
+				Assert.Equal("boom", _rx.Next());
+				Send(server, "next", true).Wait(Loop.WaitMs);
+				Assert.Equal("next", _rx.Next());
+
 				var closing = server.ReceiveAsync(new ArraySegment<byte>(buf), Bounded());
 				ws.Disconnect();
 				Assert.Equal(WebSocketMessageType.Close, closing.Result.MessageType);

@@ -190,8 +190,8 @@ namespace Janus.Comms
 
         /// <summary>
         /// Each call handles one frame and must re-arm ReceiveAsync to get the next one. A close
-        /// frame and an exception both return before the re-arm, so receiving stops until a later
-        /// successful connect starts it again.
+        /// frame returns before the re-arm, so receiving stops until a later successful connect
+        /// starts it again; a handler's exception still re-arms.
         /// </summary>
         private int ReceiveCallback(byte[] data, uint datalen, WebSocketClient.WEBSOCKET_PACKET_TYPES opcode, WebSocketClient.WEBSOCKET_RESULT_CODES result)
         {
@@ -221,6 +221,7 @@ namespace Janus.Comms
             {
                 Debug.LogException(exception);
                 DBG.e(string.Format("ReceiveCallback Exception : {0}",exception.ToString()));
+                cws.ReceiveAsync();
                 return -1;
             }
 

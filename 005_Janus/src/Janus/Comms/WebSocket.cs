@@ -330,12 +330,11 @@ namespace Janus.Comms
 							}
 
 							byte[] received = message.ToArray();
+							_msgParts.Clear();
 
 							DBG.vbin("Complete message received ", received, "TraceWebSocketComms");
 
 							onReceivedFromNetwork?.Invoke(received);
-
-							_msgParts.Clear();
 						}
 					}
 					catch (Exception ex)
