@@ -52,7 +52,8 @@ namespace Janus.Comms {
         public override void ConnectTo(String host, Int32 port, Int32 bufferSize) {
             DBG.d("Connect to: " + host + ":" + port + " with a buffer of: " + bufferSize + " bytes");
 
-            // Setup the connection 
+            // Setup the connection, releasing a server from an earlier connect so its port is free
+            if (_client != null) { _client.Dispose(); }
             _client = new UDPServer(host, port, bufferSize);
             // The server must be enabled before registering for receive.
             _client.EnableUDPServer();
