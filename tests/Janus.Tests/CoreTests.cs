@@ -90,6 +90,47 @@ namespace Janus.Tests
 				Assert.True(writer.Join(3000));
 			}
 		}
+
+		[Fact]
+		public void ReplaceFileReloadsTheStoreSoAPendingWriteKeepsTheReplacement()
+		{
+			string v;
+			using (var a = new DataStore(_name))
+			{
+				a.SetString("old", "1");
+				Assert.True(a.ReplaceFile(System.Text.Encoding.UTF8.GetBytes("{\"new\":\"2\"}")));
+				Assert.True(a.GetString("new", out v));
+				Assert.False(a.GetString("old", out v));
+			}
+			using (var b = new DataStore(_name))
+			{
+				Assert.True(b.GetString("new", out v));
+				Assert.False(b.GetString("old", out v));
+			}
+		}
+
+		[Fact]
+		public void TwoServerStoresKeepTheirOwnFiles()
+		{
+			var root = CIO.Path.Combine(CIO.Path.Combine(CIO.Directory.GetApplicationRootDirectory(), "user"), "JanusPersist");
+			global::Crestron.SimplSharp.CrestronEnvironment.DevicePlatform = global::Crestron.SimplSharp.eDevicePlatform.Server;
+			try
+			{
+				using (var a = new DataStore(_name + "a_")) a.SetString("k", "a");
+				using (var b = new DataStore(_name + "b_"))
+				{
+					string v;
+					Assert.False(b.GetString("k", out v));
+				}
+				Assert.True(CIO.File.Exists(CIO.Path.Combine(root, _name + "a_" + DataStore.JANUS_PERSIST_FILE)));
+			}
+			finally
+			{
+				global::Crestron.SimplSharp.CrestronEnvironment.DevicePlatform = global::Crestron.SimplSharp.eDevicePlatform.Appliance;
+				foreach (var f in new[] { "a_", "b_" })
+					if (CIO.File.Exists(CIO.Path.Combine(root, _name + f + DataStore.JANUS_PERSIST_FILE))) CIO.File.Delete(CIO.Path.Combine(root, _name + f + DataStore.JANUS_PERSIST_FILE));
+			}
+		}
 	}
 
 	public class AsyncTimerTests

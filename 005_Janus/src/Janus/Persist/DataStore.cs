@@ -73,7 +73,7 @@ public class DataStore : IEnumerable<string>, IDisposable {
     /// <summary>
     /// On an appliance, a relative path is placed under the persist folder. If only the
     /// old-location file exists, it is read from there once, and a write is scheduled so that the
-    /// data is copied to the new location. On a server, the supplied path is ignored.
+    /// data is copied to the new location. On a server, the path is placed under user/JanusPersist.
     /// </summary>
     public DataStore(string databasePath) {
         string fullPath = databasePath;
@@ -97,11 +97,10 @@ public class DataStore : IEnumerable<string>, IDisposable {
             case eDevicePlatform.Server: {
                 fullPath = Path.Combine(Directory.GetApplicationRootDirectory(), "user");
                 fullPath = Path.Combine(fullPath, "JanusPersist");
-                fullPath = Path.Combine(fullPath, JANUS_PERSIST_FILE);
+                fullPath = Path.Combine(fullPath, databasePath);
             } break;
         }
-        // The file name is appended even on the server branch, where it already ends the path, so
-        // the server file name contains it twice.
+        // On the server branch the path is placed under user/JanusPersist in the application root.
         this._persistFile = fullPath + JANUS_PERSIST_FILE;
         this._lockData = LockData.getLockData(this._persistFile);
 
@@ -146,8 +145,8 @@ public class DataStore : IEnumerable<string>, IDisposable {
     public static event DataStoreChangedEventHandler onDataStoreChanged;
     public static event DataStoreChangedEventHandler onDataStoreReplaced;
     /// <summary>
-    /// Replaces the whole persist file with the given bytes. The in-memory contents are not
-    /// reloaded, so a pending or later write from this instance will overwrite the replacement.
+    /// Replaces the whole persist file with the given bytes and reloads the in-memory contents
+    /// from it, so a pending or later write from this instance keeps the replacement.
     /// </summary>
     public bool ReplaceFile(byte[] byteArray) {
         bool returnVal = false;
@@ -158,6 +157,16 @@ public class DataStore : IEnumerable<string>, IDisposable {
                 using (var str = new FileStream(this._persistFile, global::Crestron.SimplSharp.CrestronIO.FileMode.Create, global::Crestron.SimplSharp.CrestronIO.FileAccess.Write)) {
                     str.Write(byteArray, 0, byteArray.Length);
                     returnVal = true;
+                }
+                // The in-memory copy is reloaded from the new file, so the next write keeps it.
+                using (var str = File.OpenText(this._persistFile)) {
+                    var o = JObject.Parse(str.ReadToEnd());
+                    using (this._content.Acquire()) {
+                        this._content.Clear();
+                        foreach (var i in o) {
+                            this._content.Add(i.Key, i.Value.Value<string>());
+                        }
+                    }
                 }
             }
             DBG.d("Persistent write complete");
