@@ -121,16 +121,18 @@ namespace Janus.Tests
 			using (var h = LineHandler.Over(dev.Port))
 			{
 				// X is answered on its third sending; Y only on a new connection after its retry.
-				dev.Answer = l => l == "X" ? (++x == 3 ? "ok\n" : null) : (++y == 3 ? "ok\n" : null);
+				dev.Answer = l => l == "X" ? (++x == 3 ? "ok\n" : null) : l == "Y" ? (++y == 3 ? "ok\n" : null) : "ok\n";
 				h.AddMessage(LineHandler.M("X", 300, 2));
 				h.OpenComms();
 				Expect(dev.Seen, "1:X", "1:X", "1:X");
 				Expect(h.Lines, "X>ok");
 				// Once the queue has run empty, X has left the retry list that a reconnect re-sends.
 				Assert.True(System.Threading.SpinWait.SpinUntil(() => h._currentMessage == null, Loop.WaitMs));
+				// V, queued behind Y, follows it on the new connection.
 				h.AddMessage(LineHandler.M("Y", 300, 1));
-				Expect(dev.Seen, "1:Y", "1:Y", "1:closed", "2:Y");
-				Expect(h.Lines, "Y>ok");
+				h.AddMessage(LineHandler.M("V"));
+				Expect(dev.Seen, "1:Y", "1:Y", "1:closed", "2:Y", "2:V");
+				Expect(h.Lines, "Y>ok", "V>ok");
 			}
 		}
 
@@ -142,14 +144,15 @@ namespace Janus.Tests
 			{
 				h.AddMessage(LineHandler.M("Y", 10000));
 				h.AddMessage(LineHandler.M("Z", 10000));
+				h.AddMessage(LineHandler.M("W", 10000));
 				h.OpenComms();
 				System.Threading.Thread.Sleep(700);
-				// The device drops the first connection on receiving Z; Z goes again on the next, and
-				// Y, answered already, does not.
+				// The device drops the first connection on receiving Z; Z goes again on the next, ahead
+				// of W still queued, and Y, answered already, does not.
 				using (var dev = new LineDevice(port) { Answer = l => l == "Z" && ++z == 1 ? LineDevice.Close : "ok\n" })
 				{
-					Expect(dev.Seen, "1:Y", "1:Z", "1:closed", "2:Z");
-					Expect(h.Lines, "Y>ok", "Z>ok");
+					Expect(dev.Seen, "1:Y", "1:Z", "1:closed", "2:Z", "2:W");
+					Expect(h.Lines, "Y>ok", "Z>ok", "W>ok");
 				}
 			}
 		}

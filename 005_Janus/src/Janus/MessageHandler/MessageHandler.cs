@@ -180,14 +180,15 @@ public class MessageHandler : MessageHandlerBase {
                 this._currentMessage = null;
 
                 if (retryCommand) {
-                    // Messages waiting for retry are moved back onto the main queue in their
-                    // original order, so they are sent again after reconnection.
+                    // Messages waiting for retry are moved back to the front of the main queue in
+                    // their original order, so they are sent again first after reconnection.
+                    int retryIndex = 0;
                     while (this._lstRetry.Count > 0) {
                         MessageItem m = this._lstRetry.First();
                         this._lstRetry.RemoveAt(0);
                         using (this._messagesLock.Acquire()) {
                             m.markAsQueued();
-                            this._lstMessages.Add(m);
+                            this._lstMessages.Insert(retryIndex++, m);
                         }
                     }
                 }

@@ -711,9 +711,10 @@ namespace Janus.MessageHandler
 			{
 				if (_connectState >= OPERATIONAL && _currentMessage != null)
 				{
-					// Retried items go back at the tail of the queue, in the order they were sent,
+					// Retried items go back at the front of the queue, in the order they were sent,
 					// whatever their priority. This happens only when a message is in flight in an
 					// operational state. With discardRetryQueue the items are dropped instead.
+					int retryIndex = 0;
 					while (_lstRetry.Count > 0) //Evacuate the retry queue back into the message queue
 					{
 						MessageItem meta = _lstRetry.First(); //Older messages in the retry queue go first
@@ -725,7 +726,7 @@ namespace Janus.MessageHandler
 							using (_messagesLock.Acquire())
 							{
 								meta.markAsQueued();
-								_lstMessages.Add(meta);
+								_lstMessages.Insert(retryIndex++, meta);
 							}
 						}
 					}
