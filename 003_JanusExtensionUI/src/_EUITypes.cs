@@ -33,7 +33,7 @@ namespace Janus.ExtensionUI
 		public static implicit operator EUIAttributeBase<T>(T other)
 		{
 			// Makes an unbound attribute; assigning it through a property setter copies only its
-			// local value into the bound property.
+			// local value, into the attribute and its bound property.
 			return new EUIAttributeBase<T> { _value = other };
 		}
 
@@ -88,9 +88,9 @@ namespace Janus.ExtensionUI
 		internal void setProperty(PropertyValue<T> prop) { _prop = prop; }
 
 		/// <summary>
-		/// With no bound property the assignment is dropped; the local value is left unchanged.
+		/// The local value is always taken, and copied into the bound property when there is one.
 		/// </summary>
-		internal void setValue(EUIAttributeBase<T> value) { if (_prop != null) _prop.Value = value._value; }
+		internal void setValue(EUIAttributeBase<T> value) { _value = value._value; if (_prop != null) _prop.Value = value._value; }
 
 		internal object getPropDefParams() { return _propDefParams; }
 		#endregion //Internals
@@ -249,7 +249,8 @@ namespace Janus.ExtensionUI
 		}
 
 		/// <summary>
-		/// value must have at least as many elements as _props, or the indexing throws.
+		/// value must have at least as many elements as _props, or the indexing throws. With no
+		/// bound properties the local value is taken.
 		/// </summary>
 		internal void setValue(EUIAttributeStringArray value)
 		{
@@ -259,6 +260,8 @@ namespace Janus.ExtensionUI
 					if (_props[i] != null)
 						_props[i].Value = value._value[i];
 				}
+			else
+				_value = value._value;
 		}
 
 		/// <summary>

@@ -105,9 +105,9 @@ namespace Janus.CWS
 			try
 			{
 				_registeredRoutesLocker.Enter();
-                // Matching is by prefix and takes the first hit in dictionary order, so
-                // "/janus/slot1/a" also catches "/janus/slot1/ab" if that key comes first.
-                gotPath = _registeredRoutes.FirstOrDefault(path => context.Request.Path.StartsWith(path.Key));
+                // Matching is by prefix and the longest matching route wins, so "/janus/slot1/ab"
+                // goes to its own route even when "/janus/slot1/a" is registered too.
+                gotPath = _registeredRoutes.Where(path => context.Request.Path.StartsWith(path.Key)).OrderByDescending(path => path.Key.Length).FirstOrDefault();
 			}
 			finally
 			{

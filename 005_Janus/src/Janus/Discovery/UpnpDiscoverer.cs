@@ -39,8 +39,8 @@ namespace Janus.Discovery
 		/// </summary>
 		public override void StartDiscovery()
 		{
-			// Sends an empty ST value in the search.
-			this.StartDiscovery("");
+			// "ssdp:all" is the search target that every device answers.
+			this.StartDiscovery("ssdp:all");
 		}
 
 		/// <summary>
@@ -162,9 +162,10 @@ namespace Janus.Discovery
 					{
 						//extract IP part of location (assumes IP address format)
 						string locationIP = location.Substring(7);
-						if (-1 != locationIP.IndexOf(":"))
+						// The host ends at the port's ':' or, with no port given, at the path's '/'.
+						if (-1 != locationIP.IndexOfAny(new char[] { ':', '/' }))
 						{
-							locationIP = locationIP.Substring(0, locationIP.IndexOf(":"));
+							locationIP = locationIP.Substring(0, locationIP.IndexOfAny(new char[] { ':', '/' }));
 							string description = null;
 							try
 							{
