@@ -287,8 +287,9 @@ namespace Janus.MessageHandler
 
                     if (retryCommand)
                     {
-                        // Items leave the retry list in order and each one is appended to the back
-                        // of the main queue under _messagesLock.
+                        // Items leave the retry list in order and go back to the front of the
+                        // main queue, in that order, under _messagesLock.
+                        int retryIndex = 0;
                         while (_lstRetry.Count > 0)
                         {
                             MessageItem item = _lstRetry.First();
@@ -298,7 +299,7 @@ namespace Janus.MessageHandler
                             {
                                 _messagesLock.Lock();
                                 item.markAsQueued();
-                                _lstMessages.Add(item);
+                                _lstMessages.Insert(retryIndex++, item);
                             }
                             finally
                             {
