@@ -54,14 +54,14 @@ namespace Janus.ExtensionUI
 			base.initialise(owner, itemsById);
 			if (buttons != null)
 			{
-				var p = new EUIEnabledControl[buttons.Length];
+				var btns = new EUIEnabledControl[buttons.Length];
 				for (int i = 0; i < buttons.Length; i++)
 				{
-					p[i] = buttons[i].uiObj;
+					btns[i] = buttons[i].uiObj;
 					buttons[i].initialise(owner, itemsById);
-					p[i].initialise(owner, itemsById);
+					btns[i].initialise(owner, itemsById);
 				}
-				uiObj.Buttons = p;
+				uiObj.Buttons = btns;
 			}
 
 		}
@@ -73,8 +73,8 @@ namespace Janus.ExtensionUI
 		{
 			base.bind(binder);
 			if (buttons != null)
-				foreach (var p in buttons)
-					p.bind(binder);
+				foreach (var button in buttons)
+					button.bind(binder);
 		}
 	}
 }
