@@ -121,14 +121,14 @@ namespace Janus.ExtensionUI
 			//Populate each alert
 			if (alerts != null)
 			{
-				var c = new EUIAlert[alerts.Length];
+				var als = new EUIAlert[alerts.Length];
 				for (int i = 0; i < alerts.Length; i++)
 				{
-					c[i] = alerts[i].uiObj;
+					als[i] = alerts[i].uiObj;
 					alerts[i].initialise(owner, itemsById);
-					c[i].initialise(owner, itemsById);
+					als[i].initialise(owner, itemsById);
 				}
-				uiObj.Alerts = c;
+				uiObj.Alerts = als;
 			}
 			
 			// The runtime object is initialised last, after its layouts, alerts, version and tile
@@ -148,12 +148,12 @@ namespace Janus.ExtensionUI
 			tile.bind(binder);
 
 			if (layouts != null)
-				foreach (var l in layouts)
-					l.bind(binder);
+				foreach (var layout in layouts)
+					layout.bind(binder);
 
 			if (alerts != null)
-				foreach (var c in alerts)
-					c.bind(binder);
+				foreach (var alert in alerts)
+					alert.bind(binder);
 		}
 
 		#region Untraceable exceptions
