@@ -13,9 +13,9 @@ namespace Janus.Utils
         /// </summary>
         public static Single Scale(Single raw, Single rawMin, Single rawMax, Single scaledMin, Single scaledMax)
         {
-            Single scaledRange = rawMax - rawMin;
-            Single rawRange = scaledMax - scaledMin;
-            return (((raw - rawMin) * (rawRange / scaledRange)) + scaledMin);
+            Single rawRange = rawMax - rawMin;
+            Single scaledRange = scaledMax - scaledMin;
+            return (((raw - rawMin) * (scaledRange / rawRange)) + scaledMin);
         }
 
 		// note: the input and output range is normalised to 0-1 in this case
