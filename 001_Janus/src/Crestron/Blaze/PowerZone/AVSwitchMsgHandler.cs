@@ -120,15 +120,15 @@ namespace Janus.Crestron.Blaze.PowerZone
                 DBG.v("Asynchronous message: " + inputBuffer);
 
                 async = true;
-                int success = -1;
-                // The greedy pattern with Singleline reaches the last newline, so success is the
+                int lastEnd = -1;
+                // The greedy pattern with Singleline reaches the last newline, so lastEnd is the
                 // length of all complete lines. For example, in "a\nb\nc" it is 4, and "c" is
                 // kept.
                 string pattern = ".*\\n";
                 Match match = Regex.Match(inputBuffer, pattern, RegexOptions.Singleline);
                 if (match.Success)
                 {
-                    success = match.Index + match.Value.Length;
+                    lastEnd = match.Index + match.Value.Length;
                 }
 
                 pattern = "(.*\\n)";
@@ -142,9 +142,9 @@ namespace Janus.Crestron.Blaze.PowerZone
                     match = match.NextMatch();
                 }
 
-                if (success != -1)
+                if (lastEnd != -1)
                 {
-                    inputBuffer = inputBuffer.Substring(success);
+                    inputBuffer = inputBuffer.Substring(lastEnd);
                 }
                 else
                 {
@@ -200,8 +200,8 @@ namespace Janus.Crestron.Blaze.PowerZone
                     if (lastSent.ResponseHandler != null)
                     {
                         DBG.d("onHandleInput: response = " + response + " lastSent: " + lastSent.Message.ToString());
-                        Action<String, String, String> _responseHandler = (Action<String, String, String>)lastSent.ResponseHandler;
-                        _responseHandler(response, error, lastSent.Message.ToString());
+                        Action<String, String, String> responseHandler = (Action<String, String, String>)lastSent.ResponseHandler;
+                        responseHandler(response, error, lastSent.Message.ToString());
                     }
 
                     // Everything up to the end of the match is consumed. Text after it is returned
