@@ -1,6 +1,5 @@
 using System.Text;
 using Janus.Comms;
-using TIMEOUT_EVENT = Janus.Timer.AsyncTimer;
 
 namespace Janus.Discovery
 {
@@ -16,7 +15,7 @@ namespace Janus.Discovery
         private bool _discoveryOn = false;
         string _serviceType;
 
-        private TIMEOUT_EVENT _PollingTimer;
+        private Timer.AsyncTimer _PollingTimer;
 
         public UpnpDiscoverer()
         {
@@ -110,7 +109,7 @@ namespace Janus.Discovery
             _PollingTimer.Start(10000);
         }
 
-		private void TimerCalledBack(TIMEOUT_EVENT from)
+		private void TimerCalledBack(Timer.AsyncTimer from)
         {
             MSearch();
         }
