@@ -74,8 +74,7 @@ namespace Janus.Crestron
 			// Throws on text that does not parse as an address.
 			IPAddress ip = IPAddress.Parse(ipAddress);
 			byte[] address = ip.GetAddressBytes();
-			uint firstOctet = address[0];
-			return firstOctet;
+			return address[0];
 		}
 
 
@@ -91,12 +90,12 @@ namespace Janus.Crestron
 				string ipAdd = "";
 				CrestronConsole.SendControlSystemCommand("IPCONFIG", ref response);
 
-				MatchCollection m = Regex.Matches(response,
+				MatchCollection matches = Regex.Matches(response,
 							@"IP Address.+? : (.+)",
 							RegexOptions.Multiline);
-				foreach (Match m1 in m)
+				foreach (Match match in matches)
 				{
-					GroupCollection groups = m1.Groups;
+					GroupCollection groups = match.Groups;
 					ipAdd = groups[1].ToString().Trim();
 					break;
 				}
