@@ -716,7 +716,7 @@ namespace Janus.MessageHandler
 				else
 				{ // reconnect
 					StopQueueTimer();
-					if (msg.Retries ==-2) // no response
+					if (msg.Retries == EXPECT_NO_RESPONSE) // no response
 					{
 						_currentMessage = null;
 						SendNextMessage();
