@@ -78,12 +78,12 @@ namespace Janus.Comms
         {
             if (_DataRX != null)
             {
-                byte[] theDataArray = Comms.BYTE_ENCODING.GetBytes(rx.ToString());
+                byte[] theDataArray = Comms.BYTE_ENCODING.GetBytes(rx);
                 _DataRX(this, theDataArray);
             }
             if (onReceivedFromNetwork != null)
             {
-                byte[] theDataArray = Comms.BYTE_ENCODING.GetBytes(rx.ToString());
+                byte[] theDataArray = Comms.BYTE_ENCODING.GetBytes(rx);
                 onReceivedFromNetwork(theDataArray);
             }
         }

@@ -182,7 +182,7 @@ namespace Janus.Debug
                 return String.Empty;
             }
 
-            string[] splitCommand = consoleCommand.ToString().Split(' ');
+            string[] splitCommand = consoleCommand.Split(' ');
 
             DebugConsoleCommand dcc = new DebugConsoleCommand(splitCommand);
             ConsoleCommand(this, dcc);
