@@ -60,7 +60,7 @@ namespace Janus.Comms
             {
                 if (_client != null)
                 {
-                    return (int) _client.PortNumber;
+                    return _client.PortNumber;
                 }
                 
                 return 0;
@@ -116,7 +116,7 @@ namespace Janus.Comms
 		    DBG.d("SSL Connect to: " + host + ":" + port + " with a buffer of: " + bufferSize + " bytes");
 
             // A client made for another host, port or buffer size is released, so a new one is made.
-            if (_client != null && (host != _client.AddressClientConnectedTo || port != (int) _client.PortNumber || bufferSize != _client.IncomingDataBuffer.Length))
+            if (_client != null && (host != _client.AddressClientConnectedTo || port != _client.PortNumber || bufferSize != _client.IncomingDataBuffer.Length))
             {
                 _client.SocketStatusChange -= _onCrestronSocketChange;
                 _client.Dispose();
