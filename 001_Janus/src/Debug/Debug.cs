@@ -369,7 +369,7 @@ namespace Janus.Debug
 				
 			// The byte count is capped so the text stays near maxDebugLen. With a limit of 10 and
 			// a one-space separator, each unit is 3 chars, so 4 bytes print as "00 11 22 33".
-			if (maxDebugLen > 0 && length > Math.Ceiling ((double)maxDebugLen / (double)unitLength)) {
+			if (maxDebugLen > 0 && length > Math.Ceiling ((double)maxDebugLen / unitLength)) {
 				length = (int)(maxDebugLen / unitLength);
 			}
 
