@@ -167,13 +167,13 @@ namespace Janus.Comms
                         // An HTTP error may still carry a server response (for example a 404
                         // body); it is wrapped without the client so disposing it does not dispose
                         // the client twice.
-                        var responseE = e.Response == null
+                        var errorResponse = e.Response == null
                            ? null
                            : new CrestronClientResponseHTTP(e.Response);
                         // On failure no response takes ownership of the client, so it is released
                         // here before the exception is rethrown.
                         client.Dispose();
-                        throw new HTTPCrestronException(responseE, e);
+                        throw new HTTPCrestronException(errorResponse, e);
                     }
                 }
                 finally
