@@ -380,7 +380,7 @@ namespace Janus.Tests
 		public void CwsHubSendsARequestToTheLongestRouteItStartsWith()
 		{
 			var routes = new[] { new Route { CwsRoute = "/hubtest" }, new Route { CwsRoute = "/hubtest/longer" } };
-			foreach (var r in routes) Assert.NotNull(Janus.CWS.BrivoVio.Get.RegisterCws(r));
+			foreach (var r in routes) Assert.NotNull(Janus.CWS.JanusCwsServer.Get.RegisterCws(r));
 			try
 			{
 				using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
@@ -388,7 +388,7 @@ namespace Janus.Tests
 				Assert.Equal("/hubtest/longer", http.GetStringAsync(root + "/hubtest/longer/x").Result);
 				Assert.Equal("/hubtest", http.GetStringAsync(root + "/hubtest/x").Result);
 			}
-			finally { foreach (var r in routes) Janus.CWS.BrivoVio.Get.RemoveCws(r); }
+			finally { foreach (var r in routes) Janus.CWS.JanusCwsServer.Get.RemoveCws(r); }
 		}
 
 		/// <summary>The endpoint parses its port as a 16-bit signed number.</summary>

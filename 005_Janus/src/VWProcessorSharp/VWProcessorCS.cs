@@ -211,7 +211,7 @@ namespace VWProcessorSharp
         public VWProcessorCS()
         {
             IntegrationID = "VWProcessor";
-            _jcws = Janus.CWS.BrivoVio.Get;
+            _jcws = Janus.CWS.JanusCwsServer.Get;
             _cwsPath = _jcws.RegisterCws(this);
             Janus.Debug.Debug.SetPersistPath(_cwsPath);
 
@@ -286,7 +286,7 @@ namespace VWProcessorSharp
         }
 
         ModelDefinition _modelDefinition;
-        Janus.CWS.BrivoVio _jcws;
+        Janus.CWS.JanusCwsServer _jcws;
         string _cwsPath;
         bool _disposed = false;
         Janus.Comms.HTTPClientBase _httpClient = null;

@@ -65,7 +65,7 @@ namespace Janus.Crestron.Blaze.PowerZone
         private const int MUTE_MIX_GAIN = -144; //we'll handle muting differently since the current class only knows about -60 to +20, while 50tl has -40 to +20
 
         private AVSwitchMsgHandler _msgHandler;
-        private BrivoVio _jcws;
+        private JanusCwsServer _jcws;
         private string _cwsPath;
         private bool _disposed = false;
 
@@ -137,7 +137,7 @@ namespace Janus.Crestron.Blaze.PowerZone
 
             DBG.i($"new Blaze");
             //register for CWS interface
-            _jcws = BrivoVio.Get;
+            _jcws = JanusCwsServer.Get;
             _cwsPath = _jcws.RegisterCws(this);
 
         }

@@ -12,7 +12,7 @@ namespace Janus.CWS
     /// Singleton that owns the slot's web endpoint and maps route keys (root path plus component
     /// route) to the component that serves them.
     /// </summary>
-    public class BrivoVio
+    public class JanusCwsServer
     {
         /// <summary>
         /// Returns the full registered path, or null when the route is empty or the key is already
@@ -139,17 +139,17 @@ namespace Janus.CWS
         #endregion
 
         #region Singletons
-        private static BrivoVio _jCWS;
+        private static JanusCwsServer _jCWS;
         /// <summary>
         /// Creation is not locked, so two first calls at once can each build an instance.
         /// </summary>
-        public static BrivoVio Get
+        public static JanusCwsServer Get
         {
             get
             {
                 if (_jCWS == null)
                 {
-                    _jCWS = new BrivoVio();
+                    _jCWS = new JanusCwsServer();
                     _jCWS.initialize();
                 }
                 return _jCWS;

@@ -15,14 +15,14 @@ namespace Janus.CWS
 	/// /janus2/slot{X}/{extension_route}
 	/// </summary>
 	[ComVisible(true)]
-	public class BrivoVio
+	public class JanusCwsServer
 	{
 
 		/// <summary>
 		/// A single shared instance per process; the getter below creates it lazily without any
 		/// lock.
 		/// </summary>
-		private static BrivoVio _jCWS;
+		private static JanusCwsServer _jCWS;
 		private static HttpCwsServer _api;
 		private Dictionary<string, IJanusCws> _registeredRoutes;
 		private CCriticalSection _registeredRoutesLocker = new CCriticalSection();
@@ -48,20 +48,20 @@ namespace Janus.CWS
 		/// <summary>
 		/// return an instance of this class
 		/// </summary>
-		public static BrivoVio Get
+		public static JanusCwsServer Get
 		{
 			get
 			{
 				if (_jCWS == null)
 				{
-					_jCWS = new BrivoVio();
+					_jCWS = new JanusCwsServer();
 					_jCWS.initialize();
 				}
 				return _jCWS;
 			}
 		}
 
-		public BrivoVio()
+		public JanusCwsServer()
 		{
 		}
 
