@@ -204,7 +204,7 @@ namespace Janus.CWS
                 if (CrestronEnvironment.DevicePlatform == eDevicePlatform.Appliance)
                     return (ushort)InitialParametersClass.ApplicationNumber;
                 else
-                    return (ushort)1;
+                    return 1;
             }
         }
         #endregion

@@ -193,7 +193,7 @@ namespace Janus.CWS
 		///</returns>
 		private JObject getJsonPaths()
 		{
-			JObject paths = new JObject(); ;
+			JObject paths = new JObject();
 
 			try
 			{
