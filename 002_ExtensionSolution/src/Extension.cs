@@ -73,8 +73,7 @@ namespace ExtensionSolution
 		public void ConsoleCommand(string cmd) {
 			// Split on single spaces, so repeated spaces give empty entries; only the first word
 			// is checked for "debug".
-			string _ufoRTN = cmd.ToString();
-			string[] cmds = _ufoRTN.Split(' ');
+			string[] cmds = cmd.Split(' ');
 
 			if (cmds[0].ToLower().Contains("debug")) {
 				Debug.ConsoleCommand(cmds);
@@ -196,7 +195,7 @@ namespace ExtensionSolution
                 // show again.
                 slider.Visible = _coreDriver.GetInputVisible(i);
                 if(slider.Visible) {
-                    slider.Value = (int)_coreDriver.GetMixInputVolumeNative(this.MixId, i);
+                    slider.Value = _coreDriver.GetMixInputVolumeNative(this.MixId, i);
                 }
             }
 
@@ -206,7 +205,7 @@ namespace ExtensionSolution
 				
                 slider.Visible = _coreDriver.GetInputVisible(i);
                 if(slider.Visible) {
-                    slider.Value = (int)_coreDriver.GetMixInputVolumeNative(this.MixId, i);
+                    slider.Value = _coreDriver.GetMixInputVolumeNative(this.MixId, i);
                 }
             }
             foreach(KeyValuePair<int, EUISegmentedSlider<int>> kvp in _danteInputs) {
@@ -218,7 +217,7 @@ namespace ExtensionSolution
                     // The Dante header is shown when any Dante input is visible, but it is never
                     // hidden again here.
                     _danteHeader.Visible = true;
-                    slider.Value = (int)_coreDriver.GetMixInputVolumeNative(this.MixId, i);
+                    slider.Value = _coreDriver.GetMixInputVolumeNative(this.MixId, i);
                 }
             }
             // Publishes the changed visibility and values.
@@ -289,8 +288,8 @@ namespace ExtensionSolution
 			// Slider moves made before CoreDriver is set, or after Dispose, are dropped.
 			if(_coreDriver == null) { return; }
 
-			DBG.i($"SetMixInputVolumeLevel - Mix {this.MixId}, Input {(ushort)channel}, Gain {(ushort)gain}");
-			_coreDriver.SetMixInputVolumeNativeLevel(this.MixId, (ushort)channel, (ushort)gain);
+			DBG.i($"SetMixInputVolumeLevel - Mix {this.MixId}, Input {channel}, Gain {gain}");
+			_coreDriver.SetMixInputVolumeNativeLevel(this.MixId, channel, gain);
 		}
 		
 		/// <summary>
@@ -356,7 +355,6 @@ namespace ExtensionSolution
         private void onUserAttributeChanged(object sender, UserAttributesEventArgs e)
         {
             DBG.v ("onUserAttributeChanged - attributeId : " + e.attributeId);
-            var x = e.attributeId;
             
             DBG.v ("onUserAttributeChanged - attributeId : " + e.attributeId + ", Not handled");
         }
