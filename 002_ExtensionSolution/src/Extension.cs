@@ -337,7 +337,6 @@ namespace ExtensionSolution
             setDeviceProperties();
         }
 
-        /////////////////////span////////////////////////
 		//trigger point for when change has been made to the input
         private void _onMixInputVolumeFeedback(object sender, MixInputEventArgs args) {
             // The driver reports changes for every mix, so those for other mixes are ignored. Any

@@ -39,7 +39,7 @@ namespace ExtensionSolution {
         protected override void ChooseDeconstructMethod(ValidatedRxData validatedData) {
 
         }
-        /////////////////////span/////////////////////
+
         // Sets the User Attribute
         public override void SetUserAttribute(string attributeId, string attributeValue) {
             UserAttributesEventArgs uMsg = new UserAttributesEventArgs();
@@ -50,7 +50,7 @@ namespace ExtensionSolution {
             UserAttributeChanged(this, uMsg);
 
         }
-        /////////////////////span/////////////////////
+
         // Sets the User Attribute
         public override void SetUserAttribute(string attributeId, bool attributeValue) {
 
@@ -60,7 +60,7 @@ namespace ExtensionSolution {
             // Only boolAttributeValue is filled; the other value fields keep their defaults.
             UserAttributeChanged(this, uMsg);
         }
-        /////////////////////span/////////////////////
+
         // Sets the User Attribute
         public override void SetUserAttribute(string attributeId, UInt16 attributeValue) {
 
