@@ -11,12 +11,12 @@ namespace Janus.Utils {
 		/// <returns>The parsed value or null if the input is invalid or exceeds the values bounds</returns>
 		public static int? ParseOrNull(string value) {
 			// Input is a signed int
-			long? prx = Long.ParseOrNull(value);
+			long? parsed = Long.ParseOrNull(value);
 			// Non-numeric, null or out-of-range-for-int text gives null.
-			if (!prx.HasValue || prx.Value < int.MinValue || prx.Value > int.MaxValue)
+			if (!parsed.HasValue || parsed.Value < int.MinValue || parsed.Value > int.MaxValue)
 				return null;
 			// Returns the value as an int.
-			return (int)prx.Value;
+			return (int)parsed.Value;
 		}
 	}
 }

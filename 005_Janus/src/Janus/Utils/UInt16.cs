@@ -14,11 +14,11 @@ namespace Janus.Utils {
 		/// <returns>The parsed value or null if the input is invalid or exceeds the values bounds</returns>
 		public static ushort? ParseOrNull(string value) {
 			// Input is parsed as a long
-			long? prx = Long.ParseOrNull(value);
-			if (!prx.HasValue || prx.Value < ushort.MinValue || prx.Value > ushort.MaxValue)
+			long? parsed = Long.ParseOrNull(value);
+			if (!parsed.HasValue || parsed.Value < ushort.MinValue || parsed.Value > ushort.MaxValue)
 				return null;
 			// Returns the value as a short.
-			return (ushort)prx.Value;
+			return (ushort)parsed.Value;
 		}
 	}
 }
