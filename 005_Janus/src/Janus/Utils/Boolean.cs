@@ -18,10 +18,10 @@ namespace Janus.Utils
                 {
                     try
                     {
-                        bool i;
+                        bool parsed;
                         // bool.TryParse ignores case, so any value that passed the check parses.
-                        bool.TryParse(value, out i);
-                        return i;
+                        bool.TryParse(value, out parsed);
+                        return parsed;
                     }
                     catch (Exception e)
                     {
