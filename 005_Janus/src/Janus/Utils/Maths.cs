@@ -48,10 +48,9 @@ namespace Janus.Utils {
 			double minVol = rawMin;
 			double maxVol = rawMax;
 
-			float vol = raw;
 			// Maps raw onto a log curve reaching scaledMax at rawMax; e.g. range 1..100 into
 			// 0..10, raw 10 gives about 5.1.
-			double n = vol / maxVol;
+			double n = raw / maxVol;
 			// Log10 needs a positive argument and rawMax other than 1; rawMin 0 with raw 0 gives
 			// negative infinity.
 			return minLevel + (maxLevel - minLevel) * Math.Log10(n * (maxVol - minVol) + minVol) / Math.Log10(maxVol);
