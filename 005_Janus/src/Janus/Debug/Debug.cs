@@ -854,23 +854,23 @@ namespace Janus.Debug
 
             // A subsystem seen for the first time is classified against the current patterns and
             // cached, so the regexes run only once per name.
-            int v;
+            int subsystemLevel;
             using (_subSystemsLock.Acquire())
             {
                 if (!_status.SubSystems.ContainsKey(subsystem))
                     _initSubsystem(subsystem);
 
-                v = _status.SubSystems[subsystem];
+                subsystemLevel = _status.SubSystems[subsystem];
             }
             // -1 is resolved against the global level at the time of each call, so setLevel
             // affects default subsystems without re-parsing the patterns.
-            if (v == -1)
-                v = (int)_status.Level;
+            if (subsystemLevel == -1)
+                subsystemLevel = (int)_status.Level;
 
-            // v is -2 for a subsystem switched off, so it is dropped here. Otherwise a message
+            // subsystemLevel is -2 for a subsystem switched off, so it is dropped here. Otherwise a message
             // passes when its level is at or below the subsystem's threshold. With level 2 and a
             // default subsystem, d (3) is dropped and i (2) is kept.
-            if (v < 0 || level > v)
+            if (subsystemLevel < 0 || level > subsystemLevel)
                 return false;
 
             return true;
