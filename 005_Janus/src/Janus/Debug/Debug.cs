@@ -342,7 +342,7 @@ namespace Janus.Debug
             // call to it adds another handler, so each instance built this way answers and
             // overwrites e.Output.
             _debugBroadcaster = DebugBroadcaster.Get();
-            _debugBroadcaster.ConsoleCommand += _debugBroadcaster_ConsoleCommand; ;
+            _debugBroadcaster.ConsoleCommand += _debugBroadcaster_ConsoleCommand;
         }
 
         private void _debugBroadcaster_ConsoleCommand(object sender, DebugConsoleCommand e)
