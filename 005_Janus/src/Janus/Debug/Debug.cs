@@ -1588,7 +1588,7 @@ namespace Janus.Debug
                             value = Int.ParseOrNull(command[2]);
                             // This accepts only 0 to LEVEL_MAX. Larger values would make _wanted
                             // pass levels that LEVEL_STR cannot index until the clamp is applied.
-                            if (value == null || value < 0 || value > 4)
+                            if (value == null || value < 0 || value > LEVEL_MAX)
                                 GenerateError("debug level <0-4>", jsonResult, false);
                             else
                                 setLevel((uint)value);
