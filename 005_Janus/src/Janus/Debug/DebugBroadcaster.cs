@@ -187,7 +187,7 @@ namespace Janus.Debug
             if (ConsoleCommand == null || string.IsNullOrEmpty(consoleCommand))
                 return String.Empty;
 
-            var debugConsoleCommand = new DebugConsoleCommand(consoleCommand.ToString().Split(' '));
+            var debugConsoleCommand = new DebugConsoleCommand(consoleCommand.Split(' '));
             ConsoleCommand(this, debugConsoleCommand);
 
             return debugConsoleCommand.Output;
