@@ -11,7 +11,7 @@ namespace AVSwitchSharp
     {
         private byte[] _rxBuffer;
 
-        private string table;
+        private string _rxText;
 
         public delegate void CompleteMessageReceivedDelegate(string data);
 
@@ -34,7 +34,7 @@ namespace AVSwitchSharp
         public void ClearDataBuffer()
         {
             _rxBuffer = new byte[0];
-            table = null;
+            _rxText = null;
         }
 
         /// <summary>
@@ -46,29 +46,29 @@ namespace AVSwitchSharp
             // Text accumulates across calls because a message can arrive split over several
             // chunks. Appending to a null string yields just the new text, so the first call needs
             // no setup.
-            table += Encoding.Default.GetString(rxData, 0, rxData.Length);
+            _rxText += Encoding.Default.GetString(rxData, 0, rxData.Length);
 
-            while (table.Contains("\r") && table.Length > 1)
+            while (_rxText.Contains("\r") && _rxText.Length > 1)
             {
 
-                int index = table.IndexOf("\r");
+                int index = _rxText.IndexOf("\r");
                 // A message ends one character after the carriage return, so a trailing "\r" with
                 // nothing after it waits for the next chunk.
-                if (index + 2 > table.Length)
+                if (index + 2 > _rxText.Length)
                 {
                     break;
                 }
 
                 // The delivered message keeps its terminator, for example "ABC\r\n" from
                 // "ABC\r\nDE" leaves "DE" buffered.
-                string value = table.Substring(0, index + 2);
+                string value = _rxText.Substring(0, index + 2);
  
 
                 CompleteMessageReceived.Invoke(value);
 
                 // Drop the delivered message so the loop can pull any further complete messages
                 // from the same chunk.
-                table = table.Substring(index + 2);
+                _rxText = _rxText.Substring(index + 2);
             }
         }
     }
