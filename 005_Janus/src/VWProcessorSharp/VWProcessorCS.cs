@@ -594,7 +594,7 @@ namespace VWProcessorSharp
         /// </summary>
         void wsConnectionStateChanged(int newState, int oldState)
         {
-            if (newState == 32767)
+            if (newState == Janus.MessageHandler.MessageHandlerBase.OPERATIONAL)
             {
                 DBG.v("WS CONNECTED");
                 bool? stateChange = _connected;
@@ -608,7 +608,7 @@ namespace VWProcessorSharp
                     MessageSendHeartbeat();
                 }
             }
-            else if (newState < 2)
+            else if (newState < Janus.MessageHandler.MessageHandlerBase.CONNECTED)
             {
                 DBG.v("WS DISCONNECTED");
                 bool? stateChange = _connected;
@@ -625,7 +625,7 @@ namespace VWProcessorSharp
         /// </summary>
         void httpConnectionStateChanged(int newState, int oldState)
         {
-            if (newState == 2)
+            if (newState == Janus.MessageHandler.MessageHandlerBase.CONNECTED)
             {
                 DBG.v("HTTP CONNECTED");
             }
