@@ -643,15 +643,15 @@ namespace VWProcessorSharp
         {
             if (StrOutCallbackFn != null)
             {
-                StrOutCallbackFn.Invoke(1u, (SimplSharpString)connStatus);
+                StrOutCallbackFn.Invoke((uint)SerialJoin.CurrentStatus, (SimplSharpString)connStatus);
 
                 if (connStatus == "CONNECTED")
                 {
-                    DigitalOutCallbackFn.Invoke(1u, (uint)1);
+                    DigitalOutCallbackFn.Invoke((uint)DigitalOutputJoin.IsOk, (uint)1);
                 }
                 else
                 {
-                    DigitalOutCallbackFn.Invoke(1u, (uint)0);
+                    DigitalOutCallbackFn.Invoke((uint)DigitalOutputJoin.IsOk, (uint)0);
                 }
 
             }
@@ -705,7 +705,7 @@ namespace VWProcessorSharp
                         // The id text minus "Storyboard" gives the preset index. For example
                         // "Storyboard7" gives 7, sent on the PresetName array join 1.
                         string cutIdNoLetters = item.id.Replace("Storyboard", "");
-                        StrOutArrayCallbackFn.Invoke(1, UInt16.Parse(cutIdNoLetters), (SimplSharpString)item.sb_value.Name);
+                        StrOutArrayCallbackFn.Invoke((uint)SerialArrayJoin.PresetName, UInt16.Parse(cutIdNoLetters), (SimplSharpString)item.sb_value.Name);
                     }
                 }
                  
@@ -716,7 +716,7 @@ namespace VWProcessorSharp
                 {
                     DBG.v("OnCompleteHttpMessageReceived - StoryBoard Name " + items.sb_value.Name);
                     string cutIdNoLetters = items.id.Replace("Storyboard", "");
-                    StrOutArrayCallbackFn.Invoke(1, UInt16.Parse(cutIdNoLetters), (SimplSharpString)items.sb_value.Name);
+                    StrOutArrayCallbackFn.Invoke((uint)SerialArrayJoin.PresetName, UInt16.Parse(cutIdNoLetters), (SimplSharpString)items.sb_value.Name);
                 }
             } else if(lastSent.Tag ==GET_CANVASES)
             {
@@ -1031,7 +1031,7 @@ namespace VWProcessorSharp
         {
             for(int i=1; i<=MAX_PRESETS;i++)
             {
-                StrOutArrayCallbackFn.Invoke(1, (ushort)(i), (SimplSharpString)("Storyboard " + i));
+                StrOutArrayCallbackFn.Invoke((uint)SerialArrayJoin.PresetName, (ushort)(i), (SimplSharpString)("Storyboard " + i));
             }
         }
         public void activateStoryBoard(ushort storyboard)
