@@ -597,8 +597,7 @@ namespace VWProcessorSharp
             if (newState == Janus.MessageHandler.MessageHandlerBase.OPERATIONAL)
             {
                 DBG.v("WS CONNECTED");
-                bool? stateChange = _connected;
-                if ((stateChange == false && stateChange.HasValue) || !_connected.HasValue)
+                if ((_connected == false && _connected.HasValue) || !_connected.HasValue)
                 {
                     _connected = true;
                     SendConnStatus("CONNECTED", 1);
@@ -611,8 +610,7 @@ namespace VWProcessorSharp
             else if (newState < Janus.MessageHandler.MessageHandlerBase.CONNECTED)
             {
                 DBG.v("WS DISCONNECTED");
-                bool? stateChange = _connected;
-                if (stateChange == true && stateChange.HasValue)
+                if (_connected == true && _connected.HasValue)
                 {
                     _connected = false;
                     SendConnStatus("DISCONNECTED", 0);
