@@ -676,8 +676,8 @@ namespace VWProcessorSharp
         internal void wsMessageSendHeartbeat()
         {
             DBG.v("wsMessageSendHeartbeat()");
-            string sc1 = "[{\"subscribe\":{\"category\":\"CANVAS\"}},{\"subscribe\":{\"category\":\"WINDOW\"}}]";           
-            sendToWsQueue(sc1, "subscribe");
+            string subscription = "[{\"subscribe\":{\"category\":\"CANVAS\"}},{\"subscribe\":{\"category\":\"WINDOW\"}}]";           
+            sendToWsQueue(subscription, "subscribe");
         }
         #endregion Connection and setup
 
