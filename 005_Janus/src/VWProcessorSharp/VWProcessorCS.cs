@@ -709,12 +709,12 @@ namespace VWProcessorSharp
                  
             } else if(lastSent.Tag.StartsWith(GET_STORY_BOARD))
             {
-                 STORYBOARD items = Newtonsoft.Json.JsonConvert.DeserializeObject<STORYBOARD>(resp);
-                if (items.sb_value.Name.Length > 0)
+                 STORYBOARD storyboard = Newtonsoft.Json.JsonConvert.DeserializeObject<STORYBOARD>(resp);
+                if (storyboard.sb_value.Name.Length > 0)
                 {
-                    DBG.v("OnCompleteHttpMessageReceived - StoryBoard Name " + items.sb_value.Name);
-                    string cutIdNoLetters = items.id.Replace("Storyboard", "");
-                    StrOutArrayCallbackFn.Invoke((uint)SerialArrayJoin.PresetName, UInt16.Parse(cutIdNoLetters), (SimplSharpString)items.sb_value.Name);
+                    DBG.v("OnCompleteHttpMessageReceived - StoryBoard Name " + storyboard.sb_value.Name);
+                    string cutIdNoLetters = storyboard.id.Replace("Storyboard", "");
+                    StrOutArrayCallbackFn.Invoke((uint)SerialArrayJoin.PresetName, UInt16.Parse(cutIdNoLetters), (SimplSharpString)storyboard.sb_value.Name);
                 }
             } else if(lastSent.Tag ==GET_CANVASES)
             {
