@@ -1004,17 +1004,17 @@ namespace VWProcessorSharp
                 { "Connection", "keep-alive" }
             };
 
-            string ssl = this.ssl ? "https://" : "http://";
+            string scheme = ssl ? "https://" : "http://";
             var url = "";
             if (_modelDefinition.SupportsPresetFilter)
             {
                 DBG.v("supports presets filter");
-                url = ssl + _ipAddress + _apiURL + "routing/storyboards?fields=value.Name";
+                url = scheme + _ipAddress + _apiURL + "routing/storyboards?fields=value.Name";
             }
             else
             {
                 DBG.v("presets filter not supported");
-                url = ssl + _ipAddress + _apiURL + "routing/storyboards";
+                url = scheme + _ipAddress + _apiURL + "routing/storyboards";
             }
 
             DBG.v(url);
@@ -1040,10 +1040,10 @@ namespace VWProcessorSharp
                 { "Connection", "keep-alive" }
             };
 
-            string ssl = this.ssl ? "https://" : "http://";
+            string scheme = ssl ? "https://" : "http://";
             // The storyboard number goes straight into the path. For example preset 3 gives
             // ".../routing/storyboards/stbd3/Take".
-            string url = ssl + _ipAddress + _apiURL + "routing/storyboards/stbd" + storyboard + "/Take";
+            string url = scheme + _ipAddress + _apiURL + "routing/storyboards/stbd" + storyboard + "/Take";
             _msgHandlerHttps.SendMessage("POST", url, SET_STORY_BOARD, "", headers);
         }
 
@@ -1052,13 +1052,13 @@ namespace VWProcessorSharp
         public void getWindows()
         {
             DBG.v("getWindows");
-            string ssl = this.ssl ? "https://" : "http://";
+            string scheme = ssl ? "https://" : "http://";
             Dictionary<string, string> headers = new Dictionary<string, string>()
             {
                 { "Connection", "keep-alive" }
             };
 
-            string url = ssl + _ipAddress + _apiURL + "routing/windows";
+            string url = scheme + _ipAddress + _apiURL + "routing/windows";
             DBG.v(url);
             _msgHandlerHttps.SendMessage("GET", url, GET_WINDOWS, null, headers);
         }
@@ -1073,8 +1073,8 @@ namespace VWProcessorSharp
                 { "Connection", "keep-alive" }
             };
 
-            string ssl = this.ssl ? "https://" : "http://";
-            string url = ssl + _ipAddress + _apiURL + "routing/windows/window" + window;
+            string scheme = ssl ? "https://" : "http://";
+            string url = scheme + _ipAddress + _apiURL + "routing/windows/window" + window;
             // The window number is appended to the tag, so each window's request carries its own
             // tag.
             _msgHandlerHttps.SendMessage("PUT", url, SET_WINDOW + window, data, headers);
@@ -1110,8 +1110,8 @@ namespace VWProcessorSharp
             {
                 string data = "{\"AudioVolume\":" + (volume) + "}";
 
-                string ssl = this.ssl ? "https://" : "http://";
-                string url = ssl + _ipAddress + _apiURL + "routing/canvases/Canvas" + canvas;
+                string scheme = ssl ? "https://" : "http://";
+                string url = scheme + _ipAddress + _apiURL + "routing/canvases/Canvas" + canvas;
                 DBG.v("setCanvasVolume - " + data);
                 DBG.v("setCanvasVolume - " + url);
                 Dictionary<string, string> headers = new Dictionary<string, string>()
@@ -1133,8 +1133,8 @@ namespace VWProcessorSharp
         public void getCanvases()
         {
             DBG.v("getCanvases");
-            string ssl = this.ssl ? "https://" : "http://";
-            string url = ssl + _ipAddress + _apiURL + "routing/canvases";
+            string scheme = ssl ? "https://" : "http://";
+            string url = scheme + _ipAddress + _apiURL + "routing/canvases";
             DBG.v(url);
             _msgHandlerHttps.SendMessage("GET", url, GET_CANVASES, null, _headers);
         }
@@ -1168,9 +1168,9 @@ namespace VWProcessorSharp
                 { "Connection", "keep-alive" }
             };
 
-            string ssl = this.ssl ? "https://" : "http://";
+            string scheme = ssl ? "https://" : "http://";
             DBG.v("setCanvasMute - " + data);
-            string url = ssl + _ipAddress + _apiURL + "routing/canvases/Canvas" + canvas;
+            string url = scheme + _ipAddress + _apiURL + "routing/canvases/Canvas" + canvas;
 
             _msgHandlerHttps.SendMessage("PUT", url, SET_WINDOW + "MUTE" + canvas, data, headers);
             //optimistically send opov now
@@ -1196,8 +1196,8 @@ namespace VWProcessorSharp
         public void paddingGet()
         {
             DBG.v("paddingGet");
-            string ssl = this.ssl ? "https://" : "http://";
-            string url = ssl + _ipAddress + _apiURL + "system/constraints";
+            string scheme = ssl ? "https://" : "http://";
+            string url = scheme + _ipAddress + _apiURL + "system/constraints";
             _msgHandlerHttps.SendMessage("GET", url, PADDING_GET, null, _headers);
         }
 
