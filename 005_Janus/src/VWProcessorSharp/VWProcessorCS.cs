@@ -819,10 +819,10 @@ namespace VWProcessorSharp
                     // gives preset 2.
                     if (canvasUpdate.data.stbd != "NULL" && canvasUpdate.data.stbd != null)
                     {
-                        ushort processedVal = UInt16.Parse(canvasUpdate.data.stbd.Replace("Stbd", ""));
-                        if (processedVal >= 0)
+                        ushort preset = UInt16.Parse(canvasUpdate.data.stbd.Replace("Stbd", ""));
+                        if (preset >= 0)
                         {
-                            updateCanvasPreset((ushort)canvasId, processedVal);
+                            updateCanvasPreset((ushort)canvasId, preset);
                         }
                     }else
                     {
@@ -851,10 +851,10 @@ namespace VWProcessorSharp
 
                     if (canvasUpdate.c_value.StbdCurrent != "NULL" && canvasUpdate.c_value.StbdCurrent != null)
                     {
-                        ushort processedVal = UInt16.Parse(canvasUpdate.c_value.StbdCurrent.Replace("Stbd", ""));
-                        if (processedVal >= 0)
+                        ushort preset = UInt16.Parse(canvasUpdate.c_value.StbdCurrent.Replace("Stbd", ""));
+                        if (preset >= 0)
                         {
-                            updateCanvasPreset((ushort)canvasId, processedVal);
+                            updateCanvasPreset((ushort)canvasId, preset);
                         }
                     }else
                     {
