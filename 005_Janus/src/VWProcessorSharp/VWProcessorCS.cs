@@ -266,8 +266,8 @@ namespace VWProcessorSharp
             {
                 int output = i;
                 // Level range 0 to 100 in steps of 1, matching Volumes.MIN and Volumes.MAX.
-                _zoneVolume[output] = new Janus.Components.LevelHandler(0, 100);
-                _zoneVolume[output].Step = 1;
+                _zoneVolume[output] = new Janus.Components.LevelHandler((int)Volumes.MIN, (int)Volumes.MAX);
+                _zoneVolume[output].Step = (int)Volumes.INCREMENT;
                 _zoneVolume[output].onOutputLevelChange = (level) =>
                 {
                     DBG.d("_volume.onOutputLevelChange, output index " + output + " = " + level);
