@@ -41,9 +41,6 @@ namespace VWProcessorSharp
             more = false;
             async = false;
 
-            more = false;
-            async = false;
-
             // A null return for empty input tells the base class nothing was consumed.
             if ((inputBuffer == null) || (inputBuffer.Length == 0))
             {
