@@ -69,7 +69,7 @@ namespace Janus.Debug
 
 		public string SubSystemPattern;
 		/// <summary>
-		/// Subsystem name mapped to an int setting; the shown code does not fill it.
+		/// Subsystem name mapped to its level: -1 follows the debug level, -2 is off.
 		/// </summary>
 		public Dictionary<string, int> SubSystems;
 
