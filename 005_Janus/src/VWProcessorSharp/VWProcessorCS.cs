@@ -266,8 +266,8 @@ namespace VWProcessorSharp
             {
                 int output = i;
                 // Level range 0 to 100 in steps of 1, matching Volumes.MIN and Volumes.MAX.
-                _zoneVolume[output] = new Janus.Components.LevelHandler(0, 100);
-                _zoneVolume[output].Step = 1;
+                _zoneVolume[output] = new Janus.Components.LevelHandler((int)Volumes.MIN, (int)Volumes.MAX);
+                _zoneVolume[output].Step = (int)Volumes.INCREMENT;
                 _zoneVolume[output].onOutputLevelChange = (level) =>
                 {
                     DBG.d("_volume.onOutputLevelChange, output index " + output + " = " + level);
@@ -594,11 +594,10 @@ namespace VWProcessorSharp
         /// </summary>
         void wsConnectionStateChanged(int newState, int oldState)
         {
-            if (newState == 32767)
+            if (newState == Janus.MessageHandler.MessageHandlerBase.OPERATIONAL)
             {
                 DBG.v("WS CONNECTED");
-                bool? stateChange = _connected;
-                if ((stateChange == false && stateChange.HasValue) || !_connected.HasValue)
+                if ((_connected == false && _connected.HasValue) || !_connected.HasValue)
                 {
                     _connected = true;
                     SendConnStatus("CONNECTED", 1);
@@ -608,11 +607,10 @@ namespace VWProcessorSharp
                     MessageSendHeartbeat();
                 }
             }
-            else if (newState < 2)
+            else if (newState < Janus.MessageHandler.MessageHandlerBase.CONNECTED)
             {
                 DBG.v("WS DISCONNECTED");
-                bool? stateChange = _connected;
-                if (stateChange == true && stateChange.HasValue)
+                if (_connected == true && _connected.HasValue)
                 {
                     _connected = false;
                     SendConnStatus("DISCONNECTED", 0);
@@ -625,7 +623,7 @@ namespace VWProcessorSharp
         /// </summary>
         void httpConnectionStateChanged(int newState, int oldState)
         {
-            if (newState == 2)
+            if (newState == Janus.MessageHandler.MessageHandlerBase.CONNECTED)
             {
                 DBG.v("HTTP CONNECTED");
             }
@@ -643,15 +641,15 @@ namespace VWProcessorSharp
         {
             if (StrOutCallbackFn != null)
             {
-                StrOutCallbackFn.Invoke(1u, (SimplSharpString)connStatus);
+                StrOutCallbackFn.Invoke((uint)SerialJoin.CurrentStatus, (SimplSharpString)connStatus);
 
                 if (connStatus == "CONNECTED")
                 {
-                    DigitalOutCallbackFn.Invoke(1u, (uint)1);
+                    DigitalOutCallbackFn.Invoke((uint)DigitalOutputJoin.IsOk, (uint)1);
                 }
                 else
                 {
-                    DigitalOutCallbackFn.Invoke(1u, (uint)0);
+                    DigitalOutCallbackFn.Invoke((uint)DigitalOutputJoin.IsOk, (uint)0);
                 }
 
             }
@@ -678,8 +676,8 @@ namespace VWProcessorSharp
         internal void wsMessageSendHeartbeat()
         {
             DBG.v("wsMessageSendHeartbeat()");
-            string sc1 = "[{\"subscribe\":{\"category\":\"CANVAS\"}},{\"subscribe\":{\"category\":\"WINDOW\"}}]";           
-            sendToWsQueue(sc1, "subscribe");
+            string subscription = "[{\"subscribe\":{\"category\":\"CANVAS\"}},{\"subscribe\":{\"category\":\"WINDOW\"}}]";           
+            sendToWsQueue(subscription, "subscribe");
         }
         #endregion Connection and setup
 
@@ -705,18 +703,18 @@ namespace VWProcessorSharp
                         // The id text minus "Storyboard" gives the preset index. For example
                         // "Storyboard7" gives 7, sent on the PresetName array join 1.
                         string cutIdNoLetters = item.id.Replace("Storyboard", "");
-                        StrOutArrayCallbackFn.Invoke(1, UInt16.Parse(cutIdNoLetters), (SimplSharpString)item.sb_value.Name);
+                        StrOutArrayCallbackFn.Invoke((uint)SerialArrayJoin.PresetName, UInt16.Parse(cutIdNoLetters), (SimplSharpString)item.sb_value.Name);
                     }
                 }
                  
             } else if(lastSent.Tag.StartsWith(GET_STORY_BOARD))
             {
-                 STORYBOARD items = Newtonsoft.Json.JsonConvert.DeserializeObject<STORYBOARD>(resp);
-                if (items.sb_value.Name.Length > 0)
+                 STORYBOARD storyboard = Newtonsoft.Json.JsonConvert.DeserializeObject<STORYBOARD>(resp);
+                if (storyboard.sb_value.Name.Length > 0)
                 {
-                    DBG.v("OnCompleteHttpMessageReceived - StoryBoard Name " + items.sb_value.Name);
-                    string cutIdNoLetters = items.id.Replace("Storyboard", "");
-                    StrOutArrayCallbackFn.Invoke(1, UInt16.Parse(cutIdNoLetters), (SimplSharpString)items.sb_value.Name);
+                    DBG.v("OnCompleteHttpMessageReceived - StoryBoard Name " + storyboard.sb_value.Name);
+                    string cutIdNoLetters = storyboard.id.Replace("Storyboard", "");
+                    StrOutArrayCallbackFn.Invoke((uint)SerialArrayJoin.PresetName, UInt16.Parse(cutIdNoLetters), (SimplSharpString)storyboard.sb_value.Name);
                 }
             } else if(lastSent.Tag ==GET_CANVASES)
             {
@@ -821,10 +819,10 @@ namespace VWProcessorSharp
                     // gives preset 2.
                     if (canvasUpdate.data.stbd != "NULL" && canvasUpdate.data.stbd != null)
                     {
-                        ushort processedVal = UInt16.Parse(canvasUpdate.data.stbd.Replace("Stbd", ""));
-                        if (processedVal >= 0)
+                        ushort preset = UInt16.Parse(canvasUpdate.data.stbd.Replace("Stbd", ""));
+                        if (preset >= 0)
                         {
-                            updateCanvasPreset((ushort)canvasId, processedVal);
+                            updateCanvasPreset((ushort)canvasId, preset);
                         }
                     }else
                     {
@@ -853,10 +851,10 @@ namespace VWProcessorSharp
 
                     if (canvasUpdate.c_value.StbdCurrent != "NULL" && canvasUpdate.c_value.StbdCurrent != null)
                     {
-                        ushort processedVal = UInt16.Parse(canvasUpdate.c_value.StbdCurrent.Replace("Stbd", ""));
-                        if (processedVal >= 0)
+                        ushort preset = UInt16.Parse(canvasUpdate.c_value.StbdCurrent.Replace("Stbd", ""));
+                        if (preset >= 0)
                         {
-                            updateCanvasPreset((ushort)canvasId, processedVal);
+                            updateCanvasPreset((ushort)canvasId, preset);
                         }
                     }else
                     {
@@ -1006,17 +1004,17 @@ namespace VWProcessorSharp
                 { "Connection", "keep-alive" }
             };
 
-            string ssl = this.ssl ? "https://" : "http://";
+            string scheme = ssl ? "https://" : "http://";
             var url = "";
             if (_modelDefinition.SupportsPresetFilter)
             {
                 DBG.v("supports presets filter");
-                url = ssl + _ipAddress + _apiURL + "routing/storyboards?fields=value.Name";
+                url = scheme + _ipAddress + _apiURL + "routing/storyboards?fields=value.Name";
             }
             else
             {
                 DBG.v("presets filter not supported");
-                url = ssl + _ipAddress + _apiURL + "routing/storyboards";
+                url = scheme + _ipAddress + _apiURL + "routing/storyboards";
             }
 
             DBG.v(url);
@@ -1031,7 +1029,7 @@ namespace VWProcessorSharp
         {
             for(int i=1; i<=MAX_PRESETS;i++)
             {
-                StrOutArrayCallbackFn.Invoke(1, (ushort)(i), (SimplSharpString)("Storyboard " + i));
+                StrOutArrayCallbackFn.Invoke((uint)SerialArrayJoin.PresetName, (ushort)(i), (SimplSharpString)("Storyboard " + i));
             }
         }
         public void activateStoryBoard(ushort storyboard)
@@ -1042,10 +1040,10 @@ namespace VWProcessorSharp
                 { "Connection", "keep-alive" }
             };
 
-            string ssl = this.ssl ? "https://" : "http://";
+            string scheme = ssl ? "https://" : "http://";
             // The storyboard number goes straight into the path. For example preset 3 gives
             // ".../routing/storyboards/stbd3/Take".
-            string url = ssl + _ipAddress + _apiURL + "routing/storyboards/stbd" + storyboard + "/Take";
+            string url = scheme + _ipAddress + _apiURL + "routing/storyboards/stbd" + storyboard + "/Take";
             _msgHandlerHttps.SendMessage("POST", url, SET_STORY_BOARD, "", headers);
         }
 
@@ -1054,13 +1052,13 @@ namespace VWProcessorSharp
         public void getWindows()
         {
             DBG.v("getWindows");
-            string ssl = this.ssl ? "https://" : "http://";
+            string scheme = ssl ? "https://" : "http://";
             Dictionary<string, string> headers = new Dictionary<string, string>()
             {
                 { "Connection", "keep-alive" }
             };
 
-            string url = ssl + _ipAddress + _apiURL + "routing/windows";
+            string url = scheme + _ipAddress + _apiURL + "routing/windows";
             DBG.v(url);
             _msgHandlerHttps.SendMessage("GET", url, GET_WINDOWS, null, headers);
         }
@@ -1075,8 +1073,8 @@ namespace VWProcessorSharp
                 { "Connection", "keep-alive" }
             };
 
-            string ssl = this.ssl ? "https://" : "http://";
-            string url = ssl + _ipAddress + _apiURL + "routing/windows/window" + window;
+            string scheme = ssl ? "https://" : "http://";
+            string url = scheme + _ipAddress + _apiURL + "routing/windows/window" + window;
             // The window number is appended to the tag, so each window's request carries its own
             // tag.
             _msgHandlerHttps.SendMessage("PUT", url, SET_WINDOW + window, data, headers);
@@ -1112,8 +1110,8 @@ namespace VWProcessorSharp
             {
                 string data = "{\"AudioVolume\":" + (volume) + "}";
 
-                string ssl = this.ssl ? "https://" : "http://";
-                string url = ssl + _ipAddress + _apiURL + "routing/canvases/Canvas" + canvas;
+                string scheme = ssl ? "https://" : "http://";
+                string url = scheme + _ipAddress + _apiURL + "routing/canvases/Canvas" + canvas;
                 DBG.v("setCanvasVolume - " + data);
                 DBG.v("setCanvasVolume - " + url);
                 Dictionary<string, string> headers = new Dictionary<string, string>()
@@ -1135,8 +1133,8 @@ namespace VWProcessorSharp
         public void getCanvases()
         {
             DBG.v("getCanvases");
-            string ssl = this.ssl ? "https://" : "http://";
-            string url = ssl + _ipAddress + _apiURL + "routing/canvases";
+            string scheme = ssl ? "https://" : "http://";
+            string url = scheme + _ipAddress + _apiURL + "routing/canvases";
             DBG.v(url);
             _msgHandlerHttps.SendMessage("GET", url, GET_CANVASES, null, _headers);
         }
@@ -1170,9 +1168,9 @@ namespace VWProcessorSharp
                 { "Connection", "keep-alive" }
             };
 
-            string ssl = this.ssl ? "https://" : "http://";
+            string scheme = ssl ? "https://" : "http://";
             DBG.v("setCanvasMute - " + data);
-            string url = ssl + _ipAddress + _apiURL + "routing/canvases/Canvas" + canvas;
+            string url = scheme + _ipAddress + _apiURL + "routing/canvases/Canvas" + canvas;
 
             _msgHandlerHttps.SendMessage("PUT", url, SET_WINDOW + "MUTE" + canvas, data, headers);
             //optimistically send opov now
@@ -1198,8 +1196,8 @@ namespace VWProcessorSharp
         public void paddingGet()
         {
             DBG.v("paddingGet");
-            string ssl = this.ssl ? "https://" : "http://";
-            string url = ssl + _ipAddress + _apiURL + "system/constraints";
+            string scheme = ssl ? "https://" : "http://";
+            string url = scheme + _ipAddress + _apiURL + "system/constraints";
             _msgHandlerHttps.SendMessage("GET", url, PADDING_GET, null, _headers);
         }
 
