@@ -34,7 +34,7 @@ public class MessageHandler : MessageHandlerBase {
     /// handler owns whatever comms it is given.
     /// </summary>
     public virtual void Initialize(CommsInterface comms) {
-        this.ao.d("Initialized message handler");
+        this.DBG.d("Initialized message handler");
 
         base.Initialize();
 
@@ -61,7 +61,7 @@ public class MessageHandler : MessageHandlerBase {
     }
 
     protected override void Dispose(bool disposing) {
-        this.ao.d("{0}.Dispose, _comms: {1}".Fmt(this.ToString() + "#" + this.GetHashCode().ToString("X8"), this._comms?.ToString()));
+        this.DBG.d("{0}.Dispose, _comms: {1}".Fmt(this.ToString() + "#" + this.GetHashCode().ToString("X8"), this._comms?.ToString()));
         if (this._comms != null) {
             this._comms.onConnectionStatusChanged -= this._onConnectionStatusChanged;
             this._comms.onReceivedFromNetwork -= this.OnReceivedFromNetwork;
@@ -95,7 +95,7 @@ public class MessageHandler : MessageHandlerBase {
 
     protected override void SendToNetwork(MessageItem msg) {
         if (this._comms == null) {
-            this.ao.w("Message sent before comms initialised: {0}, {1}".Fmt(msg, msg == null ? "" : msg.Message));
+            this.DBG.w("Message sent before comms initialised: {0}, {1}".Fmt(msg, msg == null ? "" : msg.Message));
             return;
         }
 
@@ -114,14 +114,14 @@ public class MessageHandler : MessageHandlerBase {
             msgData = ibm.ByteEncoding;
         }
         if (msgData != null) {
-            this.ao.dbin("COMMS > ", msgData, "COMMS");
+            this.DBG.dbin("COMMS > ", msgData, "COMMS");
             this._comms.SendData(msgData);
         } else if (msg.Message is HTTPMsg) {
-            this.ao.d("COMMS > Use of MessageHandler for HTTP[S] is deprecated", "COMMS");
+            this.DBG.d("COMMS > Use of MessageHandler for HTTP[S] is deprecated", "COMMS");
             (this._comms as ExtendedCommsInterface).SendData(msg.Message);
         } else if (!this._characterSpacing) {
             var bytes = ENCODING.GetBytes(msg.Message.ToString().ToCharArray());
-            this.ao.dbin("COMMS > ", bytes, "COMMS");
+            this.DBG.dbin("COMMS > ", bytes, "COMMS");
             this._comms.SendData(bytes);
         } else {
             var data = msg.Message.ToString();
@@ -136,7 +136,7 @@ public class MessageHandler : MessageHandlerBase {
             // string throws here.
             this._spacedChar = data[0];
             var charBytes = ENCODING.GetBytes(this._spacedChar.ToString().ToCharArray());
-            this.ao.dbin("COMMS > ", charBytes, "COMMS");
+            this.DBG.dbin("COMMS > ", charBytes, "COMMS");
             this._comms.SendData(charBytes);
 
             this._spacedData = data.Substring(1);
@@ -176,7 +176,7 @@ public class MessageHandler : MessageHandlerBase {
             }
 
             if (this._currentMessage != null) {
-                this.ao.v("OnConnectionStatusChanged (false) {0}: {1} -> null".Fmt("_currentMessage", this._cm()));
+                this.DBG.v("OnConnectionStatusChanged (false) {0}: {1} -> null".Fmt("_currentMessage", this._cm()));
                 this._currentMessage = null;
 
                 if (retryCommand) {
@@ -206,9 +206,9 @@ public class MessageHandler : MessageHandlerBase {
 
     private void _onReceivedFromNetwork(byte[] rxData) {
         MessageItem lastSent = this._currentMessage;
-        this.ao.dbin("COMMS < ", rxData, "COMMS");
+        this.DBG.dbin("COMMS < ", rxData, "COMMS");
         this._inputBuffer += ENCODING.GetString(rxData, 0, rxData.Length);
-        this.ao.v("OnReceivedFromNetwork inputBuffer = " + this._inputBuffer, "INPUT_BUFFER");
+        this.DBG.v("OnReceivedFromNetwork inputBuffer = " + this._inputBuffer, "INPUT_BUFFER");
 
         // Any received bytes count as the echo of the last character, and the next character is
         // sent before the input is parsed.
@@ -224,7 +224,7 @@ public class MessageHandler : MessageHandlerBase {
 
         if (revisedBuffer != null) {
             this._inputBuffer = revisedBuffer;
-            this.ao.v("_onReceivedFromNetwork special case, inputBuffer = " + this._inputBuffer, "INPUT_BUFFER");
+            this.DBG.v("_onReceivedFromNetwork special case, inputBuffer = " + this._inputBuffer, "INPUT_BUFFER");
         }
 
         if (this._inputBuffer.Length > 0) {
@@ -246,12 +246,12 @@ public class MessageHandler : MessageHandlerBase {
                 // Debug window writing extra messages
                 try {
                     this._inCallback++;
-                    this.ao.v($"Starting callback OnHandleInput, level {this._inCallback}", "msgSync");
+                    this.DBG.v($"Starting callback OnHandleInput, level {this._inCallback}", "msgSync");
                     revisedBuffer = this.OnHandleInput(this._inputBuffer, lastSent, out more, out async);
                     moreComing = more;
 
                     if (revisedBuffer == null) {
-                        this.ao.d("_onReceivedFromNetwork nothing more to process (handled = " + handled.ToString()
+                        this.DBG.d("_onReceivedFromNetwork nothing more to process (handled = " + handled.ToString()
                                     + ", moreComing = " + more.ToString() + ")");
                     } else {
                         // The first synchronous, complete reply marks the current message as
@@ -260,21 +260,21 @@ public class MessageHandler : MessageHandlerBase {
                             handled = !moreComing;
                         }
                         this._inputBuffer = revisedBuffer;
-                        this.ao.d("_onReceivedFromNetwork complete message, handled = " + handled.ToString()
+                        this.DBG.d("_onReceivedFromNetwork complete message, handled = " + handled.ToString()
                                     + " more = " + moreComing.ToString() + " async = " + async.ToString()
                                     + " input len = " + (this._inputBuffer == null ? 0 : this._inputBuffer.Length).ToString()
                                     + " inputBuffer = " + this._inputBuffer);
                     }
                 } catch (Exception e) {
                     Janus.Debug.Debug.LogException(e);
-                    this.ao.e("Exception in OnReceivedFromNetwork: " + e.ToString());
+                    this.DBG.e("Exception in OnReceivedFromNetwork: " + e.ToString());
                     // A handler exception drops the whole buffer. The code below then sends the
                     // next message anyway, so the queue does not stall.
                     this._inputBuffer = "";
                     revisedBuffer = null;
                     sendNext = false;
                 } finally {
-                    this.ao.v($"Completed callback OnHandleInput, level {this._inCallback}, sendNext: false", "msgSync");
+                    this.DBG.v($"Completed callback OnHandleInput, level {this._inCallback}, sendNext: false", "msgSync");
                     this._inCallback--;
                 }
             }
@@ -323,7 +323,7 @@ public class MessageHandler : MessageHandlerBase {
         }
     }
     private void SendNextSpacedChar() {
-        this.ao.d("_sendNextSpacedChar ");
+        this.DBG.d("_sendNextSpacedChar ");
 
         if (this._spacedData != null && this._spacedData.Length > 0) {
             this._spacedChar = this._spacedData[0];

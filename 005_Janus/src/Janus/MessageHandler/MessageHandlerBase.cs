@@ -20,7 +20,7 @@ namespace Janus.MessageHandler
 	///     </summary>
 	public abstract class MessageHandlerBase : IDisposable
 	{
-		protected readonly Janus.Debug.Debug ao;
+		protected readonly Janus.Debug.Debug DBG;
 
 		private static readonly TimeSpan CONNECT_STATE_TIMEOUT = TimeSpan.FromMinutes(1);
 
@@ -144,8 +144,8 @@ namespace Janus.MessageHandler
 
 		protected MessageHandlerBase()
 		{
-			ao = new Janus.Debug.Debug(this, true);
-			this.ao.d("Created message handler");
+			DBG = new Janus.Debug.Debug(this, true);
+			this.DBG.d("Created message handler");
 			Initialize();
 		}
 
@@ -154,7 +154,7 @@ namespace Janus.MessageHandler
 		/// </summary>
 		public void Initialize()
 		{
-			this.ao.d("message handler Initialize");
+			this.DBG.d("message handler Initialize");
 			this._deferredConnectTimer.Callback = _deferredConnect;
 			this._queueTimer.Callback = _onQueueTimeOut;
 			this._pingTimer.Callback = _onSendHeartbeat;
@@ -165,7 +165,7 @@ namespace Janus.MessageHandler
 		/// </summary>
 		public void OpenComms()
 		{
-			this.ao.d("openComms() " + _connectState);
+			this.DBG.d("openComms() " + _connectState);
 			_commsOpen = true;
 			// Any previous loop thread is stopped first, so repeated calls never leave two
 			// consumers. readyToSend wakes the new loop, which connects from NOT_CONNECTED.
@@ -231,7 +231,7 @@ namespace Janus.MessageHandler
 
 		public void CloseComms()
 		{
-			this.ao.d("closing connection");
+			this.DBG.d("closing connection");
 			// The thread is stopped before the queue is cleared, so nothing is sent during
 			// teardown. The retry list is already empty, so Disconnect(false) requeues nothing.
 			_stopQueueThread();
@@ -239,7 +239,7 @@ namespace Janus.MessageHandler
 			{
 				_commsOpen = false;
 				DiscardAllMessages();
-				this.ao.v("Disconnect false 1");
+				this.DBG.v("Disconnect false 1");
 				Disconnect(false);
 				_setConnectState(NOT_CONNECTED);
 			}
@@ -265,7 +265,7 @@ namespace Janus.MessageHandler
 				this._lstMessages.Clear();
 			}
 			this._lstRetry.Clear();
-			this.ao.v("DiscardAllMessages _currentMessage " + _cm() + " -> null");
+			this.DBG.v("DiscardAllMessages _currentMessage " + _cm() + " -> null");
 			this._currentMessage = null;
 		}
 
@@ -278,7 +278,7 @@ namespace Janus.MessageHandler
 		{
 			if (_commsOpen)
 			{
-				this.ao.v("Disconnect false 2");
+				this.DBG.v("Disconnect false 2");
 				Disconnect(false);
 				if (immediate)
 				{
@@ -328,7 +328,7 @@ namespace Janus.MessageHandler
 						deleteBlock = deleteBlock || mi.TagBlock == BlockTagsType.BLOCKSTART || mi.TagBlock == BlockTagsType.SINGLE;
 						if (deleteBlock)
 						{
-							this.ao.v("Queue:removeTaggedBlocks(), removing: { value=" + mi.Message + ", blockState=" + mi.TagBlock + " }");
+							this.DBG.v("Queue:removeTaggedBlocks(), removing: { value=" + mi.Message + ", blockState=" + mi.TagBlock + " }");
 							mi.Message = null; //Mark for deletion. Skipped when dequeued.
 						}
 						//Check if BLOCKEND
@@ -371,7 +371,7 @@ namespace Janus.MessageHandler
 					}
 				}
 			}
-			this.ao.v("Locking queue to add message sequence");
+			this.DBG.v("Locking queue to add message sequence");
 			using (_messagesLock.Acquire())
 			{
 				// AddMessage and RemoveTaggedBlocks take _messagesLock again while this lock is
@@ -381,7 +381,7 @@ namespace Janus.MessageHandler
 					AddMessage(mi);
 				}
 			}
-			this.ao.v("Unlocked queue after adding message sequence");
+			this.DBG.v("Unlocked queue after adding message sequence");
 		}
 
 		/**
@@ -395,7 +395,7 @@ namespace Janus.MessageHandler
 		{
 			if (msgItm == null || msgItm.Message == null)
 			{
-				this.ao.w("AddMessage called with null item!");
+				this.DBG.w("AddMessage called with null item!");
 				return;
 			}
 			if (msgItm.TagBlock == BlockTagsType.NONE)
@@ -409,11 +409,11 @@ namespace Janus.MessageHandler
 			{
 				if (msgItm.TagBlock == BlockTagsType.BLOCKSTART || msgItm.TagBlock == BlockTagsType.SINGLE)
 				{
-					this.ao.d("Adding: " + msgItm.Message + " and removing all previous with tag: " + msgItm.Tag);
+					this.DBG.d("Adding: " + msgItm.Message + " and removing all previous with tag: " + msgItm.Tag);
 					RemoveTaggedBlocks(msgItm.Tag);
 				}
 			}
-			this.ao.v("Locking queue to add message");
+			this.DBG.v("Locking queue to add message");
 			using (_messagesLock.Acquire())
 			{
 				// The queue holds a clone, so later changes to the caller's item do not reach it.
@@ -434,14 +434,14 @@ namespace Janus.MessageHandler
 				}
 				m.markAsQueued();
 				_lstMessages.Insert(pos, m);
-				this.ao.d("Message added to queue [" + msgItm.Tag + "] at " + pos + " of " + _lstMessages.Count + ": " + _safeMsg(m.Message));
+				this.DBG.d("Message added to queue [" + msgItm.Tag + "] at " + pos + " of " + _lstMessages.Count + ": " + _safeMsg(m.Message));
 			}
-			this.ao.v("Unlocked queue after add message");
-			this.ao.d("AddMessage _connectState  " + _connectState + "   _commsOpen " + _commsOpen);
+			this.DBG.v("Unlocked queue after add message");
+			this.DBG.d("AddMessage _connectState  " + _connectState + "   _commsOpen " + _commsOpen);
 			//size first (the most probable) then age, because of performance issue on comparing two longs
 			if (_currentMessage != null && _lstMessages.Count > 0 && _lstMessages.First().getQueueAge() > 120)
 			{
-				this.ao.w("Queue has been blocked for 2 minutes. Cancelling wait for response to [" + _currentMessage.Tag + "]: " + _safeMsg(_currentMessage.Message) + " _currentMessage -> null");
+				this.DBG.w("Queue has been blocked for 2 minutes. Cancelling wait for response to [" + _currentMessage.Tag + "]: " + _safeMsg(_currentMessage.Message) + " _currentMessage -> null");
 				_currentMessage = null;
 			}
 			readyToSend();
@@ -453,7 +453,7 @@ namespace Janus.MessageHandler
 		/// </summary>
 		protected void readyToSend()
 		{
-			this.ao.v("readyToSend");
+			this.DBG.v("readyToSend");
 			_messageQueueEvent.Set();
 		}
 
@@ -479,16 +479,16 @@ namespace Janus.MessageHandler
 			try
 			{
 				_inCallback++;
-				this.ao.v(String.Format("Starting callback {0}, level {1}", name, _inCallback), "msgSync");
+				this.DBG.v(String.Format("Starting callback {0}, level {1}", name, _inCallback), "msgSync");
 				callbackAction();
 			}
 			catch (Exception e)
 			{
-				this.ao.e("Exception thrown during callback from MessageHandler: " + e);
+				this.DBG.e("Exception thrown during callback from MessageHandler: " + e);
 			}
 			finally
 			{
-				this.ao.v(String.Format("Completed callback {0}, level {1}, sendNext: {2}", name, _inCallback, sendNext), "msgSync");
+				this.DBG.v(String.Format("Completed callback {0}, level {1}, sendNext: {2}", name, _inCallback, sendNext), "msgSync");
 				// _inCallback counts nesting depth. The queue is woken only when the outermost
 				// callback finishes, so nested callbacks never start a send mid-handler.
 				// Exceptions are caught so the count is always decremented.
@@ -565,8 +565,8 @@ namespace Janus.MessageHandler
 		{
 			//This function does not lock the queue
 
-			this.ao.v("SendImmediateMessage _currentMessage " + _cm() + " -> " + _safeMsg(msg.Message));
-			this.ao.v("Sending [" + msg.Tag + "]: " + _safeMsg(msg.Message));
+			this.DBG.v("SendImmediateMessage _currentMessage " + _cm() + " -> " + _safeMsg(msg.Message));
+			this.DBG.v("Sending [" + msg.Tag + "]: " + _safeMsg(msg.Message));
 			if (_currentMessage != null)
 			{
 				// The retry list is reset only when the previous message was BLOCKEND, SINGLE or
@@ -585,7 +585,7 @@ namespace Janus.MessageHandler
 
 		protected void SetConnectState(int connectState)
 		{
-			this.ao.d("SetConnectState: " + connectState);
+			this.DBG.d("SetConnectState: " + connectState);
 			requestQueueAction(() =>
 			{
 				_setConnectState(connectState);
@@ -594,7 +594,7 @@ namespace Janus.MessageHandler
 
 		protected void _setConnectState(int connectState)
 		{
-			this.ao.d("Action SetConnectState: " + connectState);
+			this.DBG.d("Action SetConnectState: " + connectState);
 			int oldState = _connectState;
 			_connectState = connectState;
 			_lastConnectStateChange = DateTime.Now;
@@ -611,7 +611,7 @@ namespace Janus.MessageHandler
 
 		protected void HeartbeatReceived()
 		{
-			this.ao.v("heartbeatReceived");
+			this.DBG.v("heartbeatReceived");
 			_pingTimer.Stop();
 			if (PING_TIME_PERIOD > 0)
 				_pingTimer.CreateTimer(PING_TIME_PERIOD);
@@ -625,14 +625,14 @@ namespace Janus.MessageHandler
 		/// </summary>
 		protected void NetworkResponseReceived()
 		{
-			this.ao.v("NetworkResponseReceived");
+			this.DBG.v("NetworkResponseReceived");
 			// Stopped at once on the caller's thread so the reply is not treated as a timeout.
 			// Promotion to OPERATIONAL_CONFIRMED happens only from OPERATIONAL and only when
 			// enabled.
 			StopQueueTimer();
 			requestQueueAction(() =>
 			{
-				this.ao.d("Action NetworkResponseReceived");
+				this.DBG.d("Action NetworkResponseReceived");
 				if (_confirmConnectionStatus && _connectState == OPERATIONAL)
 				{
 					_setConnectState(OPERATIONAL_CONFIRMED);
@@ -647,7 +647,7 @@ namespace Janus.MessageHandler
 		private bool Connect()
 		{
 			bool tryConnecting = false;
-			this.ao.v("Connect() " + _connectState);
+			this.DBG.v("Connect() " + _connectState);
 			// A state between NOT_CONNECTED and OPERATIONAL held for more than
 			// CONNECT_STATE_TIMEOUT (one minute) is forced down with Disconnect(true). The
 			// NOT_CONNECTED branch below then reconnects in this same call.
@@ -656,13 +656,13 @@ namespace Janus.MessageHandler
 				TimeSpan durationInState = DateTime.Now.Subtract(_lastConnectStateChange);
 				if (durationInState.CompareTo(CONNECT_STATE_TIMEOUT) > 0)
 				{
-					this.ao.v("Connect() in state " + _connectState + " for too long; resetting");
+					this.DBG.v("Connect() in state " + _connectState + " for too long; resetting");
 					Disconnect(true);
 				}
 			}
 			if (_connectState == NOT_CONNECTED)
 			{
-				this.ao.d("_connect() _currentMessage " + _cm() + " -> null");
+				this.DBG.d("_connect() _currentMessage " + _cm() + " -> null");
 				// A fresh connection starts with nothing in flight, so any kept message must come
 				// back through the queue.
 				_currentMessage = null;
@@ -688,16 +688,16 @@ namespace Janus.MessageHandler
 
 		private void _onConnectingFailedCallback(AsyncTimer timer)
 		{
-			this.ao.v("_onConnectingFailedCallback");
+			this.DBG.v("_onConnectingFailedCallback");
 			_connectingFailedTimer = null;
 			requestQueueAction(() =>
 			{
-				this.ao.d("Action _onConnectingFailedCallback");
+				this.DBG.d("Action _onConnectingFailedCallback");
 				// The state is re-checked on the queue thread because a connection event posted
 				// earlier may already have moved it on.
 				if (_connectState == CREATING_CONNECTION)
 				{
-					this.ao.i("Failed to connect after trying for " + CONNECTION_TIMEOUT + "ms.  Disconnecting");
+					this.DBG.i("Failed to connect after trying for " + CONNECTION_TIMEOUT + "ms.  Disconnecting");
 					Disconnect(false);
 					OnConnectionStatusChanged(false);
 				}
@@ -706,7 +706,7 @@ namespace Janus.MessageHandler
 
 		protected virtual void Disconnect(bool discardRetryQueue)
 		{
-			this.ao.d("Disconnect()");
+			this.DBG.d("Disconnect()");
 			if (_connectState > NOT_CONNECTED)
 			{
 				if (_connectState >= OPERATIONAL && _currentMessage != null)
@@ -718,7 +718,7 @@ namespace Janus.MessageHandler
 					while (_lstRetry.Count > 0) //Evacuate the retry queue back into the message queue
 					{
 						MessageItem meta = _lstRetry.First(); //Older messages in the retry queue go first
-						this.ao.v(() => "Meta: " + _safeMsg(meta.Message));
+						this.DBG.v(() => "Meta: " + _safeMsg(meta.Message));
 
 						_lstRetry.RemoveAt(0); //Remove the message from the retry queue
 						if (!discardRetryQueue)//Maybe we didn't actually confirm the packet was lost...just send it again after connect
@@ -731,7 +731,7 @@ namespace Janus.MessageHandler
 						}
 					}
 				}
-				this.ao.d("comms disconnect");
+				this.DBG.d("comms disconnect");
 				_disconnect();
 				_setConnectState(NOT_CONNECTED);
 				bool keepDisconnected;
@@ -745,7 +745,7 @@ namespace Janus.MessageHandler
 				// Without discard, _currentMessage is kept until the next Connect clears it.
 				if (discardRetryQueue)
 				{
-					this.ao.v("Disconnect + discardRetryQueue _currentMessage " + _cm() + " -> null");
+					this.DBG.v("Disconnect + discardRetryQueue _currentMessage " + _cm() + " -> null");
 					_currentMessage = null;
 				}
 			}
@@ -753,13 +753,13 @@ namespace Janus.MessageHandler
 
 		protected void _onConnectionStatusChanged(bool connected)
 		{
-			this.ao.v("OnConnectionStatusChanged(" + connected + ")");
+			this.DBG.v("OnConnectionStatusChanged(" + connected + ")");
 			requestQueueAction(() => OnConnectionStatusChanged(connected));
 		}
 
 		protected virtual void OnConnectionStatusChanged(bool connected)
 		{
-			this.ao.d("Action OnConnectionStatusChanged(" + connected + ")");
+			this.DBG.d("Action OnConnectionStatusChanged(" + connected + ")");
 			if (connected) //Connection Event: Switched from Disconnected to Connecting OR Connecting to Connected
 			{
 				_setConnectState(CONNECTED);
@@ -777,7 +777,7 @@ namespace Janus.MessageHandler
 				int reconnectTime;
 				OnDisconnected(out keepDisconnected, out reconnectTime);
 				_setConnectState(NOT_CONNECTED);
-				this.ao.d("defer connect? _commsOpen " + _commsOpen + " keepDisconnected " + keepDisconnected);
+				this.DBG.d("defer connect? _commsOpen " + _commsOpen + " keepDisconnected " + keepDisconnected);
 				// Reconnect is scheduled only while comms are open and OnDisconnected did not ask
 				// to stay down.
 				if (_commsOpen && !keepDisconnected)
@@ -793,7 +793,7 @@ namespace Janus.MessageHandler
 		 */
 		void _deferredConnect(AsyncTimer from)
 		{
-			this.ao.v("_deferredConnect timeout");
+			this.DBG.v("_deferredConnect timeout");
 			// Stopping clears Running, so the woken loop is allowed to call Connect.
 			_deferredConnectTimer.Stop();
 			_messageQueueEvent.Set();
@@ -801,7 +801,7 @@ namespace Janus.MessageHandler
 
 		void _onSendHeartbeat(AsyncTimer firedBy)
 		{
-			this.ao.v("_onSendHeartbeat() called");
+			this.DBG.v("_onSendHeartbeat() called");
 			_pingTimer.Stop();     //Since SendHeartbeat() might not actually cause a reply, the timer is stopped & restarted by HeartbeatReceived()
 
 			callback("OnSendHeartbeat", () =>
@@ -855,11 +855,11 @@ namespace Janus.MessageHandler
 
 			if (_delayBetweenMessagesTimer != null)
 			{
-				this.ao.d("SendNextMessage() - delaying between Messages");
+				this.DBG.d("SendNextMessage() - delaying between Messages");
 				return false;
 			}
 
-			this.ao.d(String.Format("SendNextMsg() Number in QUEUE  {0}", _lstMessages.Count));
+			this.DBG.d(String.Format("SendNextMsg() Number in QUEUE  {0}", _lstMessages.Count));
 			// On an empty queue, _currentMessage and the retry list are cleared before polling.
 			// sendNext is false so the poll does not re-wake the loop on every pass. The count is
 			// re-read afterwards because the poll may have queued messages.
@@ -880,7 +880,7 @@ namespace Janus.MessageHandler
 			{
 				MessageItem m = new MessageItem();
 				
-				this.ao.v("Locking queue to remove message");
+				this.DBG.v("Locking queue to remove message");
 				using (_messagesLock.Acquire())
 				{
 					while (m.Message == null && _lstMessages.Count > 0)
@@ -889,7 +889,7 @@ namespace Janus.MessageHandler
 						_lstMessages.RemoveAt(0);
 					}
 				}
-				this.ao.v("Unlocked queue, removed message (" + _lstMessages.Count + " remaining) [" + m.Tag + "]: " + _safeMsg(m.Message));
+				this.DBG.v("Unlocked queue, removed message (" + _lstMessages.Count + " remaining) [" + m.Tag + "]: " + _safeMsg(m.Message));
 
 				//If the top message was null, the previous loop exited because of an empty queue.
 				if (m.Message == null)
@@ -922,7 +922,7 @@ namespace Janus.MessageHandler
 
 		void _delayBetweenMessagesTimeOut(AsyncTimer firedBy)
 		{
-			this.ao.v("_delayBetweenMessagesTimeOut()");
+			this.DBG.v("_delayBetweenMessagesTimeOut()");
 			if (_delayBetweenMessagesTimer != null)
 			{
 				_delayBetweenMessagesTimer.Stop();
@@ -946,26 +946,26 @@ namespace Janus.MessageHandler
 
 			if (timeout > 0)
 			{
-				this.ao.v("_startQueueTimer  " + timeout);
+				this.DBG.v("_startQueueTimer  " + timeout);
 			}
 			else
 			{
 				timeout = 1;
-				this.ao.v("_startQueueTimer - to pace ");
+				this.DBG.v("_startQueueTimer - to pace ");
 			}
 			if (_currentMessage != null)
 			{
 				_currentMessage.Retries = retry;
-				this.ao.v("_startQueueTimer retry num = " + retry);
+				this.DBG.v("_startQueueTimer retry num = " + retry);
 			}
-			this.ao.d(String.Format("_startQueueTimer  timeout {0} : retry {1}", timeout, retry));
+			this.DBG.d(String.Format("_startQueueTimer  timeout {0} : retry {1}", timeout, retry));
 			_queueTimer.Stop();
 			_queueTimer.CreateTimer(timeout);
 		}
 
 		void _onQueueTimeOut(AsyncTimer firedBy)
 		{
-			this.ao.v("QueueTimeOut");
+			this.DBG.v("QueueTimeOut");
 			requestQueueAction(() => QueueTimeOut(firedBy));
 		}
 
@@ -975,7 +975,7 @@ namespace Janus.MessageHandler
 		protected virtual void QueueTimeOut(AsyncTimer firedBy)
 		{
 			MessageItem m = _currentMessage;
-			this.ao.d(String.Format("Action QueueTimeOut timeout _currentMessage {0} : Retries {1}", _cm(), (m == null ? 0 : m.Retries)));
+			this.DBG.d(String.Format("Action QueueTimeOut timeout _currentMessage {0} : Retries {1}", _cm(), (m == null ? 0 : m.Retries)));
 			if (m != null)//Normal operation timeout event processing
 			{
 				if (m.Retries > 0)
@@ -990,7 +990,7 @@ namespace Janus.MessageHandler
 					// Retries of -2 ends the wait: the message is cleared and the queue moves on.
 					if (m.Retries == EXPECT_NO_RESPONSE) //do not retry! Message is done (no response expected). Continue.
 					{
-						this.ao.v("QueueTimeOut, EXPECT_NO_RESPONSE _currentMessage " + _cm() + " -> null");
+						this.DBG.v("QueueTimeOut, EXPECT_NO_RESPONSE _currentMessage " + _cm() + " -> null");
 						_currentMessage = null;
 						SendNextMessage();
 					}
@@ -1024,7 +1024,7 @@ namespace Janus.MessageHandler
 
 		protected internal void StopQueueTimer()
 		{
-			this.ao.d("Stopping queue timer");
+			this.DBG.d("Stopping queue timer");
 			_queueTimer.Stop();
 		}
 
@@ -1057,7 +1057,7 @@ namespace Janus.MessageHandler
 			{
 				str = msg.ToString();
 			}
-			return ao.SafeString(str);
+			return DBG.SafeString(str);
 		}
 
 		protected virtual void Dispose(bool disposing)

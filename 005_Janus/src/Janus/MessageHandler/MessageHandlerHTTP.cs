@@ -22,7 +22,7 @@ namespace Janus.MessageHandler
     /// </summary>
     public virtual void Initialize(HttpCommsInterface comms)
 		{
-      this.ao.d("Initialized message handler");
+      this.DBG.d("Initialized message handler");
       base.Initialize();
       // Any earlier comms object is unhooked and disposed first, so handlers are never subscribed
       // twice. This handler then owns the new comms and disposes it on release.
@@ -62,7 +62,7 @@ namespace Janus.MessageHandler
      */
     protected virtual void OnHttpRedirect(MessageItem lastSent, HTTPResp response)
     {
-      this.ao.d("OnHttpRedirect: " + response.StatusCode);
+      this.DBG.d("OnHttpRedirect: " + response.StatusCode);
     }
 
     /**
@@ -71,7 +71,7 @@ namespace Janus.MessageHandler
      */
     protected virtual void OnHttpClientError(MessageItem lastSent, HTTPResp response)
     {
-      this.ao.e("OnHttpClientError: " + response.StatusCode);
+      this.DBG.e("OnHttpClientError: " + response.StatusCode);
     }
 
     /**
@@ -80,7 +80,7 @@ namespace Janus.MessageHandler
      */
     protected virtual void OnHttpOk(MessageItem lastSent, HTTPResp response)
     {
-      this.ao.d("OnHttpOk");
+      this.DBG.d("OnHttpOk");
     }
 
     /**
@@ -89,7 +89,7 @@ namespace Janus.MessageHandler
      */
     protected virtual void OnHttpServerError(MessageItem lastSent, HTTPResp response)
     {
-      this.ao.e("OnHttpServerError: "+response.StatusCode);
+      this.DBG.e("OnHttpServerError: "+response.StatusCode);
     }
 
     /**
@@ -120,7 +120,7 @@ namespace Janus.MessageHandler
           msg += "\r\n" + request.Body + "\r\n";
         }
       }
-      this.ao.e(msg + ": " + statusCode + ", " + content);
+      this.DBG.e(msg + ": " + statusCode + ", " + content);
     }
 
     protected override void SendToNetwork(MessageItem msg)
@@ -182,7 +182,7 @@ namespace Janus.MessageHandler
 				|| lastRequest.Url != response.Request.Url
 			)
 			{
-				this.ao.w("Unexpected asynchronous HTTP response: " + status + " to " + response.Request.Method + " " + response.Request.Url
+				this.DBG.w("Unexpected asynchronous HTTP response: " + status + " to " + response.Request.Method + " " + response.Request.Url
 					 + " could be response received after timeout");
 				return;
 			}
@@ -216,7 +216,7 @@ namespace Janus.MessageHandler
 						break;
 
 					default:
-						this.ao.d("Unexpected HTTP response code: " + status);
+						this.DBG.d("Unexpected HTTP response code: " + status);
 						OnGeneralError(lastSent, response.Request, status, response.StatusMessage);
 						break;
 				}
@@ -224,7 +224,7 @@ namespace Janus.MessageHandler
 			}, false);
 
 			NetworkResponseReceived();
-			this.ao.v("OnReceivedFromServer _currentMessage " + _cm() + " -> null");
+			this.DBG.v("OnReceivedFromServer _currentMessage " + _cm() + " -> null");
 			_currentMessage = null;
 			if (!DelayNextMessage())
 				readyToSend();
@@ -238,7 +238,7 @@ namespace Janus.MessageHandler
 				OnGeneralError(_currentMessage, request, statusCode, content);
 			}, false);
 
-			this.ao.v("OnReceivedHttpError _currentMessage " + _cm() + " -> null");
+			this.DBG.v("OnReceivedHttpError _currentMessage " + _cm() + " -> null");
 			_currentMessage = null;
 			if (!DelayNextMessage())
 				readyToSend();
