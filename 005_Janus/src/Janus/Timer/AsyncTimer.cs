@@ -194,11 +194,11 @@ namespace Janus.Timer {
 		/// </summary>
 		public void Stop() {
 			// Records whether the timer was queued, only for the log message.
-			bool tickingedOut = false;
+			bool wasQueued = false;
 
 			using (_dataLock.Acquire()) {
 				if (_queue != null) {
-					tickingedOut = true;
+					wasQueued = true;
 					// RemoveTimer takes the queue lock inside this lock; lock order is always
 					// timer then queue.
 					_queue.RemoveTimer(this);
@@ -206,7 +206,7 @@ namespace Janus.Timer {
 				}
 			}
 
-			_myDebug(DBG.v, Name + ": timer " + (tickingedOut ? "stopped" : "already stopped"));
+			_myDebug(DBG.v, Name + ": timer " + (wasQueued ? "stopped" : "already stopped"));
 		}
 
 		/// <summary>
@@ -275,7 +275,6 @@ namespace Janus.Timer {
 		/// <param name="debugCall">The function to invoke (with message).</param>
 		/// <param name="msg">The debugging message.</param>
 		private void _myDebug(DebugCall debugCall, string msg) {
-			string name = Name;
 			debugCall.Invoke(msg);
 		}
 	}
@@ -380,8 +379,8 @@ namespace Janus.Timer {
 			// A past-due head still gets a 1 ms delay so it fires on the timer thread, not inline.
 			if (delay <= 0) delay = 1;
 			DBG.v(_name + " delaying for " + delay + "ms");
-			// Period -1 makes it one-shot; every firing re-arms explicitly.
-			_sysTimer.Change(delay, -1);
+			// An infinite period makes it one-shot; every firing re-arms explicitly.
+			_sysTimer.Change(delay, System.Threading.Timeout.Infinite);
 		}
 
 		/// <summary>
@@ -390,8 +389,7 @@ namespace Janus.Timer {
 		/// <param name="state">System timer state (ignored)</param>
 		private void _sysTimerCallback(object state) {
 			List<AsyncTimer> toFire;
-			DateTime dt = DateTime.Now;
-			long now = dt.Ticks / TimeSpan.TicksPerMillisecond;
+			long now = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
 
 			using (_timerLock.Acquire()) {
 
@@ -476,20 +474,20 @@ namespace Janus.Timer {
 
 		private void _printState(string from) {
 			if (DBG.Enabled) {
-				AsyncTimer p;
-				int n;
+				AsyncTimer next;
+				int count;
 				using (_timerLock.Acquire()) {
-					p = _pending.FirstOrDefault();
-					n = _pending.Count;
+					next = _pending.FirstOrDefault();
+					count = _pending.Count;
 				}
 				string pending;
-				if (n == 0) {
+				if (count == 0) {
 					pending = " no timers pending";
 				} else {
 					// Due is milliseconds since year 1, so multiplying back gives ticks for a
 					// DateTime.
-					DateTime dt = new DateTime(p.Due * TimeSpan.TicksPerMillisecond);
-					pending = " timers pending: " + n + ", next due: " + dt + "." + (dt.Millisecond.ToString("D3"));
+					DateTime dt = new DateTime(next.Due * TimeSpan.TicksPerMillisecond);
+					pending = " timers pending: " + count + ", next due: " + dt + "." + (dt.Millisecond.ToString("D3"));
 				}
 				DBG.v(_name + " " + from + pending);
 			}
