@@ -236,7 +236,7 @@ namespace Janus.Comms
 				var tokenSource = new CancellationTokenSource();
 				tokenSource.CancelAfter(Timeout);
 
-				var ___task = _cws.SendAsync(new ArraySegment<byte>(theData), WebSocketMessageType.Binary, true, tokenSource.Token)
+				var sendTask = _cws.SendAsync(new ArraySegment<byte>(theData), WebSocketMessageType.Binary, true, tokenSource.Token)
 				.ContinueWith(task =>
 				{					
 					DBG.d($"SendCallback complete: {task.IsCompleted} cancelled: {task.IsCanceled} fault: {task.IsFaulted}", "TraceWebSocketComms");
@@ -267,7 +267,7 @@ namespace Janus.Comms
 				{
 					// Waits on the continuation, so SendData returns only after failure handling
 					// has run.
-					___task.Wait();
+					sendTask.Wait();
 				}
 			}
 			catch (Exception ex)
