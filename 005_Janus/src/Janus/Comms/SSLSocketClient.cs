@@ -299,10 +299,10 @@ namespace Janus.Comms {
 			try {
 				// Make sure we are connected
 				if (s.Connected) {
-					int i = _ssl.EndRead (ar);
+					int bytesRead = _ssl.EndRead (ar);
 
-					if (i > 0) {
-						byte[] receivedData = dataBuffer.Take<byte> (i).ToArray (); // Need to new it up so that it doesn't get overwritten
+					if (bytesRead > 0) {
+						byte[] receivedData = dataBuffer.Take<byte> (bytesRead).ToArray (); // Need to new it up so that it doesn't get overwritten
 						
 						DBG.vbin("Received ", receivedData, "TraceSSLComms");
 						// Swallow exceptions from custom RX handler

@@ -285,10 +285,10 @@ namespace Janus.Comms {
 			try {
 				// Make sure we are connected
 				if (s.Connected) {
-					int i = s.EndReceive (ar);
+					int bytesRead = s.EndReceive (ar);
 
-					if (i > 0) {
-						byte[] receivedData = _dataBuffer.Take<byte> (i).ToArray (); // Need to new it up so that it doesn't get overwritten
+					if (bytesRead > 0) {
+						byte[] receivedData = _dataBuffer.Take<byte> (bytesRead).ToArray (); // Need to new it up so that it doesn't get overwritten
 
 						DBG.vbin("Received ", receivedData, "TraceTCPComms");
 						// Swallow exceptions from custom RX handler
