@@ -271,12 +271,12 @@ namespace Janus.Comms {
 							_pendingRequests[origReq] = commsReq;
 							resp.Dispose();
 							
-							Stopwatch stopwatch2 = Stopwatch.StartNew();
+							Stopwatch digestStopwatch = Stopwatch.StartNew();
 							resp = commsReq.Send(timeout);
-							stopwatch2.Stop();
-							var elapsedTime2 = stopwatch2.ElapsedMilliseconds;
+							digestStopwatch.Stop();
+							var digestElapsedTime = digestStopwatch.ElapsedMilliseconds;
 							try {
-								DBG.d(string.Format("Digest - {0} - {1} - Time Taken : {2} ms", req.Method, req.Url, elapsedTime2), "RequestTime");
+								DBG.d(string.Format("Digest - {0} - {1} - Time Taken : {2} ms", req.Method, req.Url, digestElapsedTime), "RequestTime");
 
 							} catch {
 								DBG.v("Digest - Could not calculate time take toSend null?", "RequestTime");
