@@ -76,11 +76,11 @@ namespace Janus.Comms {
 		private void dataReceived (string rx)
 		{
 			if (_DataRX != null) {
-				var bytes = Comms.BYTE_ENCODING.GetBytes (rx.ToString ());
+				var bytes = Comms.BYTE_ENCODING.GetBytes (rx);
 				_DataRX (this, bytes);
 			}
 			if (onReceivedFromNetwork != null) {
-				var bytes = Comms.BYTE_ENCODING.GetBytes (rx.ToString ());
+				var bytes = Comms.BYTE_ENCODING.GetBytes (rx);
 				onReceivedFromNetwork (bytes);
 			}
 		}
