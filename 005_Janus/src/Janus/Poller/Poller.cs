@@ -239,10 +239,10 @@ namespace Janus.Poller
 		{
 
 			// Both queues are searched; the result is true if either held the tag.
-			var found = ChangeMessageRepeatMode (tag, PRIORITY_HIGH, newMode);
-			var found2 = ChangeMessageRepeatMode (tag, PRIORITY_LOW, newMode);
+			var foundHigh = ChangeMessageRepeatMode (tag, PRIORITY_HIGH, newMode);
+			var foundLow = ChangeMessageRepeatMode (tag, PRIORITY_LOW, newMode);
 
-			return found || found2;
+			return foundHigh || foundLow;
 
 		}
 
@@ -365,15 +365,15 @@ namespace Janus.Poller
 			// make sure single call to netxpollmessage does not attract the low priority ones.
 			bool wasPollAllHigh=_pollAllHigh;
 			_pollAllHigh = false;
-			List<PollMessageItem> pollData = GetNextPollMessages();
+			List<PollMessageItem> pollMessages = GetNextPollMessages();
 			_pollAllHigh =wasPollAllHigh;
 
             PollMessageItem pollMessageItem;
 
-            if (pollData.Count() == 0) {
+            if (pollMessages.Count() == 0) {
                 pollMessageItem = null;
             } else {
-                pollMessageItem = pollData[0];
+                pollMessageItem = pollMessages[0];
             }
 
             return pollMessageItem;
