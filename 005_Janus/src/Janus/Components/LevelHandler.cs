@@ -40,9 +40,9 @@ namespace Janus.Components
                 if (Scale == ScaleType.LOGARITHMIC)
                 {
                     if (value == 0) { value = value + 1; }
-                    Level = (short)Maths.ConvertToLogarithmicDecibelScale(value, 0, 100, MinLevel, MaxLevel);
+                    Level = (short)Maths.ConvertToLogarithmicDecibelScale(value, PERCENTAGE_MINIMUM_VALUE, PERCENTAGE_MAXIMUM_VALUE, MinLevel, MaxLevel);
                 }
-                else { Level = (short)Maths.Scale(value, 0, 100, MinLevel, MaxLevel); }
+                else { Level = (short)Maths.Scale(value, PERCENTAGE_MINIMUM_VALUE, PERCENTAGE_MAXIMUM_VALUE, MinLevel, MaxLevel); }
             }
         }
         public float SetAnalogLevel
