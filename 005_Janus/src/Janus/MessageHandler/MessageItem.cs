@@ -154,7 +154,7 @@ namespace Janus.MessageHandler
 			}
 			// There are 10,000,000 ticks per second. Integer division truncates, so 2.9 s gives 2.
 			// Local clock changes can skew the result or make it negative.
-			return (DateTime.Now.Ticks - _queueTimestamp) / 10000000L;
+			return (DateTime.Now.Ticks - _queueTimestamp) / TimeSpan.TicksPerSecond;
 		}
 	}
 }
