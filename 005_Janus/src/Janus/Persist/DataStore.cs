@@ -117,10 +117,10 @@ public class DataStore : IEnumerable<string>, IDisposable {
                         // Every JSON value is read as a string. A file that fails to parse is
                         // logged and the store starts empty, and the bad file is overwritten on
                         // the next write.
-                        var o = JObject.Parse(str.ReadToEnd());
+                        var json = JObject.Parse(str.ReadToEnd());
                         using (this._content.Acquire()) {
-                            foreach (var i in o) {
-                                this._content.Add(i.Key, i.Value.Value<string>());
+                            foreach (var kv in json) {
+                                this._content.Add(kv.Key, kv.Value.Value<string>());
                             }
                         }
                         return;
@@ -160,11 +160,11 @@ public class DataStore : IEnumerable<string>, IDisposable {
                 }
                 // The in-memory copy is reloaded from the new file, so the next write keeps it.
                 using (var str = File.OpenText(this._persistFile)) {
-                    var o = JObject.Parse(str.ReadToEnd());
+                    var json = JObject.Parse(str.ReadToEnd());
                     using (this._content.Acquire()) {
                         this._content.Clear();
-                        foreach (var i in o) {
-                            this._content.Add(i.Key, i.Value.Value<string>());
+                        foreach (var kv in json) {
+                            this._content.Add(kv.Key, kv.Value.Value<string>());
                         }
                     }
                 }
@@ -379,12 +379,12 @@ public class DataStore : IEnumerable<string>, IDisposable {
     /// lock is never held during file I/O.
     /// </summary>
     private void _doWrite(AsyncTimer timer) {
-        var o = new JObject();
+        var json = new JObject();
 
         DBG.d("Persistent write locking data");
         using (this._content.Acquire()) {
             foreach (var kvp in this._content) {
-                o[kvp.Key] = kvp.Value;
+                json[kvp.Key] = kvp.Value;
             }
         }
         try {
@@ -397,7 +397,7 @@ public class DataStore : IEnumerable<string>, IDisposable {
                                           global::Crestron.SimplSharp.CrestronIO.FileAccess.Write, 
                                           global::Crestron.SimplSharp.CrestronIO.FileShare.None)) {
                     using (var writer = new StreamWriter(str)) {
-                        writer.Write(o.ToString());
+                        writer.Write(json.ToString());
                         writer.Close();
                     }
                     str.Close();
