@@ -142,21 +142,21 @@ namespace Janus.Discovery
 			{
 				// The header name match ignores case. The index from the lowered copy applies to
 				// the original string, because ToLower does not change ASCII string length.
-				int commaPos = data.ToLower().IndexOf("location:");
+				int pos = data.ToLower().IndexOf("location:");
 
 				DBG.d("DataReceive: " + data);
 
 				//extract location of description.xml
-				if (-1 != commaPos)
+				if (-1 != pos)
 				{
 					// 9 is the length of "location:". TrimStart with an empty array trims
 					// whitespace.
-					string location = data.Substring(commaPos + 9).TrimStart(new char[0]);
+					string location = data.Substring(pos + 9).TrimStart(new char[0]);
 					DBG.d("location: " + location);
-					commaPos = location.IndexOf("\r\n");
-					if (-1 != commaPos)
+					pos = location.IndexOf("\r\n");
+					if (-1 != pos)
 					{
-						location = location.Substring(0, commaPos).Trim();
+						location = location.Substring(0, pos).Trim();
 					}
 					if (location.Length > 7)
 					{
