@@ -1021,9 +1021,9 @@ namespace Janus.Crestron.Blaze.PowerZone
 
             DBG.d("onGetMuteStatusResponse: " + body);
 
-            string zoneMutenPattern = @"\+ZONE-\w+\.MUTE\s+.*\n";
+            string zoneMutePattern = @"\+ZONE-\w+\.MUTE\s+.*\n";
 
-            for (Match match = Regex.Match(body, zoneMutenPattern); match.Success; match = match.NextMatch())
+            for (Match match = Regex.Match(body, zoneMutePattern); match.Success; match = match.NextMatch())
             {
                 DBG.d("onGetMuteStatusResponse zone: " + match.Value);
                 onZoneMute(match.Value);
@@ -1066,9 +1066,9 @@ namespace Janus.Crestron.Blaze.PowerZone
 
                 //+IN-100.STEREO 0
 
-                string inputStereoGainPattern = @"IN-(\d+)\.STEREO\s+(\d)\n";
+                string inputStereoPattern = @"IN-(\d+)\.STEREO\s+(\d)\n";
 
-                for (Match match = Regex.Match(body, inputStereoGainPattern); match.Success; match = match.NextMatch())
+                for (Match match = Regex.Match(body, inputStereoPattern); match.Success; match = match.NextMatch())
                 {
                     string input = match.Groups[1].ToString();
                     int stereo = Int32.Parse(match.Groups[2].ToString());
@@ -1126,9 +1126,9 @@ namespace Janus.Crestron.Blaze.PowerZone
 
 
                 // Only A, C, E and G carry the pairing flag for the zone pairs AB, CD, EF and GH.
-                string inputStereoGainPattern = @"ZONE-([ACEG])\.STEREO\s+(\d)\n";
+                string zoneStereoPattern = @"ZONE-([ACEG])\.STEREO\s+(\d)\n";
 
-                for (Match match = Regex.Match(body, inputStereoGainPattern); match.Success; match = match.NextMatch())
+                for (Match match = Regex.Match(body, zoneStereoPattern); match.Success; match = match.NextMatch())
                 {
                     string zone = match.Groups[1].ToString();
                     int stereo = Int32.Parse(match.Groups[2].ToString());
@@ -1178,9 +1178,9 @@ namespace Janus.Crestron.Blaze.PowerZone
             }
 
             // Captures a single digit, so a count of 10 or more would read as its first digit.
-            string mixCountPattern = @"ZONE.COUNT\s+(\d)";
+            string zoneCountPattern = @"ZONE.COUNT\s+(\d)";
 
-            Match match = Regex.Match(body, mixCountPattern);
+            Match match = Regex.Match(body, zoneCountPattern);
 
             if (!match.Success)
             {
@@ -1261,9 +1261,9 @@ namespace Janus.Crestron.Blaze.PowerZone
 
             DBG.d("onGetMixInputGainStatusResponse: " + body);
 
-            string zoneGainPattern = @"\+MIX-\d+\.GAIN-\d+\s+.*\n";
+            string mixInputGainPattern = @"\+MIX-\d+\.GAIN-\d+\s+.*\n";
 
-            for (Match match = Regex.Match(body, zoneGainPattern); match.Success; match = match.NextMatch())
+            for (Match match = Regex.Match(body, mixInputGainPattern); match.Success; match = match.NextMatch())
             {
                 DBG.d("onGetMixInputGainStatusResponse zone: " + match.Value);
                 onMixInputGain(match.Value);
@@ -1280,9 +1280,9 @@ namespace Janus.Crestron.Blaze.PowerZone
 
             DBG.d("onGetOutputDuckingModeResponse: " + body);
 
-            string primarySrcPattern = @"\+ZONE-\w+\.DUCK.MODE\s+.*\n";
+            string duckModePattern = @"\+ZONE-\w+\.DUCK.MODE\s+.*\n";
 
-            for (Match match = Regex.Match(body, primarySrcPattern); match.Success; match = match.NextMatch())
+            for (Match match = Regex.Match(body, duckModePattern); match.Success; match = match.NextMatch())
             {
                 DBG.d("onGetOutputDuckingModeResponse zone: " + match.Value);
                 onZoneDuckingMode(match.Value);
