@@ -864,12 +864,12 @@ namespace Janus.Crestron.Blaze.PowerZone
         }
 
         /// <summary>
-        /// The message handler reports a connected link as Int16.MaxValue. Any other state counts
+        /// The message handler reports a connected link as OPERATIONAL. Any other state counts
         /// as disconnected.
         /// </summary>
         private void ConnectionStateChanged(int newState, int oldState)
         {
-            if (newState == System.Int16.MaxValue)
+            if (newState == MessageHandlerBase.OPERATIONAL)
             {
                 DBG.v("CONNECTED");
                 // The initial queries go out only on the transition to connected, so repeated
