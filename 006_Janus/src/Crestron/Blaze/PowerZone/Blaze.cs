@@ -1219,7 +1219,7 @@ namespace Janus.Crestron.Blaze.PowerZone
             mixCount= UInt16.Parse(match.Groups[1].ToString());
             if (MixCountChanged != null)
             {
-                MixCountChanged(this, new IntegerEventArgs((ushort)_mixerCount));
+                MixCountChanged(this, new IntegerEventArgs(_mixerCount));
             }
         }
         internal void onHas8AnalogResponse(string body, string err, string lastSent)
@@ -1323,7 +1323,7 @@ namespace Janus.Crestron.Blaze.PowerZone
 
                 if (PowerStatusChanged != null)
                 {
-                    PowerStatusChanged(this, new StringEventArgs((SimplSharpString)state));
+                    PowerStatusChanged(this, new StringEventArgs(state));
                 }
             }
         }
@@ -1342,7 +1342,7 @@ namespace Janus.Crestron.Blaze.PowerZone
 
                 if (SignalInStatusChanged != null)
                 {
-                    SignalInStatusChanged(this, new StringEventArgs((SimplSharpString)state));
+                    SignalInStatusChanged(this, new StringEventArgs(state));
                 }
             }
         }
@@ -1361,7 +1361,7 @@ namespace Janus.Crestron.Blaze.PowerZone
 
                 if (SignalOutStatusChanged != null)
                 {
-                    SignalOutStatusChanged(this, new StringEventArgs((SimplSharpString)state));
+                    SignalOutStatusChanged(this, new StringEventArgs(state));
                 }
             }
         }
@@ -1510,7 +1510,7 @@ namespace Janus.Crestron.Blaze.PowerZone
                 int mute = Int32.Parse(muteString);
 
                 // Only "1" counts as muted. Any other number clears the flag.
-                _zoneMute[output - 1] = mute == 1 ? true : false;
+                _zoneMute[output - 1] = mute == 1;
                 DBG.d("onZoneMute zone: " + output + " store mute " + _zoneMute[output - 1]);
                 if (MuteChanged != null)
                 {
