@@ -143,21 +143,21 @@ namespace Janus.Crestron.Blaze.PowerZone
         }
 
         // Use this to override analog count
-        public void setNumberofAnalogInputs(ushort a)
+        public void setNumberofAnalogInputs(ushort count)
         {
-            analogCount = a;
+            analogCount = count;
         }
-        public void setNumberofSpDifInputs(ushort d)
+        public void setNumberofSpDifInputs(ushort count)
         {
-            spDifCount = d;
+            spDifCount = count;
         }
-        public void setNumberofDanteInputs(ushort d)
+        public void setNumberofDanteInputs(ushort count)
         {
-            danteCount = d;
+            danteCount = count;
         }
-        public void setNumberofMixers(ushort m)
+        public void setNumberofMixers(ushort count)
         {
-            mixCount = m;
+            mixCount = count;
         }
 
         // The async handlers match device feedback response text and link our processing methods (below)
