@@ -54,12 +54,12 @@ namespace Janus.Discovery
             {
                 // Compares the new type list element by element; a different list restarts
                 // discovery, an identical one leaves it running.
-                bool s = deviceTypes.Length == _deviceTypes.Length;
-                for (int i = 0; i < deviceTypes.Length && s != false; ++i)
+                bool matching = deviceTypes.Length == _deviceTypes.Length;
+                for (int i = 0; i < deviceTypes.Length && matching; ++i)
                 {
-                    s = deviceTypes[i] == _deviceTypes[i];
+                    matching = deviceTypes[i] == _deviceTypes[i];
                 }
-                if (null != _udp && !s)
+                if (null != _udp && !matching)
                 {
                     // StopDiscovery takes the same locker while it is already held here, so Locker
                     // must allow re-entry.
