@@ -141,10 +141,10 @@ namespace Janus.Discovery
                     if (locationString.Length > 7)
                     {
                         // The host ends at the port's ':' or, with no port given, at the path's '/'.
-                        string url = locationString.Substring(7);
-                        if (-1 != url.IndexOfAny(new char[] { ':', '/' }))
+                        string locationIP = locationString.Substring(7);
+                        if (-1 != locationIP.IndexOfAny(new char[] { ':', '/' }))
                         {
-                            url = url.Substring(0, url.IndexOfAny(new char[] { ':', '/' }));
+                            locationIP = locationIP.Substring(0, locationIP.IndexOfAny(new char[] { ':', '/' }));
                             string result = null;
                             try
                             {
@@ -159,7 +159,7 @@ namespace Janus.Discovery
                             }
                             if (null != result)
                             {
-                                DBG.d("Returning: " + url);
+                                DBG.d("Returning: " + locationIP);
                                 UpnpDevice device = null;
                                 try
                                 {
@@ -178,7 +178,7 @@ namespace Janus.Discovery
                                     device.ModelNumber = parsed.GetElement("modelNumber").GetValueAsString();
                                     device.SerialNumber = parsed.GetElement("serialNumber").GetValueAsString();
                                     device.Udn = parsed.GetElement("UDN").GetValueAsString();
-                                    device.Ip = url;
+                                    device.Ip = locationIP;
                                     DBG.i("Found " + device.Manufacturer+" "+device.ModelName);
                                 }
                                 catch (Exception ex)
