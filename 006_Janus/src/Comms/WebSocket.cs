@@ -112,9 +112,9 @@ namespace Janus.Comms
 		{
 			DBG.d("Connect Called");
 
-			WebSocketClient.WEBSOCKET_RESULT_CODES rs = cws.ConnectAsync();
+			WebSocketClient.WEBSOCKET_RESULT_CODES result = cws.ConnectAsync();
 			
-			DBG.d(String.Format("Connect() Status : {0}",rs));
+			DBG.d(String.Format("Connect() Status : {0}",result));
 		}
 		
 		/// <summary>

@@ -106,7 +106,7 @@ namespace Janus.Debug
 		{
 			if(ConsoleCommand!=null  && !String.IsNullOrEmpty(consoleCommand) )
 			{
-				string[] chunks = consoleCommand.ToString().Split(' ');
+				string[] chunks = consoleCommand.Split(' ');
 				ConsoleCommand(this, new DebugConsoleCommand(chunks));
 			}
 		}
