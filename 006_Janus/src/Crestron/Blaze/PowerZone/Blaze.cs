@@ -406,8 +406,7 @@ namespace Janus.Crestron.Blaze.PowerZone
         /// </summary>
         private char getZoneFromOutput(int output)
         {
-            char zone = (char)(64 + output);
-            return zone;
+            return (char)(64 + output);
         }
 
         /// <summary>
