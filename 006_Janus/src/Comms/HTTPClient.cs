@@ -134,10 +134,10 @@ namespace Janus.Comms
                     _httpCommsCleanup.CreateTimerWithRepeat(1000, 1000);
                 }
 				
-				DateTime last = DateTime.Now;
+				DateTime now = DateTime.Now;
 				// The client is held until its own Timeout, read as seconds, has passed; for
 				// example, a Timeout of 30 at 12:00:00 keeps it until 12:00:30.
-				DateTime next = last.AddSeconds(httpClient.Timeout);
+				DateTime expiry = now.AddSeconds(httpClient.Timeout);
 
                 using (_clientsLock.Acquire())
                 {
@@ -145,10 +145,10 @@ namespace Janus.Comms
 					{	
 						DBG.v("(Dispatch) existing httpClient: " + t.Timeout.Ticks);
 					}
-					DBG.v("httpClients adding: " + next.Ticks);
+					DBG.v("httpClients adding: " + expiry.Ticks);
                     // The client is added to the list before the request is sent, so it is kept
                     // and later disposed whether the dispatch succeeds or throws.
-                    httpClients.Add( new HTTPClientTimeout( next, httpClient ));
+                    httpClients.Add( new HTTPClientTimeout( expiry, httpClient ));
 					DBG.v("httpClients count: " + httpClients.Count);
                 }
 
