@@ -167,17 +167,17 @@ namespace Janus.Discovery
                                     // value, so only that field stays null; only a description
                                     // that does not parse throws, before the device is built.
                                     Janus.Xml.Element root = Janus.Xml.Element.Parse(result);
-                                    Janus.Xml.Element parsed = root.GetElement("device");
+                                    Janus.Xml.Element deviceElement = root.GetElement("device");
                                     device = new UpnpDevice();
-                                    device.DeviceType = parsed.GetElement("deviceType").GetValueAsString();
-                                    device.FriendlyName = parsed.GetElement("friendlyName").GetValueAsString();
-                                    device.Manufacturer = parsed.GetElement("manufacturer").GetValueAsString();
-                                    device.ManufacturerUrl = parsed.GetElement("manufacturerURL").GetValueAsString();
-                                    device.ModelDescription = parsed.GetElement("modelDescription").GetValueAsString();
-                                    device.ModelName = parsed.GetElement("modelName").GetValueAsString();
-                                    device.ModelNumber = parsed.GetElement("modelNumber").GetValueAsString();
-                                    device.SerialNumber = parsed.GetElement("serialNumber").GetValueAsString();
-                                    device.Udn = parsed.GetElement("UDN").GetValueAsString();
+                                    device.DeviceType = deviceElement.GetElement("deviceType").GetValueAsString();
+                                    device.FriendlyName = deviceElement.GetElement("friendlyName").GetValueAsString();
+                                    device.Manufacturer = deviceElement.GetElement("manufacturer").GetValueAsString();
+                                    device.ManufacturerUrl = deviceElement.GetElement("manufacturerURL").GetValueAsString();
+                                    device.ModelDescription = deviceElement.GetElement("modelDescription").GetValueAsString();
+                                    device.ModelName = deviceElement.GetElement("modelName").GetValueAsString();
+                                    device.ModelNumber = deviceElement.GetElement("modelNumber").GetValueAsString();
+                                    device.SerialNumber = deviceElement.GetElement("serialNumber").GetValueAsString();
+                                    device.Udn = deviceElement.GetElement("UDN").GetValueAsString();
                                     device.Ip = locationIP;
                                     DBG.i("Found " + device.Manufacturer+" "+device.ModelName);
                                 }
