@@ -141,10 +141,10 @@ namespace Janus.Discovery
                     if (locationString.Length > 7)
                     {
                         // The host ends at the port's ':' or, with no port given, at the path's '/'.
-                        string url = locationString.Substring(7);
-                        if (-1 != url.IndexOfAny(new char[] { ':', '/' }))
+                        string locationIP = locationString.Substring(7);
+                        if (-1 != locationIP.IndexOfAny(new char[] { ':', '/' }))
                         {
-                            url = url.Substring(0, url.IndexOfAny(new char[] { ':', '/' }));
+                            locationIP = locationIP.Substring(0, locationIP.IndexOfAny(new char[] { ':', '/' }));
                             string result = null;
                             try
                             {
@@ -159,7 +159,7 @@ namespace Janus.Discovery
                             }
                             if (null != result)
                             {
-                                DBG.d("Returning: " + url);
+                                DBG.d("Returning: " + locationIP);
                                 UpnpDevice device = null;
                                 try
                                 {
@@ -167,18 +167,18 @@ namespace Janus.Discovery
                                     // value, so only that field stays null; only a description
                                     // that does not parse throws, before the device is built.
                                     Janus.Xml.Element root = Janus.Xml.Element.Parse(result);
-                                    Janus.Xml.Element parsed = root.GetElement("device");
+                                    Janus.Xml.Element deviceElement = root.GetElement("device");
                                     device = new UpnpDevice();
-                                    device.DeviceType = parsed.GetElement("deviceType").GetValueAsString();
-                                    device.FriendlyName = parsed.GetElement("friendlyName").GetValueAsString();
-                                    device.Manufacturer = parsed.GetElement("manufacturer").GetValueAsString();
-                                    device.ManufacturerUrl = parsed.GetElement("manufacturerURL").GetValueAsString();
-                                    device.ModelDescription = parsed.GetElement("modelDescription").GetValueAsString();
-                                    device.ModelName = parsed.GetElement("modelName").GetValueAsString();
-                                    device.ModelNumber = parsed.GetElement("modelNumber").GetValueAsString();
-                                    device.SerialNumber = parsed.GetElement("serialNumber").GetValueAsString();
-                                    device.Udn = parsed.GetElement("UDN").GetValueAsString();
-                                    device.Ip = url;
+                                    device.DeviceType = deviceElement.GetElement("deviceType").GetValueAsString();
+                                    device.FriendlyName = deviceElement.GetElement("friendlyName").GetValueAsString();
+                                    device.Manufacturer = deviceElement.GetElement("manufacturer").GetValueAsString();
+                                    device.ManufacturerUrl = deviceElement.GetElement("manufacturerURL").GetValueAsString();
+                                    device.ModelDescription = deviceElement.GetElement("modelDescription").GetValueAsString();
+                                    device.ModelName = deviceElement.GetElement("modelName").GetValueAsString();
+                                    device.ModelNumber = deviceElement.GetElement("modelNumber").GetValueAsString();
+                                    device.SerialNumber = deviceElement.GetElement("serialNumber").GetValueAsString();
+                                    device.Udn = deviceElement.GetElement("UDN").GetValueAsString();
+                                    device.Ip = locationIP;
                                     DBG.i("Found " + device.Manufacturer+" "+device.ModelName);
                                 }
                                 catch (Exception ex)

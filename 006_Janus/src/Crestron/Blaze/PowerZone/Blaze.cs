@@ -143,21 +143,21 @@ namespace Janus.Crestron.Blaze.PowerZone
         }
 
         // Use this to override analog count
-        public void setNumberofAnalogInputs(ushort a)
+        public void setNumberofAnalogInputs(ushort count)
         {
-            analogCount = a;
+            analogCount = count;
         }
-        public void setNumberofSpDifInputs(ushort d)
+        public void setNumberofSpDifInputs(ushort count)
         {
-            spDifCount = d;
+            spDifCount = count;
         }
-        public void setNumberofDanteInputs(ushort d)
+        public void setNumberofDanteInputs(ushort count)
         {
-            danteCount = d;
+            danteCount = count;
         }
-        public void setNumberofMixers(ushort m)
+        public void setNumberofMixers(ushort count)
         {
-            mixCount = m;
+            mixCount = count;
         }
 
         // The async handlers match device feedback response text and link our processing methods (below)
@@ -406,8 +406,7 @@ namespace Janus.Crestron.Blaze.PowerZone
         /// </summary>
         private char getZoneFromOutput(int output)
         {
-            char zone = (char)(64 + output);
-            return zone;
+            return (char)(64 + output);
         }
 
         /// <summary>
@@ -864,12 +863,12 @@ namespace Janus.Crestron.Blaze.PowerZone
         }
 
         /// <summary>
-        /// The message handler reports a connected link as Int16.MaxValue. Any other state counts
+        /// The message handler reports a connected link as OPERATIONAL. Any other state counts
         /// as disconnected.
         /// </summary>
         private void ConnectionStateChanged(int newState, int oldState)
         {
-            if (newState == System.Int16.MaxValue)
+            if (newState == MessageHandlerBase.OPERATIONAL)
             {
                 DBG.v("CONNECTED");
                 // The initial queries go out only on the transition to connected, so repeated
@@ -1021,9 +1020,9 @@ namespace Janus.Crestron.Blaze.PowerZone
 
             DBG.d("onGetMuteStatusResponse: " + body);
 
-            string zoneMutenPattern = @"\+ZONE-\w+\.MUTE\s+.*\n";
+            string zoneMutePattern = @"\+ZONE-\w+\.MUTE\s+.*\n";
 
-            for (Match match = Regex.Match(body, zoneMutenPattern); match.Success; match = match.NextMatch())
+            for (Match match = Regex.Match(body, zoneMutePattern); match.Success; match = match.NextMatch())
             {
                 DBG.d("onGetMuteStatusResponse zone: " + match.Value);
                 onZoneMute(match.Value);
@@ -1066,9 +1065,9 @@ namespace Janus.Crestron.Blaze.PowerZone
 
                 //+IN-100.STEREO 0
 
-                string inputStereoGainPattern = @"IN-(\d+)\.STEREO\s+(\d)\n";
+                string inputStereoPattern = @"IN-(\d+)\.STEREO\s+(\d)\n";
 
-                for (Match match = Regex.Match(body, inputStereoGainPattern); match.Success; match = match.NextMatch())
+                for (Match match = Regex.Match(body, inputStereoPattern); match.Success; match = match.NextMatch())
                 {
                     string input = match.Groups[1].ToString();
                     int stereo = Int32.Parse(match.Groups[2].ToString());
@@ -1126,9 +1125,9 @@ namespace Janus.Crestron.Blaze.PowerZone
 
 
                 // Only A, C, E and G carry the pairing flag for the zone pairs AB, CD, EF and GH.
-                string inputStereoGainPattern = @"ZONE-([ACEG])\.STEREO\s+(\d)\n";
+                string zoneStereoPattern = @"ZONE-([ACEG])\.STEREO\s+(\d)\n";
 
-                for (Match match = Regex.Match(body, inputStereoGainPattern); match.Success; match = match.NextMatch())
+                for (Match match = Regex.Match(body, zoneStereoPattern); match.Success; match = match.NextMatch())
                 {
                     string zone = match.Groups[1].ToString();
                     int stereo = Int32.Parse(match.Groups[2].ToString());
@@ -1178,9 +1177,9 @@ namespace Janus.Crestron.Blaze.PowerZone
             }
 
             // Captures a single digit, so a count of 10 or more would read as its first digit.
-            string mixCountPattern = @"ZONE.COUNT\s+(\d)";
+            string zoneCountPattern = @"ZONE.COUNT\s+(\d)";
 
-            Match match = Regex.Match(body, mixCountPattern);
+            Match match = Regex.Match(body, zoneCountPattern);
 
             if (!match.Success)
             {
@@ -1219,7 +1218,7 @@ namespace Janus.Crestron.Blaze.PowerZone
             mixCount= UInt16.Parse(match.Groups[1].ToString());
             if (MixCountChanged != null)
             {
-                MixCountChanged(this, new IntegerEventArgs((ushort)_mixerCount));
+                MixCountChanged(this, new IntegerEventArgs(_mixerCount));
             }
         }
         internal void onHas8AnalogResponse(string body, string err, string lastSent)
@@ -1261,9 +1260,9 @@ namespace Janus.Crestron.Blaze.PowerZone
 
             DBG.d("onGetMixInputGainStatusResponse: " + body);
 
-            string zoneGainPattern = @"\+MIX-\d+\.GAIN-\d+\s+.*\n";
+            string mixInputGainPattern = @"\+MIX-\d+\.GAIN-\d+\s+.*\n";
 
-            for (Match match = Regex.Match(body, zoneGainPattern); match.Success; match = match.NextMatch())
+            for (Match match = Regex.Match(body, mixInputGainPattern); match.Success; match = match.NextMatch())
             {
                 DBG.d("onGetMixInputGainStatusResponse zone: " + match.Value);
                 onMixInputGain(match.Value);
@@ -1280,9 +1279,9 @@ namespace Janus.Crestron.Blaze.PowerZone
 
             DBG.d("onGetOutputDuckingModeResponse: " + body);
 
-            string primarySrcPattern = @"\+ZONE-\w+\.DUCK.MODE\s+.*\n";
+            string duckModePattern = @"\+ZONE-\w+\.DUCK.MODE\s+.*\n";
 
-            for (Match match = Regex.Match(body, primarySrcPattern); match.Success; match = match.NextMatch())
+            for (Match match = Regex.Match(body, duckModePattern); match.Success; match = match.NextMatch())
             {
                 DBG.d("onGetOutputDuckingModeResponse zone: " + match.Value);
                 onZoneDuckingMode(match.Value);
@@ -1323,7 +1322,7 @@ namespace Janus.Crestron.Blaze.PowerZone
 
                 if (PowerStatusChanged != null)
                 {
-                    PowerStatusChanged(this, new StringEventArgs((SimplSharpString)state));
+                    PowerStatusChanged(this, new StringEventArgs(state));
                 }
             }
         }
@@ -1342,7 +1341,7 @@ namespace Janus.Crestron.Blaze.PowerZone
 
                 if (SignalInStatusChanged != null)
                 {
-                    SignalInStatusChanged(this, new StringEventArgs((SimplSharpString)state));
+                    SignalInStatusChanged(this, new StringEventArgs(state));
                 }
             }
         }
@@ -1361,7 +1360,7 @@ namespace Janus.Crestron.Blaze.PowerZone
 
                 if (SignalOutStatusChanged != null)
                 {
-                    SignalOutStatusChanged(this, new StringEventArgs((SimplSharpString)state));
+                    SignalOutStatusChanged(this, new StringEventArgs(state));
                 }
             }
         }
@@ -1510,7 +1509,7 @@ namespace Janus.Crestron.Blaze.PowerZone
                 int mute = Int32.Parse(muteString);
 
                 // Only "1" counts as muted. Any other number clears the flag.
-                _zoneMute[output - 1] = mute == 1 ? true : false;
+                _zoneMute[output - 1] = mute == 1;
                 DBG.d("onZoneMute zone: " + output + " store mute " + _zoneMute[output - 1]);
                 if (MuteChanged != null)
                 {
