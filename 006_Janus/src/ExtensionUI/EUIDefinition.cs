@@ -38,9 +38,9 @@ namespace Janus.ExtensionUI
 		/// </summary>
 		public static EUIDefinition BuildFromXML(IEUIExtension owner, string xml)
 		{
-			_EUIDefinition xdef = _EUIDefinition.BuildFromXML(owner, xml);
-			xdef.initialise(owner, new Dictionary<string, EUIElement>());
-			return xdef.uiObj;
+			_EUIDefinition defBuilder = _EUIDefinition.BuildFromXML(owner, xml);
+			defBuilder.initialise(owner, new Dictionary<string, EUIElement>());
+			return defBuilder.uiObj;
 		}
 		public void Bind()
 		{
@@ -62,27 +62,27 @@ namespace Janus.ExtensionUI
 			}
 			else
 			{
-				string xerrors = "";
-				EUICommandEventArgs xargs = new EUICommandEventArgs() { Command = command, Parameters = parameters, ErrorMessages = new List<string>() };
+				string errors = "";
+				EUICommandEventArgs args = new EUICommandEventArgs() { Command = command, Parameters = parameters, ErrorMessages = new List<string>() };
 				// Every action registered for the command runs, even after earlier ones have
 				// reported errors; all messages are collected.
-				foreach (IEUIAction xaction in this._commands[command])
+				foreach (IEUIAction action in this._commands[command])
 				{
-					xaction.DispatchCommand(this, xargs);
+					action.DispatchCommand(this, args);
 				}
-				foreach (string xerror in xargs.ErrorMessages)
+				foreach (string error in args.ErrorMessages)
 				{
 					// Each message gets a leading newline. For example, errors "a" and "b" give
 					// "\na\nb".
-					xerrors += "\n" + xerror;
+					errors += "\n" + error;
 				}
-				if (xerrors.Length == 0)
+				if (errors.Length == 0)
 				{
 					retval = new OperationResult(OperationResultCode.Success);
 				}
 				else
 				{
-					retval = new OperationResult(OperationResultCode.Error, xerrors);
+					retval = new OperationResult(OperationResultCode.Error, errors);
 				}
 			}
 			return retval;
@@ -98,33 +98,33 @@ namespace Janus.ExtensionUI
 			}
 			else
 			{
-				string xerrors = "";
-				EUIValueChangeEventArgs<T> xargs = new EUIValueChangeEventArgs<T>() { Value = value, ErrorMessages = new List<string>() };
-				foreach (object xaobj in this._attributes[propertyKey])
+				string errors = "";
+				EUIValueChangeEventArgs<T> args = new EUIValueChangeEventArgs<T>() { Value = value, ErrorMessages = new List<string>() };
+				foreach (object attrObj in this._attributes[propertyKey])
 				{
 					// Entries whose attribute type differs from T are logged and skipped without
 					// adding an error to the result.
-					EUIAttributeBase<T> xattr = xaobj as EUIAttributeBase<T>;
-					if (xattr == null)
+					EUIAttributeBase<T> attr = attrObj as EUIAttributeBase<T>;
+					if (attr == null)
 					{
-						DBG.e("Property " + propertyKey + " (" + xaobj + ") is not type " + typeof(T));
+						DBG.e("Property " + propertyKey + " (" + attrObj + ") is not type " + typeof(T));
 					}
-					else if (xattr.OnChanged != null)
+					else if (attr.OnChanged != null)
 					{
-						xattr.OnChanged(xattr, xargs);
+						attr.OnChanged(attr, args);
 					}
 				}
-				foreach (string xerror in xargs.ErrorMessages)
+				foreach (string error in args.ErrorMessages)
 				{
-					xerrors += "\n" + xerror;
+					errors += "\n" + error;
 				}
-				if (xerrors.Length == 0)
+				if (errors.Length == 0)
 				{
 					retval = new OperationResult(OperationResultCode.Success);
 				}
 				else
 				{
-					retval = new OperationResult(OperationResultCode.Error, xerrors);
+					retval = new OperationResult(OperationResultCode.Error, errors);
 				}
 			}
 			return retval;
@@ -153,17 +153,17 @@ namespace Janus.ExtensionUI
 
 			if (this.Layouts != null)
 			{
-				foreach (EUILayout xelem in this.Layouts)
+				foreach (EUILayout layout in this.Layouts)
 				{
-					xelem.initialise(owner, itemsById);
+					layout.initialise(owner, itemsById);
 				}
 			}
 
 			if (this.Alerts != null)
 			{
-				foreach (EUIAlert xalert in this.Alerts)
+				foreach (EUIAlert alert in this.Alerts)
 				{
-					xalert.initialise(owner, itemsById);
+					alert.initialise(owner, itemsById);
 				}
 			}
 		}

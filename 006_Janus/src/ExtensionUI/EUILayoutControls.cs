@@ -17,9 +17,9 @@ namespace Janus.ExtensionUI
 
 			if (Controls != null)
 			{
-				foreach (EUILayoutItem xelem in Controls)
+				foreach (EUILayoutItem control in Controls)
 				{
-					xelem.initialise(owner, itemsById);
+					control.initialise(owner, itemsById);
 				}
 			}
 		}

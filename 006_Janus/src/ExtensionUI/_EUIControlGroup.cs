@@ -187,18 +187,18 @@ namespace Janus.ExtensionUI
 			{
 				// Builds the runtime child array in the same order as the markup children, so both
 				// arrays share their indexes.
-				EUILayoutItem[] xshifty = new EUILayoutItem[this.controls.Length];
+				EUILayoutItem[] controlObjs = new EUILayoutItem[this.controls.Length];
 				for (int i = 0; i < this.controls.Length; ++i)
 				{
 					// The runtime object is taken before the builder's initialise runs. The
 					// builder then initialises first so that its plain fields are copied before
 					// the runtime object initialises.
-					xshifty[i] = this.controls[i].uiObj;
+					controlObjs[i] = this.controls[i].uiObj;
 					this.controls[i].initialise(owner, itemsById);
-					xshifty[i].initialise(owner, itemsById);
+					controlObjs[i].initialise(owner, itemsById);
 				}
 				// Assigned only when the markup has children; otherwise Controls stays null.
-				this.uiObj.Controls = xshifty;
+				this.uiObj.Controls = controlObjs;
 			}
 		}
 		internal override void bind(_IEUIBinder binder)
@@ -209,9 +209,9 @@ namespace Janus.ExtensionUI
 			// text lives on the builders.
 			if (this.controls != null)
 			{
-				foreach (_EUILayoutItem xelem in this.controls)
+				foreach (_EUILayoutItem control in this.controls)
 				{
-					xelem.bind(binder);
+					control.bind(binder);
 				}
 			}
 		}
