@@ -48,10 +48,10 @@ namespace PlatformSolution
 
         public void ConsoleCommand(Crestron.SimplSharp.SimplSharpString cmd)
         {
-            // An empty command still yields one element, so c[0] is always present.
-            string[] c = cmd.ToString().Split(new char[]{' '});
-            if (c[0].ToLower().Contains("debug"))
-                Janus.Debug.Debug.ConsoleCommand(c);
+            // An empty command still yields one element, so param[0] is always present.
+            string[] param = cmd.ToString().Split(new char[]{' '});
+            if (param[0].ToLower().Contains("debug"))
+                Janus.Debug.Debug.ConsoleCommand(param);
         }
         #endregion Console command for Debug
 
@@ -119,7 +119,7 @@ namespace PlatformSolution
         {
            // Registers devices for mixers 1 through the reported count; a count of zero or less
            // registers none.
-           _tryAddPairedExtensionDevices((int)args.Value);
+           _tryAddPairedExtensionDevices(args.Value);
 
         }
         
@@ -170,8 +170,8 @@ namespace PlatformSolution
             // 3 gives "Extension_5_Mixer_3".
             var id = string.Format(@"Extension_{0}_Mixer_{1}", _coreDriver.IntegrationID, mixId);
 
-            var c = typeof (T).GetConstructor(Extension.CONSTRUCTOR_SIGNATURE);
-            var extensionDevice = (Extension)c.Invoke(new object[] { id, name });
+            var constructor = typeof (T).GetConstructor(Extension.CONSTRUCTOR_SIGNATURE);
+            var extensionDevice = (Extension)constructor.Invoke(new object[] { id, name });
             extensionDevice.MixId = mixId;
             extensionDevice.CoreDriver = _coreDriver;
 
@@ -196,17 +196,17 @@ namespace PlatformSolution
             // Counts above eight find no stored device and are skipped.
             for (ushort i = 1; i <= mixers; i++)
             {
-                var a = string.Format(@"Extension_{0}_Mixer_{1}", _coreDriver.IntegrationID, i);
-                if (_pairedExtensions.ContainsKey(a))
+                var id = string.Format(@"Extension_{0}_Mixer_{1}", _coreDriver.IntegrationID, i);
+                if (_pairedExtensions.ContainsKey(id))
                 {
-                    _addPairedExtensionDevice(_pairedExtensions[a]);
+                    _addPairedExtensionDevice(_pairedExtensions[id]);
                 }
             }
         }
 
         private void _tryAddPairedExtensionDevices()
         {
-            _tryAddPairedExtensionDevices((int)_coreDriver.MixerCount);
+            _tryAddPairedExtensionDevices(_coreDriver.MixerCount);
         }
 
         private void _addPairedExtensionDevice(Extension pairedDevice)
