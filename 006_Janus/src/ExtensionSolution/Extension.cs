@@ -338,19 +338,19 @@ namespace ExtensionSolution
 
             // Every slider is limited to the range 0 to 60, so the cast to ushort when a gain is
             // sent never sees a negative value.
-            _analogInputs[100].Value.SetMinMax(0, 60);
-            _analogInputs[101].Value.SetMinMax(0, 60);
-            _analogInputs[102].Value.SetMinMax(0, 60);
-            _analogInputs[103].Value.SetMinMax(0, 60);
-            _analogInputs[104].Value.SetMinMax(0, 60);
-            _analogInputs[105].Value.SetMinMax(0, 60);
-            _analogInputs[106].Value.SetMinMax(0, 60);
-            _analogInputs[107].Value.SetMinMax(0, 60);
-            _spdifInputs[200].Value.SetMinMax(0, 60);
-            _danteInputs[300].Value.SetMinMax(0, 60);
-            _danteInputs[301].Value.SetMinMax(0, 60);
-            _danteInputs[302].Value.SetMinMax(0, 60);
-            _danteInputs[303].Value.SetMinMax(0, 60);
+            _analogInputs[100].Value.SetMinMax(Blaze.MIN_MIX_GAIN, Blaze.MAX_MIX_GAIN);
+            _analogInputs[101].Value.SetMinMax(Blaze.MIN_MIX_GAIN, Blaze.MAX_MIX_GAIN);
+            _analogInputs[102].Value.SetMinMax(Blaze.MIN_MIX_GAIN, Blaze.MAX_MIX_GAIN);
+            _analogInputs[103].Value.SetMinMax(Blaze.MIN_MIX_GAIN, Blaze.MAX_MIX_GAIN);
+            _analogInputs[104].Value.SetMinMax(Blaze.MIN_MIX_GAIN, Blaze.MAX_MIX_GAIN);
+            _analogInputs[105].Value.SetMinMax(Blaze.MIN_MIX_GAIN, Blaze.MAX_MIX_GAIN);
+            _analogInputs[106].Value.SetMinMax(Blaze.MIN_MIX_GAIN, Blaze.MAX_MIX_GAIN);
+            _analogInputs[107].Value.SetMinMax(Blaze.MIN_MIX_GAIN, Blaze.MAX_MIX_GAIN);
+            _spdifInputs[200].Value.SetMinMax(Blaze.MIN_MIX_GAIN, Blaze.MAX_MIX_GAIN);
+            _danteInputs[300].Value.SetMinMax(Blaze.MIN_MIX_GAIN, Blaze.MAX_MIX_GAIN);
+            _danteInputs[301].Value.SetMinMax(Blaze.MIN_MIX_GAIN, Blaze.MAX_MIX_GAIN);
+            _danteInputs[302].Value.SetMinMax(Blaze.MIN_MIX_GAIN, Blaze.MAX_MIX_GAIN);
+            _danteInputs[303].Value.SetMinMax(Blaze.MIN_MIX_GAIN, Blaze.MAX_MIX_GAIN);
 
 			_uiCreated = true;
 			
