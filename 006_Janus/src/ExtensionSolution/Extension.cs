@@ -157,7 +157,7 @@ namespace ExtensionSolution
         {
 			// Commands are split on single spaces; only a command whose first word contains
 			// "debug" in any letter case is passed on.
-			string[] param = cmd.ToString().Split(' ');
+			string[] param = cmd.Split(' ');
 			
             if (param[0].ToLower().Contains("debug"))
             	Janus.Debug.Debug.ConsoleCommand(param);
@@ -181,7 +181,7 @@ namespace ExtensionSolution
 
 			ConnectionTransport = new GenericTransport();
 			ExtensionProtocol Driver = new ExtensionProtocol(ConnectionTransport, Id);
-			DeviceProtocol = (ABaseDriverProtocol)Driver;
+			DeviceProtocol = Driver;
 
 			DeviceProtocol.Initialize(DriverData);
 			Driver.UserAttributeChanged += new EventHandler<UserAttributesEventArgs>(onUserAttributeChanged);
