@@ -111,7 +111,7 @@ namespace Janus.ExtensionUI {
 			
 			// A boolean literal is true only for the exact text "#true". Anything else, including
 			// a property reference, yields false.
-			return (attrValue == "#true") ? true : false;
+			return attrValue == "#true";
 		}
 
 
