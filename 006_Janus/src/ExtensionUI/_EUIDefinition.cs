@@ -78,16 +78,16 @@ namespace Janus.ExtensionUI
 		/// </summary>
 		public static _EUIDefinition BuildFromXML(IEUIExtension owner, string xml)
         {
-			var s = new XmlSerializer(typeof(_EUIDefinition));
+			var serializer = new XmlSerializer(typeof(_EUIDefinition));
 			_EUIDefinition ui = null;
 
-			s.UnknownNode += new XmlNodeEventHandler(_serializerUnknownNode);
-			s.UnknownAttribute += new XmlAttributeEventHandler(_serializerUnknownAttribute);
+			serializer.UnknownNode += new XmlNodeEventHandler(_serializerUnknownNode);
+			serializer.UnknownAttribute += new XmlAttributeEventHandler(_serializerUnknownAttribute);
 
 			// TypedXmlReader lets an "@valuetype x" comment rename the next element, so that
 			// XmlSerializer can pick a type-specific class for it.
 			using (var reader = new TypedXmlReader(new System.IO.StringReader(xml)))
-	            ui = (_EUIDefinition)s.Deserialize(reader);
+	            ui = (_EUIDefinition)serializer.Deserialize(reader);
 
 			// Starts with an empty id map that the layouts fill as they initialise.
 			ui.initialise(owner, new Dictionary<string, EUIElement>());
