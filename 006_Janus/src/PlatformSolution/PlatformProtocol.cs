@@ -104,9 +104,9 @@ namespace PlatformSolution
 
             // Every stored device gets the new state, including ones not yet registered with the
             // gateway.
-            foreach (var e in _pairedExtensions.Values)
+            foreach (var extension in _pairedExtensions.Values)
             {
-                e.SetConnectionStatus(connected);
+                extension.SetConnectionStatus(connected);
             }
         }
 
@@ -145,8 +145,8 @@ namespace PlatformSolution
             // registered.
             for (ushort i = 1; i <= 8; i++)
             {
-                var d = _createExtensionDevice<T>(i);
-                _storeExtensionDevice(d);
+                var device = _createExtensionDevice<T>(i);
+                _storeExtensionDevice(device);
             }
             // Covers a mixer count already known before the MixCountChanged subscription.
             _tryAddPairedExtensionDevices();
