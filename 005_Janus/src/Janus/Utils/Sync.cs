@@ -112,7 +112,7 @@ namespace Janus.Utils {
 		/// </summary>
 		public void Dispose() {
 			if (_acquired != null) {
-				// This doesn't actually need to be done at this stage since _lockAquired only has
+				// This doesn't actually need to be done at this stage since _acquired only has
 				// a private destructor and is non-locking.  Just removes the annoying compiler warning
 				// when it is de-referenced for other reasons.
 				GC.SuppressFinalize(_acquired);
@@ -151,7 +151,7 @@ namespace Janus.Utils {
 
 		/// <summary>
 		/// Provides disposable context so that 
-		/// using (obj.lockAquire()) { stuff } releases the lock on dispose.
+		/// using (obj.Acquire()) { stuff } releases the lock on dispose.
 		/// </summary>
 		private class Acquired : IDisposable {
 			/// <summary>
